@@ -1,0 +1,12 @@
+/// <summary>
+/// Application-wide WinForms setup; must run before the first window or control is created.
+/// </summary>
+internal static class ApplicationConfiguration
+{
+    public static void Initialize()
+    {
+        System.Windows.Forms.Application.EnableVisualStyles();
+        System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+        System.Windows.Forms.Application.SetHighDpiMode(System.Windows.Forms.HighDpiMode.PerMonitorV2);
+    }
+}

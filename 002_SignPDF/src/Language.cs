@@ -1,0 +1,21 @@
+namespace SignPDF;
+
+/// <summary>
+/// Defaults leave every object in place except alternate images, which are discarded unless a
+/// caller sets AlternateImages to false.
+/// </summary>
+internal sealed record DiscardObjects(bool FormActions = false, bool FlattenForms = false,
+    bool JavaScript = false, bool AlternateImages = true, bool Thumbnails = false, bool Tags = false,
+    bool SmoothLines = false, bool MergeFragments = false, bool PrintSettings = false, bool SearchIndex = false,
+    bool Bookmarks = false);
+
+internal sealed record DiscardUserData(bool Comments = false, bool DocInfo = false, bool ObjectData = false,
+    bool Attachments = false, bool ExternalRefs = false, bool PrivateData = false, bool HiddenLayers = false);
+
+/// <summary>
+/// Unlike the other sets, most cleanup steps default to on; only unreferenced destinations and fast
+/// web view stay off.
+/// </summary>
+internal sealed record CleanUp(string ObjectCompression = "full", bool FlateUnencoded = true,
+    bool LzwToFlate = true, bool InvalidBookmarks = true, bool InvalidLinks= true, bool UnreferencedDests = false,
+    bool OptimizeContent = true, bool FastWebView= false);
