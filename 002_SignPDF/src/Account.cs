@@ -826,7 +826,7 @@ internal static class Account
 
         // A timeout, throttling or any 5xx counts as no connection, so the caller can carry on
         // with the offline licence.
-        if (resp.StatusCode is System.Net.HttpStatusCode.RequestTimeout or System.Net.HttpStatusCode.TooManyRequests
+        if (resp.StatusCode is System.Net.HttpStatusCode.RequestTimeout or (System.Net.HttpStatusCode)429
             || (int)resp.StatusCode >= 500)
         {
             resp.Dispose();

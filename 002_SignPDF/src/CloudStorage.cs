@@ -67,8 +67,8 @@ internal static class CloudStorage {
     }
     // The stream is opened with FileShare.Read so other readers of the pdf are not blocked while
     // it uploads; the 1 MiB buffer matches the StreamContent buffer.
-    await using (var fs = new FileStream(pdf, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, useAsync: true))
-    await using (var counted = new ProgressStream(fs, p => progress?.Report(size == 0 ? 1 : (double)p / size)))
+    using (var fs = new FileStream(pdf, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20, useAsync: true))
+    using (var counted = new ProgressStream(fs, p => progress?.Report(size == 0 ? 1 : (double)p / size)))
     using (var req = new HttpRequestMessage(HttpMethod.Put, uploadUrl) { Content = new StreamContent(counted, 1 << 20) }) {
       req.Content.Headers.ContentType = new MediaTypeHeaderValue("application/pdf");
       // Setting the length from the FileInfo taken before hashing sends a fixed-length body
@@ -130,8 +130,8 @@ internal static class CloudStorage {
         using (var resp = await Transfer.GetAsync(n["pdfUrl"]!.GetValue<string>(),
                  HttpCompletionOption.ResponseHeadersRead, ct)) {
           if (!resp.IsSuccessStatusCode) throw new CloudException(L.T("The document couldn't be downloaded from the cloud. Try again."), false);
-          await using var src = await resp.Content.ReadAsStreamAsync(ct);
-          await using var dst = System.IO.File.Create(tmp);
+          using var src = await resp.Content.ReadAsStreamAsync(ct);
+          using var dst = System.IO.File.Create(tmp);
           var buf = new byte[1 << 20]; long got = 0; int k;
           while ((k = await src.ReadAsync(buf, ct)) > 0) { await dst.WriteAsync(buf.AsMemory(0, k), ct); got += k; progress?.Report(file.Size == 0 ? 1 : (double)got / file.Size); }
         }

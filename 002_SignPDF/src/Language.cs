@@ -19,3 +19,11 @@ internal sealed record DiscardUserData(bool Comments = false, bool DocInfo = fal
 internal sealed record CleanUp(string ObjectCompression = "full", bool FlateUnencoded = true,
     bool LzwToFlate = true, bool InvalidBookmarks = true, bool InvalidLinks= true, bool UnreferencedDests = false,
     bool OptimizeContent = true, bool FastWebView= false);
+
+/// <summary>
+/// How colour or grey images are resampled and recompressed: images above Above ppi go down to Ppi.
+/// </summary>
+internal sealed record ImageRule(string Downsample, int Ppi, int Above, string Compression, string Quality);
+
+/// <summary>The same rule for black-and-white images.</summary>
+internal sealed record MonoRule(string Downsample, int Ppi, int Above, string Compression, string Quality);

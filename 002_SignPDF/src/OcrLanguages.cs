@@ -2,6 +2,13 @@ using System.Globalization;
 
 namespace SignPDF;
 
+/// <summary>An OCR language and the writing system whose model reads it.</summary>
+public sealed record OcrLanguage(string Tag, string Name, OcrScript Script)
+{
+    /// <summary>1 when the app's own Latin model reads it, 2 when its script loads a model of its own.</summary>
+    public int Tier => Script == OcrScript.Latin ? 1 : 2;
+}
+
 /// <summary>
 ///     OCR languages the app offers, each with its display name and the writing
 ///     system whose recognition model reads it.

@@ -8,19 +8,6 @@ using SkiaSharp;
 namespace SignPDF;
 
 /// <summary>
-///     The writing system a page is read in. Each has its own recognition model,
-///     because a model only reads the alphabet it was trained on.
-/// </summary>
-public enum OcrScript
-{
-    Latin,
-    Cyrillic,
-    Greek,
-    Korean,
-    Chinese
-}
-
-/// <summary>
 ///     RapidOCR line recognition on ONNX models shipped with the app. The page is
 ///     handed over by copying its BGRA data into an SKBitmap.
 /// </summary>
@@ -124,7 +111,7 @@ internal static class PaddleOcr
     ///     Transcribe a bitmap; (text, per-source-char rects in PDF points). <paramref name="k" /> is the
     ///     render zoom, used to map the model's pixel boxes back to page points.
     /// </summary>
-    public static async Task<(string Text, RectangleF[] Rects)?> ReadAsync(Bitmap bmp, float k, OcrScript script = OcrScript.Latin, int resize = 1600)
+    public static async Task<(string Text, RectangleF[] Boxes)?> ReadAsync(Bitmap bmp, float k, OcrScript script = OcrScript.Latin, int resize = 1600)
     {
         // Model loading can be slow and holds the lock, so it runs off the calling thread.
         var engine = await Task.Run(() => Engine(script));

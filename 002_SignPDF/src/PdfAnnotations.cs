@@ -226,7 +226,7 @@ internal static class PdfAnnotations
     /// A form that draws a text box's glyphs into its own box, returned as
     /// the normal-state reference for /N.
     /// </summary>
-    private static PdfItem? TextAppearance(PdfDocument doc, PdfComment c)
+    private static PdfSharp.Pdf.PdfItem? TextAppearance(PdfDocument doc, PdfComment c)
     {
         try
         {

@@ -137,7 +137,7 @@ public sealed class PageSightData
         Structures = new PageStructure[pages];
         Fingers = new float[pages][];
         Blocks = new List<LayoutBlock>[pages];
-        Inspect = new List<(RectangleF, float)>[pages];
+        Inspect = new List<(RectangleF Box, float Score)>[pages];
     }
 
     public PageStructure[] Structures { get; }
@@ -149,7 +149,7 @@ public sealed class PageSightData
     /// </summary>
     public int Missing => Fingers.Count(f => f == null);
     public int LayoutMissing => Blocks.Count(b => b == null);
-    public List<(RectangleF, float)>?[] Inspect { get; }
+    public List<(RectangleF Box, float Score)>?[] Inspect { get; }
     public int InspectMissing => Inspect.Count(b => b == null);
 }
 

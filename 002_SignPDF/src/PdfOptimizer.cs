@@ -150,7 +150,7 @@ internal static class PdfOptimizer
             if (page.Elements.GetArray("/Annots") is not { } annots)
                 continue;
             var content = new StringBuilder();
-            var kept = new List<PdfItem>();
+            var kept = new List<PdfSharp.Pdf.PdfItem>();
             var n = 0;
             foreach (var item in annots.Elements.ToList())
             {
@@ -385,7 +385,7 @@ internal static class PdfOptimizer
             RemoveUnreferencedDests(doc);
         if (o.FastWebView)
             notes.Add(L.T("Fast web view (linearized file) isn't available yet."));
-        bool ValidDest(PdfItem dest)
+        bool ValidDest(PdfSharp.Pdf.PdfItem dest)
         {
             dest = Deref(dest);
             if (dest is PdfArray arr && arr.Elements.Count > 0)
@@ -403,7 +403,7 @@ internal static class PdfOptimizer
     }
 
     /// <summary>Splice out outline entries, bottom-up.</summary>
-    private static void PruneOutlines(PdfDictionary parent, Func<PdfItem, bool> valid)
+    private static void PruneOutlines(PdfDictionary parent, Func<PdfSharp.Pdf.PdfItem, bool> valid)
     {
         // Cap the walks: /First and /Next are attacker-controlled, and a
         // crafted cycle would spin here forever.
@@ -478,7 +478,7 @@ internal static class PdfOptimizer
             return; // cycle or pathological depth
         if (node.Elements.GetArray("/Names") is { } names)
         {
-            var keep = new List<PdfItem>();
+            var keep = new List<PdfSharp.Pdf.PdfItem>();
             // Entries come in key/value pairs. A trailing unpaired element is dropped when the
             // array is rebuilt.
             for (var i = 0; i + 1 < names.Elements.Count; i += 2)
@@ -546,7 +546,7 @@ internal static class PdfOptimizer
     private static IEnumerable<PdfArray> AllArrays(PdfDocument doc)
     {
         var seen = new HashSet<PdfObject>(ReferenceEqualityComparer.Instance);
-        var stack = new Stack<PdfItem>(doc.Internals.GetAllObjects());
+        var stack = new Stack<PdfSharp.Pdf.PdfItem>(doc.Internals.GetAllObjects());
         stack.Push(doc.Internals.Catalog);
         while (stack.Count > 0)
         {
@@ -758,13 +758,13 @@ internal static class PdfOptimizer
 
     // --- dictionary helpers shared by the steps -----------------------------
 
-    private static PdfItem? Deref(PdfItem? item) => item is PdfReference r ? r.Value : item;
-    private static PdfDictionary? Dict(PdfItem? item) => Deref(item) as PdfDictionary;
+    private static PdfSharp.Pdf.PdfItem? Deref(PdfSharp.Pdf.PdfItem? item) => item is PdfReference r ? r.Value : item;
+    private static PdfDictionary? Dict(PdfSharp.Pdf.PdfItem? item) => Deref(item) as PdfDictionary;
 
     private static IEnumerable<PdfDictionary> AllDictionaries(PdfDocument doc)
     {
         var seen = new HashSet<PdfObject>(ReferenceEqualityComparer.Instance);
-        var stack = new Stack<PdfItem>(doc.Internals.GetAllObjects());
+        var stack = new Stack<PdfSharp.Pdf.PdfItem>(doc.Internals.GetAllObjects());
         stack.Push(doc.Internals.Catalog);
         while (stack.Count > 0)
         {
@@ -955,7 +955,7 @@ internal static class PdfOptimizer
         _ => 0,
     };
 
-    private static double ItemNumber(PdfItem? i) => Deref(i) switch
+    private static double ItemNumber(PdfSharp.Pdf.PdfItem? i) => Deref(i) switch
     {
         PdfInteger n => n.Value,
         PdfReal r => r.Value,

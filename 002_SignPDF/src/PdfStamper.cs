@@ -61,7 +61,7 @@ static class PdfStamper
     /// Page geometry for placing stamps, in displayed-page coordinates, plus the indexes of pages already
     /// stamped. PdfSharp parses the whole PDF to read this.
     /// </summary>
-    public static (List<PageGeom> geoms, HashSet<int> stamped) ReadPages(string path)
+    public static (List<PageGeom> Pages, HashSet<int> Stamped) ReadPages(string path)
     {
         using var doc = PdfReader.Open(path, PdfDocumentOpenMode.Import);
         var geoms = new List<PageGeom>(doc.PageCount);
@@ -356,7 +356,7 @@ static class PdfStamper
 
     /// <summary>Whether the field tree below <paramref name="item"/> holds a signature field
     /// (/FT /Sig) that carries a value.</summary>
-    internal static bool ContainsSignatureField(PdfItem? item, int depth = 0)
+    internal static bool ContainsSignatureField(PdfSharp.Pdf.PdfItem? item, int depth = 0)
     {
         // The depth cap also bounds legitimately deep trees: fields more than 20 levels down are
         // not seen.

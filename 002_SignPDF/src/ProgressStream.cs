@@ -39,22 +39,9 @@ internal sealed class ProgressStream : System.IO.Stream
         return read;
     }
 
-    public override System.Int32 Read(System.Span<System.Byte> buffer)
-    {
-        System.Int32 read = _inner.Read(buffer);
-        Report();
-        return read;
-    }
-
     public override void Write(System.Byte[] buffer, System.Int32 offset, System.Int32 count)
     {
         _inner.Write(buffer, offset, count);
-        Report();
-    }
-
-    public override void Write(System.ReadOnlySpan<System.Byte> buffer)
-    {
-        _inner.Write(buffer);
         Report();
     }
 

@@ -122,7 +122,7 @@ internal static class SpaceAudit
     }
 
     /// <summary>Follow an indirect reference down to the concrete object.</summary>
-    private static PdfItem? Deref(PdfItem? i) => i is PdfReference r ? r.Value : i;
+    private static PdfSharp.Pdf.PdfItem? Deref(PdfSharp.Pdf.PdfItem? i) => i is PdfReference r ? r.Value : i;
 
     private static Dictionary<object, string> Classify(PdfDocument doc)
     {
@@ -171,14 +171,14 @@ internal static class SpaceAudit
 
         // Page contents (image XObjects reached via page resources are already claimed as images).
         foreach (PdfPage p in doc.Pages.Cast<PdfPage>())
-            foreach (PdfItem c in ((PdfArray)p.Contents).Elements)
+            foreach (PdfSharp.Pdf.PdfItem c in ((PdfArray)p.Contents).Elements)
                 Claim(c, "content", ref kind, force: true);
 
         return kind;
     }
 
     /// <summary>Claim the object(s) an item refers to for a category, following indirect references.</summary>
-    private static void Claim(PdfItem item, string k, ref Dictionary<object, string> _kind, bool force = false)
+    private static void Claim(PdfSharp.Pdf.PdfItem item, string k, ref Dictionary<object, string> _kind, bool force = false)
     {
         var t = Deref(item);
         // Without force, the first category to claim an object keeps it.
@@ -188,7 +188,7 @@ internal static class SpaceAudit
     /// <summary>Claim an object and everything reachable below it (dictionary entries, array members) for a category,
     /// following indirect references up to six levels deep, overriding any other category. It never crosses into a
     /// page and does not follow back-pointers (/P, /A, /Parent, /Prev, /Next, /Dest, /Pg, /Popup).</summary>
-    private static void ClaimTree(PdfItem? item, string k, int depth, ref Dictionary<object, string> _kind)
+    private static void ClaimTree(PdfSharp.Pdf.PdfItem? item, string k, int depth, ref Dictionary<object, string> _kind)
     {
         // The depth limit bounds the walk together with the already-claimed check, so cycles
         // through indirect references always stop.
@@ -213,7 +213,7 @@ internal static class SpaceAudit
                     ClaimTree(dd.Elements[key], k, depth + 1, ref _kind);
         }
         else if (t is PdfArray arr)
-            foreach (PdfItem e in arr.Elements) ClaimTree(e, k, depth + 1, ref _kind);
+            foreach (PdfSharp.Pdf.PdfItem e in arr.Elements) ClaimTree(e, k, depth + 1, ref _kind);
     }
 
 }

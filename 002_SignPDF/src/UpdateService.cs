@@ -109,8 +109,8 @@ internal sealed class UpdateService : IDisposable
                 // Falls back to the feed's Size when the server sends no Content-Length. If both
                 // are 0, progress stays at 0.
                 var total = res.Content.Headers.ContentLength ?? info.Size;
-                await using var src = await res.Content.ReadAsStreamAsync();
-                await using var dst = File.Create(file);
+                using var src = await res.Content.ReadAsStreamAsync();
+                using var dst = File.Create(file);
 
                 var buf = new byte[81920];
                 long done = 0;
@@ -128,7 +128,7 @@ internal sealed class UpdateService : IDisposable
 
             // The hash is read back from disk after the writer is closed, so it covers exactly
             // what will run.
-            await using (var f = File.OpenRead(file))
+            using (var f = File.OpenRead(file))
             {
                 var hash = Convert.ToHexString(await SHA256.HashDataAsync(f));
                 if (!hash.Equals(info.Sha256, StringComparison.OrdinalIgnoreCase))

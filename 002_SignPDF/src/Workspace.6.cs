@@ -23,14 +23,14 @@ namespace SignPDF
 			{
 				if (File.Exists(file))
 				{
-					await using FileStream s = File.OpenRead(file);
+					using FileStream s = File.OpenRead(file);
 					using BinaryReader br = new(s);
 
 					int width = br.ReadInt32(), height = br.ReadInt32();
 					// The header holds only the size; the pixels after it are Brotli-compressed,
 					// one byte per pixel, so the buffer is exactly width times height.
 					byte[] gray = new byte[width * height];
-					await using BrotliStream bs = new(s, CompressionMode.Decompress);
+					using BrotliStream bs = new(s, CompressionMode.Decompress);
 					// ReadExactly throws on a short or truncated file, and the catch below then
 					// re-renders the page instead of returning a half-filled raster.
 					bs.ReadExactly(gray);
@@ -56,18 +56,18 @@ namespace SignPDF
 					// Written to a side file and moved over the real one, so a reader running
 					// alongside never opens a half-written raster.
 					string tmp = file + ".tmp";
-					await using (FileStream s = File.Create(tmp))
+					using (FileStream s = File.Create(tmp))
 					{
 						// The writer is created with leaveOpen so that disposing it flushes the
 						// two sizes but keeps the stream open for the compressed pixels that
 						// follow.
-						await using (BinaryWriter bw = new(s, Encoding.UTF8, true))
+						using (BinaryWriter bw = new(s, Encoding.UTF8, true))
 						{
 							bw.Write(w);
 							bw.Write(h);
 						}
 
-						await using BrotliStream bs = new(s, CompressionLevel.Fastest);
+						using BrotliStream bs = new(s, CompressionLevel.Fastest);
 						bs.Write(gray);
 					}
 

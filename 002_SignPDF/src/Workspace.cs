@@ -14,8 +14,6 @@ using PdfSharp.Pdf.Content;
 using PdfSharp.Pdf.Content.Objects;
 using PdfSharp.Pdf.IO;
 using SkiaSharp;
-using SP = SignPDF.SignPdf;
-using WC = SignPDF.W64Client;
 
 namespace SignPDF;
 

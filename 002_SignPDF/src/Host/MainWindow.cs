@@ -159,7 +159,7 @@ internal sealed class MainWindow : Form
                 Marshal.StructureToPtr(r, m.LParam, false);
             }
             // Returning TRUE tells Windows this handler has processed WM_SIZING.
-            m.Result = 1;
+            m.Result = (IntPtr)1;
             return;
         }
 
