@@ -294,7 +294,7 @@ internal sealed class ScanSession
     static Bitmap Copy(Image img)
     {
         var bmp = new Bitmap(img);
-        bmp.SetResolution(img.HorizontalResolution, img.VerticalResolution);
+        if (img.HorizontalResolution > 0 && img.VerticalResolution > 0) bmp.SetResolution(img.HorizontalResolution, img.VerticalResolution);
         return bmp;
     }
 
@@ -305,10 +305,15 @@ internal sealed class ScanSession
             ".png" => ImageFormat.Png, ".bmp" => ImageFormat.Bmp, ".gif" => ImageFormat.Gif,
             ".tif" or ".tiff" => ImageFormat.Tiff, _ => ImageFormat.Jpeg,
         };
-        if (!format.Equals(ImageFormat.Jpeg)) { bmp.Save(path, format); return; }
-        var jpeg = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
-        using var ps = new EncoderParameters(1);
-        ps.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 90L);
-        bmp.Save(path, jpeg, ps);
+        using var ms = new MemoryStream();
+        if (!format.Equals(ImageFormat.Jpeg)) bmp.Save(ms, format);
+        else
+        {
+            var jpeg = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
+            using var ps = new EncoderParameters(1);
+            ps.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 90L);
+            bmp.Save(ms, jpeg, ps);
+        }
+        File.WriteAllBytes(path, GdiDpi.Stamp(ms.ToArray(), bmp.HorizontalResolution));
     }
 }

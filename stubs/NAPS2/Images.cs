@@ -62,11 +62,17 @@ namespace NAPS2.Images
 
         public static void Save(Bitmap bmp, Stream to, ImageFileFormat format, int quality)
         {
-            if (format == ImageFileFormat.Png) { bmp.Save(to, ImageFormat.Png); return; }
-            var jpeg = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
-            using var ps = new EncoderParameters(1);
-            ps.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)(quality < 0 ? 85 : quality));
-            bmp.Save(to, jpeg, ps);
+            using var ms = new MemoryStream();
+            if (format == ImageFileFormat.Png) bmp.Save(ms, ImageFormat.Png);
+            else
+            {
+                var jpeg = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
+                using var ps = new EncoderParameters(1);
+                ps.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)(quality < 0 ? 85 : quality));
+                bmp.Save(ms, jpeg, ps);
+            }
+            var bytes = GdiDpi.Stamp(ms.ToArray(), bmp.HorizontalResolution);
+            to.Write(bytes, 0, bytes.Length);
         }
     }
 }
@@ -80,7 +86,7 @@ namespace NAPS2.Images.Gdi
         internal static Bitmap Copy(Bitmap src)
         {
             var copy = new Bitmap(src);
-            copy.SetResolution(src.HorizontalResolution, src.VerticalResolution);
+            if (src.HorizontalResolution > 0 && src.VerticalResolution > 0) copy.SetResolution(src.HorizontalResolution, src.VerticalResolution);
             return copy;
         }
     }

@@ -25,7 +25,7 @@ public sealed class TesseractOcrEngine
         var mode = p.Mode is OcrMode.Best or OcrMode.BestPreprocess ? "best" : "fast";
         var outBase = Path.Combine(Path.GetTempPath(), "naps2_ocr_" + Guid.NewGuid().ToString("N"));
         var psi = new ProcessStartInfo(_exe,
-            $"\"{image}\" \"{outBase}\" -l {p.LanguageCode} --tessdata-dir \"{Path.Combine(_dataDir, mode)}\" --dpi {(int)Math.Round(dpi)} -c textonly_pdf=1 pdf")
+            $"\"{image}\" \"{outBase}\" -l {p.LanguageCode} --tessdata-dir \"{Path.Combine(_dataDir, mode)}\" --dpi {(int)Math.Round(dpi)} -c tessedit_create_txt=0 -c tessedit_create_pdf=1 -c textonly_pdf=1")
         { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true };
         using var proc = Process.Start(psi)!;
         var err = proc.StandardError.ReadToEndAsync();
