@@ -50,13 +50,12 @@ namespace NAPS2.Scan
     public sealed record ScanCaps(MetadataCaps? MetadataCaps, PaperSourceCaps? PaperSourceCaps,
         PerSourceCaps? FlatbedCaps, PerSourceCaps? FeederCaps, PerSourceCaps? DuplexCaps);
 
-    public sealed class ScanningContext(ImageContext imageContext) : IDisposable
+    public sealed class ScanningContext(ImageContext imageContext)
     {
         public ImageContext ImageContext { get; } = imageContext;
         public TesseractOcrEngine? OcrEngine { get; set; }
         // The stand-in scanner needs no 32-bit worker process.
         public void SetUpWin32Worker() { }
-        public void Dispose() { }
     }
 
     public sealed class PageStartEventArgs(int pageNumber) : EventArgs { public int PageNumber => pageNumber; }
