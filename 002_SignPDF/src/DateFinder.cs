@@ -15,8 +15,8 @@ internal static class DateFinder {
     /// The month alternatives are ordered longest first, so "septembrie" is matched whole before
     /// "sep" can take it.
     /// </summary>
-    private static readonly Regex DayMonth = new($@"(?<![\d])(\d{{1,2}})\s*[.\-\/]?\s*({MonthAlt})[a-z]*\.?\s*[.\-\/,]?\s*(\d{{4}})(?![\d])", RegexOptions.Compiled);
-    private static readonly Regex MonthDay = new($@"(?<![a-z])({MonthAlt})[a-z]*\.?\s+(\d{{1,2}})(?:st|nd|rd|th)?\s*,?\s*(\d{{4}})(?![\d])", RegexOptions.Compiled);
+    private static readonly Regex DayMonth = new($@"(?<![\d])(\d{{1,2}})\s*[.\-\/]?\s*((?:{MonthAlt})[a-z]*)\.?\s*[.\-\/,]?\s*(\d{{4}})(?![\d])", RegexOptions.Compiled);
+    private static readonly Regex MonthDay = new($@"(?<![a-z])((?:{MonthAlt})[a-z]*)\.?\s+(\d{{1,2}})(?:st|nd|rd|th)?\s*,?\s*(\d{{4}})(?![\d])", RegexOptions.Compiled);
     private static readonly Regex DateLabel = new(@"(date|data|dated|issued|issue|emis|emisa|emiterii|eliberat|eliberarii|intocmit|report|raport|inspection|inspectie|signed|semnat)\W{0,3}[a-z ]{0,12}[:.]?\s*$", RegexOptions.Compiled);
     private static readonly Regex StrongLabel = new(@"(date ?of ?(report|issue|inspection|test|certificat\w*)|(report|issue|inspection|test|certificate) ?date|data (emiterii|raportului|inspectiei|eliberarii|intocmirii)|issued( on)?|emis(a)?( la)?)\W{0,3}[a-z ]{0,6}[:.]?\s*$", RegexOptions.Compiled);
     private static readonly Regex NotDocDate = new(@"calibra|expir|valid|valabil|due|next|until|pana la|termen|deadline|receipt|receptie|birth|nastere|rev\W{0,2}\d+\W{0,3}date|校准|到期|有效期|校验", RegexOptions.Compiled);
@@ -64,6 +64,8 @@ internal static class DateFinder {
             // A negative index has no context to weigh and counts as unlabelled.
             if (d.Index < 0) return (d, 0);
             int lo = Math.Max(0, d.Index - 40);
+            // The context starts after any earlier date, so that date's own label does not grade this one.
+            foreach (var o in dates) if (o.Index >= 0 && o.Index + o.Raw.Length <= d.Index) lo = Math.Max(lo, o.Index + o.Raw.Length);
             // The strong label may sit anywhere in the last 40 characters, while the plain and
             // deadline labels only count within the last 24.
             string before = plain[lo..d.Index].Replace('\n', ' '), near = before.Length > 24 ? before[^24..] : before;
@@ -88,9 +90,9 @@ internal static class DateFinder {
     /// </summary>
     private static int Year(string s) { int y = int.Parse(s); return s.Length == 2 ? 2000 + y : y; }
     /// <summary>
-    /// Longest prefix first, so "iunie" maps through "iun" and never through a shorter clash.
+    /// The whole word must be a month name or the start of one ("sept", "febr"), so "marketing" is no month.
     /// </summary>
-    private static int? Month(string word) { foreach (var (p, n) in Months.OrderByDescending(m => m.Item1.Length)) if (word.StartsWith(p, StringComparison.Ordinal)) return n; return null; }
+    private static int? Month(string word) { foreach (var (p, n) in Months) if (p.StartsWith(word, StringComparison.Ordinal)) return n; return null; }
     /// <summary>
     /// Years outside 1990 to 2100 are rejected, which also keeps DaysInMonth away from invalid
     /// input.

@@ -129,6 +129,19 @@ internal static class InspectionStamps
                    Descriptor(px, stride, w, h, s.Box, k), s.FromImage)).ToList();
     }
 
+    /// <summary>The inspection stamps on a page render: the candidates the model scores at 0.5 or more, with their scores.</summary>
+    /// <param name="k">Render pixels per page point; the callers render pages at twice their width in points.</param>
+    /// <param name="objs">The page's objects (PdfRasterizer.PageObjects), so placed stamp pictures are candidates too.</param>
+    public static List<(RectangleF Box, float Score)> Find(Bitmap bmp, IReadOnlyList<float[]> library, ITransformer model,
+        float k = 2f, IEnumerable<(int Type, RectangleF Box)>? objs = null)
+    {
+        var cands = Candidates(bmp, k, new SizeF(bmp.Width / k, bmp.Height / k), objs);
+        var prob = Predict(model, cands.Select(c => Features(c, Similarity(c.Desc, library))).ToList());
+        // Zip pairs each candidate with its probability by position, so Predict must return
+        // one value per candidate in the same order.
+        return cands.Zip(prob, (c, x) => (c.Box, x)).Where(x => x.x >= 0.5f).ToList();
+    }
+
     public static float[] Describe(Bitmap bmp, float k, RectangleF box)
     {
         var bd = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);

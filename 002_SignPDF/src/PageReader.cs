@@ -300,7 +300,8 @@ internal static class PageReader
         {
             // FormD splits an accented letter into its base letter and combining marks; keeping
             // only the first char drops the accent, so 'é' becomes 'e'.
-            string n = ch.ToString().Normalize(NormalizationForm.FormD);
+            // Half a surrogate pair (one of an emoji's two chars) cannot be normalised alone and is kept as is.
+            string n = char.IsSurrogate(ch) ? ch.ToString() : ch.ToString().Normalize(NormalizationForm.FormD);
             char c = n.Length > 0 ? n[0] : ch;
             // These letters are folded by hand into plain s, t and i, and every dash variant
             // becomes '-'.

@@ -200,7 +200,8 @@ internal static class PdfCompare
                     Flush();
             }
             sb.Append(g.C);
-            box = box.IsEmpty ? g.Box : RectangleF.Union(box, g.Box);
+            // A glyph without a box adds nothing to its word's box.
+            if (!g.Box.IsEmpty) box = box.IsEmpty ? g.Box : RectangleF.Union(box, g.Box);
             last = g;
         }
         Flush();

@@ -266,8 +266,9 @@ internal static partial class PdfRasterizer
                         float size = (float)NativeLayout.FPDFText_GetFontSize(tp, i);
                         if (NativeLayout.FPDFText_GetLooseCharBox(tp, i, out FsRectF loose) != 0)
                         {
-                            RectangleF l = View(loose.Left, loose.Bottom, loose.Right, loose.Top);
-                            float h = l.Height;
+                            // The height in the page's own space: on a page rotated 90/270 the view's
+                            // height would be the glyph's width.
+                            float h = Math.Abs(loose.Top - loose.Bottom);
                             // The glyph box is ground truth: when the reported size
                             // is implausible for it, derive the size from the box.
                             if (h > 0 && (size < 2 || size > h * 1.6f || size < h * 0.45f))
