@@ -138,6 +138,21 @@ internal static class Account
     {
         try
         {
+            return NewestLogEntryAhead(wall);
+        }
+        catch
+        {
+            // Where the event log types are missing (Mono), the TypeLoadException comes when
+            // NewestLogEntryAhead is compiled, at this call: no log counts as not ahead.
+            return false;
+        }
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private static bool NewestLogEntryAhead(DateTime wall)
+    {
+        try
+        {
             var query = new System.Diagnostics.Eventing.Reader.EventLogQuery(
                 "System", System.Diagnostics.Eventing.Reader.PathType.LogName)
             {
@@ -465,7 +480,7 @@ internal static class Account
     {
         var token = _refreshToken;
         if (token is not null)
-            CognitoAsync("RevokeToken", new { ClientId = Config.ClientId, Token = token }).ContinueWith(_ => { }); // Fire-and-forget.
+            CognitoAsync("RevokeToken", new { ClientId = CloudConfig.ClientId, Token = token }).ContinueWith(_ => { }); // Fire-and-forget.
 
         // Remembered so it can be offered at the next sign-in.
         Remember(Uid!, Email!, Name, Photo);
@@ -585,7 +600,7 @@ internal static class Account
             result = await CognitoAsync("InitiateAuth", new
             {
                 AuthFlow = "REFRESH_TOKEN_AUTH",
-                ClientId = Config.ClientId,
+                ClientId = CloudConfig.ClientId,
                 AuthParameters = new Dictionary<string, string> { ["REFRESH_TOKEN"] = _refreshToken }
             });
         }
@@ -593,7 +608,7 @@ internal static class Account
         {
             // The refresh token is what Cognito no longer honours (revoked, or for an account that's gone).
             SignOut();
-            throw new AccountException(L.T("Your session has expired. Sign in again."), offline: false, signedOut: false);
+            throw new AccountException(L.T("Your session has expired. Sign in again."), offline: false, signedOut: true);
         }
         catch (AccountException e) when (!e.Offline)
         {
@@ -803,21 +818,62 @@ internal static class Account
     internal static Task<(HttpResponseMessage Response, JsonNode Body)> CallAsync(HttpMethod method, string path,
         object? body = null) => ApiAsync(method, path, body);
 
+    /// <summary>
+    /// <see cref="CallAsync"/> with a multipart form: the fields, then each file under "files".
+    /// The file streams are disposed here.
+    /// </summary>
+    internal static async Task<(HttpResponseMessage Response, JsonNode Body)> CallMultipartAsync(string method,
+        string path, IEnumerable<(string Path, FileStream Stream)> files, IEnumerable<(string Name, string? Value)> fields,
+        TimeSpan? timeout)
+    {
+        var parts = files.ToList();
+        var values = fields.ToList();
+        var first = true;
+        HttpContent Form()
+        {
+            var form = new MultipartFormDataContent();
+            foreach (var (name, value) in values)
+                if (value is not null) form.Add(new StringContent(value), name);
+            // A second attempt (after a refused token) reads each file again: the first request
+            // disposed its streams.
+            foreach (var (file, stream) in parts)
+                form.Add(new StreamContent(first ? stream : File.OpenRead(file)), "files", Path.GetFileName(file));
+            first = false;
+            return form;
+        }
+
+        try
+        {
+            return await ApiAsync(new HttpMethod(method), path, null, form: Form, timeout: timeout);
+        }
+        finally
+        {
+            foreach (var (_, stream) in parts) stream.Dispose();
+        }
+    }
+
+    // Multipart calls carry their own time limit, longer than Http's.
+    private static readonly HttpClient LongHttp = new() { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
+
     private static async Task<(HttpResponseMessage Response, JsonNode Body)> ApiAsync(
-        HttpMethod method, string path, object? body, bool retried = false)
+        HttpMethod method, string path, object? body, bool retried = false, Func<HttpContent>? form = null,
+        TimeSpan? timeout = null)
     {
         // On the retry, retried forces a new ID token, because the server has just refused the one
         // in hand.
         var token = await IdTokenAsync(retried);
-        using var req = new HttpRequestMessage(method, Config.ApiBase + path);
+        using var req = new HttpRequestMessage(method, CloudConfig.ApiBase + path);
         if (body is not null)
             req.Content = JsonContent.Create(body);
+        else if (form is not null)
+            req.Content = form();
         req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
 
         HttpResponseMessage resp;
         try
         {
-            resp = await Http.SendAsync(req);
+            using var limit = new CancellationTokenSource(timeout ?? Http.Timeout);
+            resp = timeout is null ? await Http.SendAsync(req) : await LongHttp.SendAsync(req, limit.Token);
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
         {
@@ -850,7 +906,7 @@ internal static class Account
         if (resp.StatusCode == System.Net.HttpStatusCode.Unauthorized && error == "unauthenticated" && !retried)
         {
             resp.Dispose();
-            return await ApiAsync(method, path, body, retried: true);
+            return await ApiAsync(method, path, body, retried: true, form, timeout);
         }
 
         if (error == "account_disabled")
@@ -874,7 +930,7 @@ internal static class Account
     // Calls the Cognito identity provider.
     private static async Task<JsonNode> CognitoAsync(string action, object body)
     {
-        using var req = new HttpRequestMessage(HttpMethod.Post, "https://cognito-idp.eu-central-1.amazonaws.com/")
+        using var req = new HttpRequestMessage(HttpMethod.Post, CloudConfig.CognitoEndpoint)
         {
             Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8)
         };

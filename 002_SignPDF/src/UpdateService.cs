@@ -63,7 +63,7 @@ internal sealed class UpdateService : IDisposable
         try
         {
             var info = await Http.GetFromJsonAsync<UpdateInfo>(
-                "https://download.vendor.example/latest.json?t=" + DateTime.UtcNow.Ticks);
+                CloudConfig.DownloadBase + "/latest.json?t=" + DateTime.UtcNow.Ticks);
 
             // Trust just from the official channel: the same host, a hash that looks like one, a signature.
             if (info == null || !IsOurs(info.Url) || info.Sha256.Length != 64 || !Signed(info)) return;
@@ -191,7 +191,7 @@ internal sealed class UpdateService : IDisposable
     private static bool IsOurs(string url) =>
         Uri.TryCreate(url, UriKind.Absolute, out var u)
         && u.Scheme == Uri.UriSchemeHttps
-        && u.Host.Equals(new Uri("https://download.vendor.example").Host, StringComparison.OrdinalIgnoreCase);
+        && u.Host.Equals(new Uri(CloudConfig.DownloadBase).Host, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>For example 2.0.0 vs 2.0.0-20260513.0754: the build date (hour:minute) decides which is newer.</summary>
     public static int Compare(string a, string b)
@@ -200,13 +200,13 @@ internal sealed class UpdateService : IDisposable
         var (vb, db) = Parse(b);
         for (var i = 0; i < 3; i++)
             if (va[i] != vb[i]) return va[i].CompareTo(vb[i]);
-        // Equal x.y.z: two dated builds compare by the number after the last dot of the suffix,
-        // e.g. "20260513.0754" compares 754 against 754. A build without a date counts as newer
+        // Equal x.y.z: two dated builds compare by the whole suffix, day and time, e.g.
+        // "20260514.0700" is newer than "20260513.0754". A build without a date counts as newer
         // than a dated one, and two undated builds are equal.
         return da.HasValue && db.HasValue ? da.Value.CompareTo(db.Value) : (da == null ? 1 : 0) - (db == null ? 1 : 0);
     }
 
-    private static (int[] v, int? d) Parse(string v)
+    private static (int[] v, decimal? d) Parse(string v)
     {
         var halves = v.Trim().Split('-', 2);
         // Missing or non-numeric parts become 0, so "2" reads as 2.0.0 and "2.a" as 2.0.0.
@@ -214,7 +214,10 @@ internal sealed class UpdateService : IDisposable
             .Concat(new[] { 0, 0, 0 }).Take(3).ToArray();
         // No "-" gives a null date, while an unparsable suffix gives 0, so "2.0.0-x" counts as
         // older than any real dated build.
-        int? date = halves.Length > 1 ? (int.TryParse(halves[1].Split('.').Last(), out var d) ? d : 0) : null;
+        decimal? date = halves.Length > 1
+            ? (decimal.TryParse(halves[1], System.Globalization.NumberStyles.AllowDecimalPoint,
+                System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 0)
+            : null;
         return (parts, date);
     }
 
