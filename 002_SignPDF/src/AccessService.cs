@@ -174,7 +174,7 @@ internal sealed class AccessService : IDisposable
             await Account.RefreshLicenseAsync();
             Settle();
         }
-        catch (AccountException e) when (e.SignedOut || !Account.HasSession)
+        catch (AccountException e) when (e.SignedOut)
         {
             Set(AccessState.SignIn, e.Message);
         }

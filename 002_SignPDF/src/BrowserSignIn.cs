@@ -48,7 +48,16 @@ internal static class BrowserSignIn
         {
             try
             {
-                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
+                try
+                {
+                    Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose();
+                }
+                catch (System.ComponentModel.Win32Exception)
+                {
+                    // Mono's shell execute of a URL fails even where xdg-open, the desktop's opener, is
+                    // present: the opener is run here as the shell would run it.
+                    Process.Start(new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false })?.Dispose();
+                }
             }
             catch (Exception e) when (e is not OperationCanceledException)
             {
