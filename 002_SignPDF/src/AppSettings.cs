@@ -17,7 +17,7 @@ public sealed class AppSettings
     public string DateFormat { get; set; } = "dd.MM.yyyy";
 
     /// <summary>Legacy shared position and size (migrated to the first slot).</summary>
-    public HPosition Position { get; set; } = HPosition.BottomRight;
+    public HPosition Position { get; set; } = HPosition.Right;
     public float StampWidthMm { get; set; } = 40;
     public int MinScalePercent { get; set; } = 45;
     public bool OneStampPerPage { get; set; }
