@@ -140,7 +140,7 @@ public static class StampDesigner
             StampStyle.CustomSignature =>
             [
                 (new("name", L.T("Name"), ElCaps.Text, true), 11f), (new("company", L.T("Company"), ElCaps.Text), 9f),
-                (new("labels", L.T("Labels"), ElCaps.Caption), 8f), (new("mark", L.T("Mark"), ElCaps.Shape), 1f),
+                (new("labels", L.T("Labels"), ElCaps.Caption), 8f), (new("mark", L.T("Mark boxes"), ElCaps.Shape), 1f),
                 (date.Item1, 9f), border,
             ],
             _ =>
@@ -191,12 +191,13 @@ public static class StampDesigner
 
         var layer = new Bitmap(w, h, PixelFormat.Format32bppArgb);
         RectangleF sigArea;
+        Canvas c;
         using (var g = Graphics.FromImage(layer))
         {
             g.SmoothingMode = SmoothingMode.AntiAlias;
             g.TextRenderingHint = TextRenderingHint.AntiAlias;
             g.PixelOffsetMode = PixelOffsetMode.HighQuality;
-            var c = new Canvas(g, d, style, k, w, h);
+            c = new Canvas(g, d, style, k, w, h);
             sigArea = style switch
             {
                 StampStyle.Round => c.Round(inner ?? "", date, s.Inner, s.Date),
@@ -208,6 +209,12 @@ public static class StampDesigner
         }
         // The ink texture is the stamp's; a handwritten signature is not stamped, so it comes after.
         if (d.Realistic) Texture(layer, k);
+        if (c.Hand.Count > 0)
+            using (var g = Graphics.FromImage(layer))
+            {
+                g.SmoothingMode = SmoothingMode.AntiAlias;
+                foreach (var draw in c.Hand) draw(g);
+            }
         var sig = sigArea.IsEmpty ? RectangleF.Empty : DrawSignature(layer, d, sigArea, k);
 
         var rot = ((d.Rotation % 360f) + 360f) % 360f;
@@ -390,6 +397,9 @@ public static class StampDesigner
     {
         readonly StringFormat Typo = StringFormat.GenericTypographic;
 
+        /// <summary>What is drawn by hand, not stamped: it goes on after the ink texture.</summary>
+        public readonly List<Action<Graphics>> Hand = [];
+
         ElementStyle Of(string name) =>
             d.Elements.TryGetValue(KeyFor(style, name), out var e) ? e : Default(d, KeyFor(style, name));
 
@@ -429,29 +439,31 @@ public static class StampDesigner
         {
             var list = rows.Select(r => (r.Name, Lines: Lines(r.Text))).Where(r => r.Lines.Length > 0).ToList();
             if (list.Count == 0) return;
-            float Pads(string n) => (Of(n).PadTop + Of(n).PadBottom) * k;
-            float Total(float sc) => list.Sum(r => r.Lines.Length * SizePx(r.Name) * 1.2f * sc + Pads(r.Name));
+            float Total(float sc) => list.Sum(r => r.Lines.Length * Band(r.Name, sc));
             var scale = Math.Min(1f, box.Height / Math.Max(1f, Total(1f)));
             var y = box.Top + (box.Height - Total(scale)) / 2f;
             foreach (var (name, lines) in list)
-            {
-                var e = Of(name);
-                y += e.PadTop * k;
                 foreach (var line in lines)
                 {
-                    var lh = SizePx(name) * 1.2f * scale;
+                    var lh = Band(name, scale);
                     var avail = Math.Min(box.Width, widthAt?.Invoke(y, y + lh) ?? box.Width);
-                    var room = avail - (e.PadLeft + e.PadRight) * k;
-                    Text(name, line, box.Left + (box.Width - avail) / 2f + e.PadLeft * k, y, room, lh, scale, align);
+                    Text(name, line, box.Left + (box.Width - avail) / 2f, y, avail, lh, scale, align);
                     y += lh;
                 }
-                y += e.PadBottom * k;
-            }
         }
 
-        // One line of an element in a band (left, top, room, height), shrunk to the room.
+        // The height of one line of an element with its padding above and below.
+        float Band(string name, float scale) => SizePx(name) * 1.2f * scale + (Of(name).PadTop + Of(name).PadBottom) * k;
+
+        // One line of an element in a band (left, top, room, height), inside the element's padding and
+        // shrunk to the room; returns the width it took, padding included.
         public float Text(string name, string text, float left, float top, float room, float lh, float scale, StringAlignment align)
         {
+            var e = Of(name);
+            left += e.PadLeft * k;
+            room -= (e.PadLeft + e.PadRight) * k;
+            top += e.PadTop * k;
+            lh -= (e.PadTop + e.PadBottom) * k;
             var f = FontFor(name, scale);
             var tw = Width(text, f);
             if (tw > room && room > 0)
@@ -468,7 +480,7 @@ public static class StampDesigner
                 var fh = f.GetHeight(g);
                 g.DrawString(text, f, brush, new PointF(x, top + (lh - fh) / 2f), fmt);
             }
-            return tw;
+            return tw + (e.PadLeft + e.PadRight) * k;
         }
 
         // Square, Rectangle and Oval: the texts centred in the frame.
@@ -518,7 +530,7 @@ public static class StampDesigner
             foreach (var (name, text, layer) in new[] { ("inner", inner, innerLayer), ("date", date, dateLayer) })
             {
                 var lines = Lines(text);
-                var lh = SizePx(name) * 1.2f;
+                var lh = Band(name, 1f);
                 var y = layer.Y * h - lines.Length * lh / 2f;
                 foreach (var line in lines)
                 {
@@ -621,7 +633,7 @@ public static class StampDesigner
             var i = (Of("border").Thickness > 0 ? FrameRect(r) : 0f) + 1.5f * k;
             var box = RectangleF.Inflate(r, -i, -i);
             var y = box.Top;
-            float Row(string name) => SizePx(name) * 1.25f;
+            float Row(string name) => Band(name, 1f) * 1.05f;
             // The text rows take at most 55% of the height; past that they shrink together.
             var want = Row("name") + Row("company") + Row("labels") + (date.Length > 0 ? Row("date") : 0) + Row("labels");
             var sc = Math.Min(1f, box.Height * 0.55f / want);
@@ -638,7 +650,9 @@ public static class StampDesigner
             {
                 var sq = new RectangleF(x, y + (lh - boxSide) / 2f, boxSide, boxSide);
                 using (var pen = PenFor("mark")) g.DrawRectangle(pen, sq.X, sq.Y, sq.Width, sq.Height);
-                if (on) DrawMark(g, mark, new PointF(sq.X + sq.Width / 2f, sq.Y + sq.Height / 2f), boxSide * 1.1f, Of("mark").Color, Line("mark") * 1.3f);
+                // The mark is made by hand, in the pen's ink, after the stamp is pressed.
+                if (on) Hand.Add(hg => DrawMark(hg, mark, new PointF(sq.X + sq.Width / 2f, sq.Y + sq.Height / 2f), boxSide * 1.1f,
+                                                Color.FromArgb(d.HandInkArgb), Line("mark") * 1.3f));
                 x += boxSide + 0.8f * k;
                 x += Text("labels", label ?? "", x, y, box.Right - x, lh, sc, StringAlignment.Near) + 3f * k;
             }
