@@ -12,7 +12,7 @@ internal static class ScanLibrary
         catch (Exception) { return false; }
     });
 
-    // Kept apart so a missing assembly fails here, inside the try, when the method is compiled.
+    // Kept apart (as EngineInstalled) so a missing assembly fails here, inside the try, when the method is compiled.
     [MethodImpl(MethodImplOptions.NoInlining)]
     static bool Load()
     {
@@ -23,7 +23,10 @@ internal static class ScanLibrary
     // The scanner part and the SDK load.
     public static bool Available => Loaded.Value;
 
-    public static bool OcrAvailable => Available && ScanService.OcrAvailable();
+    public static bool OcrAvailable => Available && EngineInstalled();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    static bool EngineInstalled() => ScanService.OcrAvailable();
 
     public static Task<string> DevicesAsync(string driver, CancellationToken ct) => ScanService.DevicesAsync(driver, ct);
 
