@@ -1,14 +1,15 @@
 #!/usr/bin/env python3
 """Stand-in for the vendor's services (Cognito, the hosted sign-in page, the account API, the update
-feed, the live channel), one small server on 127.0.0.1 for running and testing Sign PDF here.
-The program reaches it when SIGNPDF_SERVER=http://127.0.0.1:PORT is set (CloudConfig).
+feed, the live channel, cloud documents, the assistant), one small server on 127.0.0.1 for running and
+testing Sign PDF here. The program reaches it when SIGNPDF_SERVER=http://127.0.0.1:PORT is set (CloudConfig).
 The licence is ALWAYS refused: this server has no plans and no key to sign a licence with.
-State lives in memory. Add a service by adding its handlers to ROUTES (or COGNITO for X-Amz-Target calls).
+State lives in memory; cloud documents are kept in a folder (SIGNPDF_CLOUD_DIR, else a new temporary one).
+Add a service by adding its handlers to ROUTES (or COGNITO for X-Amz-Target calls).
 
     python3 stubs/Server/server.py [PORT]      (default: the port of SIGNPDF_SERVER, else 8765; 0: a free one)
 It prints its address as the first line.
 """
-import base64, glob, hashlib, hmac, json, os, secrets, sys, threading, time, urllib.parse, uuid
+import base64, glob, hashlib, hmac, json, os, re, secrets, sys, tempfile, threading, time, urllib.parse, uuid
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 SECRET = secrets.token_bytes(32)   # signs this server's own ID tokens
@@ -313,14 +314,224 @@ ROUTES.update({("GET", f"/tessdata/{mode}/{code}.traineddata"): ocr_file(f)
                for code, f in TESSDATA.items() for mode in ("fast", "best")})
 
 
+# ---------- Cloud documents (kept in a folder) and the assistant ----------
+# Each account's files live in CLOUD_DIR/<uid>/: <id>.pdf, <id>.project.json ({format, data}) and
+# <id>.comments.json; the index of them is in memory. The PDF and project bytes go through links of
+# their own (/store/<token>), as a storage bucket's signed addresses do; the API only hands them out.
+CLOUD_DIR = os.environ.get("SIGNPDF_CLOUD_DIR") or tempfile.mkdtemp(prefix="signpdf-cloud-")
+CLOUD_LIMIT, MAX_FILE = 5 << 30, 2 << 30
+CLOUD = {}      # uid -> {file id -> entry}
+LINKS = {}      # token -> (what: "upload" | "pdf" | "project", uid, file id)
+ASSISTANT = {}  # uid -> {"turns", "inputTokens", "outputTokens"} this month
+PUBLIC = ("id", "name", "size", "sha256", "createdAt", "updatedAt", "projectVersion", "projectId")
+
+
+def stored(uid, fid, ext):
+    os.makedirs(os.path.join(CLOUD_DIR, uid), exist_ok=True)
+    return os.path.join(CLOUD_DIR, uid, fid + ext)
+
+
+def public(entry):
+    return {k: entry[k] for k in PUBLIC}
+
+
+def link(req, what, uid, fid):
+    token = secrets.token_urlsafe(24)
+    with LOCK:
+        LINKS[token] = (what, uid, fid)
+    return f"http://{req.headers.get('Host', '127.0.0.1')}/store/{token}"
+
+
+def cloud_file(req, complete=True):
+    """(uid, entry) of the caller's file named in the path; an upload not yet completed isn't there."""
+    uid = signed_in(req)
+    entry = CLOUD.get(uid, {}).get(req.args[0])
+    if entry is None or complete and not entry["complete"]:
+        raise Reply(404, {"error": "not_found"})
+    return uid, entry
+
+
+def cloud_list(req, body):
+    uid = signed_in(req)
+    files = [public(e) for e in CLOUD.get(uid, {}).values() if e["complete"]]
+    return {"files": files, "usage": {"used": sum(f["size"] for f in files), "limit": CLOUD_LIMIT},
+            "team": None, "shared": []}
+
+
+def cloud_new(req, body):
+    """An upload address for a new file; none when the account already holds these bytes."""
+    uid = signed_in(req)
+    name, size, sha = body.get("name"), body.get("size"), str(body.get("sha256", ""))
+    if not name or not isinstance(size, int) or size < 0 or len(sha) != 64:
+        raise Reply(400, {"error": "bad_request"})
+    if size > MAX_FILE:
+        raise Reply(413, {"error": "file_too_big"})
+    with LOCK:
+        files = CLOUD.setdefault(uid, {})
+        same = next((e for e in files.values() if e["complete"] and e["sha256"] == sha and e["size"] == size), None)
+        if same is not None:
+            return {"file": public(same)}
+        if sum(e["size"] for e in files.values() if e["complete"]) + size > CLOUD_LIMIT:
+            raise Reply(403, {"error": "quota"})
+        fid, t = uuid.uuid4().hex, now_ms()
+        files[fid] = entry = {"id": fid, "name": name, "size": size, "sha256": sha, "createdAt": t, "updatedAt": t,
+                              "projectVersion": 0, "projectId": body.get("projectId"), "complete": False,
+                              "commentsVersion": 0}
+    return {"file": public(entry), "uploadUrl": link(req, "upload", uid, fid)}
+
+
+def cloud_complete(req, body):
+    uid, entry = cloud_file(req, complete=False)
+    path = stored(uid, entry["id"], ".pdf")
+    if not os.path.exists(path) or hashlib.sha256(open(path, "rb").read()).hexdigest() != entry["sha256"]:
+        raise Reply(409, {"error": "upload_incomplete"})
+    entry["complete"], entry["updatedAt"] = True, now_ms()
+    push(uid, {"cloud": "files"})
+    return {"file": public(entry)}
+
+
+def cloud_project(req, body):
+    """Saves the working project over the version the caller started from; a stale base is a conflict."""
+    uid, entry = cloud_file(req)
+    project = body.get("project")
+    if not isinstance(project, dict) or not isinstance(project.get("data"), str):
+        raise Reply(400, {"error": "bad_request"})
+    with LOCK:
+        if body.get("baseVersion") != entry["projectVersion"]:
+            raise Reply(409, {"error": "version_conflict", "version": entry["projectVersion"]})
+        with open(stored(uid, entry["id"], ".project.json"), "w") as f:
+            json.dump(project, f)
+        entry["projectVersion"] += 1
+        entry["updatedAt"] = now_ms()
+    push(uid, {"cloud": "project"})
+    return {"version": entry["projectVersion"]}
+
+
+def cloud_download(req, body):
+    uid, entry = cloud_file(req)
+    answer = {"file": public(entry), "pdfUrl": link(req, "pdf", uid, entry["id"]), "role": "owner"}
+    if entry["projectVersion"] > 0:
+        answer["projectUrl"] = link(req, "project", uid, entry["id"])
+    return answer
+
+
+def cloud_comments(req, body):
+    uid, entry = cloud_file(req)
+    path = stored(uid, entry["id"], ".comments.json")
+    if req.command == "GET":
+        comments = json.load(open(path)) if os.path.exists(path) else []
+        return {"version": entry["commentsVersion"], "comments": comments}
+    if not isinstance(body.get("comments"), list):
+        raise Reply(400, {"error": "bad_request"})
+    with LOCK:
+        if body.get("baseVersion") != entry["commentsVersion"]:
+            raise Reply(409, {"error": "version_conflict", "version": entry["commentsVersion"]})
+        with open(path, "w") as f:
+            json.dump(body["comments"], f)
+        entry["commentsVersion"] += 1
+    push(uid, {"cloud": "comments"})
+    return {"version": entry["commentsVersion"]}
+
+
+def cloud_change(req, body):
+    """PATCH renames the file, DELETE removes it with its project and comments."""
+    uid, entry = cloud_file(req)
+    if req.command == "PATCH":
+        if not isinstance(body.get("name"), str) or not body["name"].strip():
+            raise Reply(400, {"error": "bad_request"})
+        entry["name"], entry["updatedAt"] = body["name"].strip(), now_ms()
+    else:
+        with LOCK:
+            CLOUD[uid].pop(entry["id"], None)
+        for ext in (".pdf", ".project.json", ".comments.json"):
+            if os.path.exists(stored(uid, entry["id"], ext)):
+                os.remove(stored(uid, entry["id"], ext))
+    push(uid, {"cloud": "files"})
+    return {"file": public(entry)} if req.command == "PATCH" else {}
+
+
+def store(req, body):
+    """The storage links: PUT takes an upload's bytes, GET sends a file's PDF or project."""
+    what, uid, fid = LINKS.get(req.args[0], (None, None, None))
+    entry = CLOUD.get(uid, {}).get(fid)
+    if entry is None or (what == "upload") != (req.command == "PUT"):
+        raise Reply(404, {"error": "not_found"})
+    if what == "upload":
+        if len(req.raw) != entry["size"]:
+            raise Reply(400, {"error": "bad_request"})
+        with open(stored(uid, fid, ".pdf"), "wb") as f:
+            f.write(req.raw)
+        return {}
+    path = stored(uid, fid, ".pdf" if what == "pdf" else ".project.json")
+    with open(path, "rb") as f:
+        data = f.read()
+    req.send_response(200)
+    req.send_header("Content-Type", "application/pdf" if what == "pdf" else "application/json")
+    req.send_header("Content-Length", str(len(data)))
+    req.end_headers()
+    req.wfile.write(data)
+
+
+def assistant(req, body):
+    """A plain stand-in for the AI service: each turn answers with a reply built from the last message."""
+    uid = signed_in(req)
+    messages = body.get("messages")
+    if not isinstance(messages, list) or not messages or not isinstance(messages[-1], dict):
+        raise Reply(400, {"error": "bad_request"})
+    content = messages[-1].get("content")
+    parts = [content] if isinstance(content, str) else [
+        b.get("text") or b.get("content") or "" for b in content or [] if isinstance(b, dict)]
+    said = " ".join(p for p in parts if isinstance(p, str)).strip()
+    text = f"You wrote: \u201c{said}\u201d. This is the stand-in assistant; it only repeats the last message." if said \
+        else "This is the stand-in assistant; the last message had no text."
+    used = {"input_tokens": len(json.dumps(messages)) // 4, "output_tokens": len(text) // 4}
+    with LOCK:
+        u = ASSISTANT.setdefault(uid, {"turns": 0, "inputTokens": 0, "outputTokens": 0})
+        u["turns"] += 1
+        u["inputTokens"] += used["input_tokens"]
+        u["outputTokens"] += used["output_tokens"]
+    return {"id": "msg_" + uuid.uuid4().hex, "role": "assistant", "model": body.get("model", ""),
+            "content": [{"type": "text", "text": text}], "stop_reason": "end_turn", "usage": used}
+
+
+def assistant_usage(req, body):
+    uid = signed_in(req)
+    return {"month": time.strftime("%Y-%m"), **ASSISTANT.get(uid, {"turns": 0, "inputTokens": 0, "outputTokens": 0})}
+
+
+ROUTES[("GET", "/v1/cloud")] = cloud_list
+ROUTES[("POST", "/v1/cloud/files")] = cloud_new
+ROUTES[("POST", "/v1/assistant")] = assistant
+ROUTES[("GET", "/v1/assistant/usage")] = assistant_usage
+# Paths with a part in them: the groups of the pattern go to req.args.
+PATTERNS = [(m, re.compile(p), h) for m, p, h in [
+    ("POST", r"/v1/cloud/files/([\w-]+)/complete", cloud_complete),
+    ("PUT", r"/v1/cloud/files/([\w-]+)/project", cloud_project),
+    ("GET", r"/v1/cloud/files/([\w-]+)/download", cloud_download),
+    ("GET", r"/v1/cloud/files/([\w-]+)/comments", cloud_comments),
+    ("PUT", r"/v1/cloud/files/([\w-]+)/comments", cloud_comments),
+    ("PATCH", r"/v1/cloud/files/([\w-]+)", cloud_change),
+    ("DELETE", r"/v1/cloud/files/([\w-]+)", cloud_change),
+    ("GET", r"/store/([\w-]+)", store),
+    ("PUT", r"/store/([\w-]+)", store)]]
+
+
+def pattern_route(req, method, path):
+    for m, p, h in PATTERNS:
+        if m == method and (found := p.fullmatch(path)):
+            req.args = found.groups()
+            return h
+    return None
+
+
 class Handler(BaseHTTPRequestHandler):
     def handle_one(self, method):
         url = urllib.parse.urlsplit(self.path)
         self.query = dict(urllib.parse.parse_qsl(url.query))
-        raw = self.read_body()
+        raw = self.raw = self.read_body()
         kind = self.headers.get("Content-Type", "")
         try:
-            handler = ROUTES.get((method, url.path))
+            handler = ROUTES.get((method, url.path)) or pattern_route(self, method, url.path)
             if handler is None:
                 raise Reply(404, {"error": "not_found"})
             body = (dict(urllib.parse.parse_qsl(raw.decode())) if kind.startswith("application/x-www-form-urlencoded")
