@@ -137,6 +137,22 @@ public class StampTests
     }
 
     [Fact]
+    public void LibraryRendersEverySlotAndDatedVariants()
+    {
+        var s = new AppSettings { Slots = [Slot(StampStyle.Round), Slot(StampStyle.Rectangle)] };
+        using var lib = new StampLibrary(s, () => s.Slots);
+        lib.Rebuild();
+        Assert.True(lib.Has(0) && lib.Has(1) && !lib.Has(2));
+        var main = lib.Get(1);
+        Assert.Same(main, lib.Get(1, s.Slots[1].Date));
+        var dated = lib.Get(1, "01.02.2027");
+        Assert.Same(dated, lib.Get(1, "01.02.2027"));
+        Assert.NotEmpty(Diff(main, dated));
+        var size = lib.SizePts(1);
+        Assert.Equal(30f / 50f, size.Height / size.Width, 2);
+    }
+
+    [Fact]
     public void StampFileSaveThenLoadGivesTheSameStampBack()
     {
         var dir = Path.Combine(Path.GetTempPath(), $"spstamp-{Guid.NewGuid():N}");
