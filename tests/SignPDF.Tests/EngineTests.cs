@@ -57,6 +57,10 @@ public class EngineTests
         Assert.Equal(text.Length, boxes.Length);
         Assert.InRange(boxes[0].Left, 71, 74);
         Assert.InRange(boxes[0].Bottom, 89, 94);
+        // The page's words, each with its box (page.words).
+        var words = PdfCompare.Words(path, 0);
+        Assert.Equal(new[] { "Inspection", "report" }, words.Select(w => w.Text));
+        Assert.True(words[1].Box.Left > words[0].Box.Right && words[1].Box.Top < 92, words[1].Box.ToString());
     }
 
     [Fact]
@@ -200,5 +204,88 @@ public class EngineTests
             (gray, w, h) = LogoFinder.Prepare(page);
             Assert.Null(LogoFinder.Find(gray, w, h, new SizeF(612, 792), tpl!));
         }
+    }
+
+    [Fact]
+    public void StampsACopyThatTheCheckAcceptsAndReadsBackAsStamped()
+    {
+        using var stamp = new Bitmap(300, 120);
+        using (var g = Graphics.FromImage(stamp))
+        using (var pen = new Pen(Color.Blue, 8))
+        {
+            g.Clear(Color.White);
+            g.DrawRectangle(pen, 4, 4, 292, 112);
+        }
+        var rect = new RectangleF(350, 600, 150, 60);
+        // Upright and on a page turned a quarter: the written stamp stands where it was placed, or Stamp throws.
+        foreach (int rotate in new[] { 0, 90 })
+        {
+            var input = Pdf(rotate, Text(72, 500, 12, "Quality report"));
+            var output = Save([]);
+            Assert.False(PdfStamper.Stamp(input, output, [(0, rect, stamp, 0f)]));
+            Assert.Equal(new[] { 0 }, PdfStamper.ReadPages(output).Stamped);
+            Assert.Empty(PdfStamper.ReadPages(input).Stamped);
+            // The check accepts the stamp where it stands and refuses it anywhere else.
+            var width = rotate == 0 ? 612f : 792f;
+            Assert.Empty(StampVerifier.Check(input, output, new Dictionary<int, (float, List<RectangleF>)> { [0] = (width, [rect]) }));
+            Assert.Single(StampVerifier.Check(input, output, new Dictionary<int, (float, List<RectangleF>)> { [0] = (width, [new RectangleF(100, 100, 150, 60)]) }));
+        }
+    }
+
+    [Fact]
+    public void ReadsBackAPdfWrittenWithPdfSharpAndRefusesAPasswordProtectedOne()
+    {
+        var doc = new PdfSharp.Pdf.PdfDocument();
+        var a4 = doc.AddPage();
+        a4.Width = XUnit.FromPoint(595); a4.Height = XUnit.FromPoint(842);
+        var turned = doc.AddPage();
+        turned.Width = XUnit.FromPoint(612); turned.Height = XUnit.FromPoint(792);
+        turned.Rotate = 90;
+        var path = Save([]);
+        doc.Save(path);
+        var (pages, stamped) = PdfStamper.ReadPages(path);
+        Assert.Equal(new[] { new PageGeom(595, 842, 0), new PageGeom(792, 612, 90) }, pages);
+        Assert.Empty(stamped);
+
+        var locked = new PdfSharp.Pdf.PdfDocument();
+        locked.AddPage();
+        locked.SecuritySettings.UserPassword = "secret";
+        var lockedPath = Save([]);
+        locked.Save(lockedPath);
+        var ex = Assert.ThrowsAny<Exception>(() => PdfStamper.ReadPages(lockedPath));
+        Assert.Contains("password", ex.Message, StringComparison.OrdinalIgnoreCase);
+        Assert.Null(PdfRasterizer.ExtractText(lockedPath, 0));
+    }
+
+    [Fact]
+    public async Task ComparesTwoPdfsDifferingByAWord()
+    {
+        var before = Pdf(0, Text(72, 700, 12, "The part was approved by the inspector"));
+        var after = Pdf(0, Text(72, 700, 12, "The part was rejected by the inspector"));
+        var report = Save([]);
+        var r = await PdfCompare.RunAsync(before, after, false, report);
+        Assert.Equal((0, 0, 1, 0), (r.Inserted, r.Deleted, r.Replaced, r.Visual));
+        Assert.True(PdfStamper.ReadPages(report).Pages.Count >= 2);
+    }
+
+    [Fact]
+    public async Task LearnsAMarkedStampAndFindsItOnAnotherPage()
+    {
+        static string Stamp(float x, float y) => FormattableString.Invariant($"0 0 1 RG 3 w {x} {y} 130 60 re S 0 0 1 rg\n") + Text(x + 10, y + 25, 14, "QC PASSED");
+        // A red heading on each page is coloured too, and no stamp.
+        static string Page(string s) => "1 0 0 rg\n" + Text(72, 720, 20, "DELIVERY NOTE") + "0 g\n" + Text(72, 680, 11, "Parts delivered and inspected") + s;
+        var path = Pdf(0, Page(Stamp(400, 100)), Page(Stamp(100, 300)));
+        using var first = await PdfRasterizer.RenderAsync(path, 0, 1224);
+        // The owner marks the stamp on the first page, as page.toggleExisting does.
+        var box = StampDetector.Find(first, 2f, new PointF(465, 662))!.Value;
+        StampEye.Learn(path, 0, box, InspectionStamps.Describe(first, 2f, box));
+        Assert.True(StampEye.Knows(path, 0, box));
+
+        var model = await Task.Run(() => StampEye.Model);
+        Assert.NotNull(model);
+        using var second = await PdfRasterizer.RenderAsync(path, 1, 1224);
+        var hit = Assert.Single(InspectionStamps.Find(second, StampEye.Library, model!));
+        Assert.InRange(hit.Box.Left, 94, 104);
+        Assert.InRange(hit.Box.Top, 426, 438);
     }
 }
