@@ -52,6 +52,8 @@ internal static class Tesseract
         {
             UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true,
         };
+        // One thread per run: tesseract's OpenMP threads spin on a busy machine and make a page take minutes.
+        psi.EnvironmentVariables["OMP_THREAD_LIMIT"] = "1";
         using var p = Process.Start(psi)!;
         var err = p.StandardError.ReadToEndAsync();
         string output = p.StandardOutput.ReadToEnd();
