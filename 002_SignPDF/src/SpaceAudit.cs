@@ -1,5 +1,6 @@
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.Advanced;
+using PdfSharp.Pdf.IO;
 
 namespace SignPDF;
 /// <summary>
@@ -48,8 +49,12 @@ internal static class SpaceAudit
         // (the positions sorted), so an object's bytes are measured by where the file actually puts them and no
         // classification can double count. Classification reads the object graph of the unedited file, so object N
         // is whichever dictionary that graph says it is, wherever its bytes sit.
-        using var doc = PdfStamper.OpenForStamping(path);
+        // Opened for import, which keeps the numbers the file writes: opened for editing, PDFsharp renumbers the
+        // objects but keeps their file positions, and a number would no longer match what is written there.
+        using var doc = PdfReader.Open(path, PdfDocumentOpenMode.Import);
         Dictionary<object, string> kind = Classify(doc);
+        var byNumber = doc.Internals.GetAllObjects().Where(o => o.Reference != null)
+            .GroupBy(o => o.Reference!.ObjectNumber).ToDictionary(g => g.Key, g => (object)g.First());
         var spans = new List<(long Start, object? Obj)>();
         byte[] file = File.ReadAllBytes(path);
         long fileSize = file.Length;
@@ -79,6 +84,16 @@ internal static class SpaceAudit
             // overhead line below.
             if (obj == null) continue;
             long bytes = spans[i + 1].Start - start;
+            // Objects kept inside an object stream have no position of their own: the stream's bytes are shared among
+            // them by the length of each one's text in it, and each share goes to that object's category.
+            if (obj is PdfObjectStream os && Members(os) is { Count: > 0 } members)
+            {
+                long text = members.Sum(m => (long)m.Length);
+                foreach (var (number, length) in members)
+                    if (byNumber.TryGetValue(number, out var member) && kind.TryGetValue(member, out var mk) && text > 0)
+                        sums[mk] += bytes * length / text;
+                continue;
+            }
             // Each object's bytes run from its own position to the next span's start. Example:
             // objects at 100 and 400, the end marker at 900, gives 300 bytes for the first and 500
             // for the second. Objects the classifier did not claim go to "overhead" here, but that
@@ -104,6 +119,24 @@ internal static class SpaceAudit
         if (pos + want.Length > b.Length) return false;
         for (int i = 0; i < want.Length; i++) if (b[pos + i] != want[i]) return false;
         return true;
+    }
+
+    /// <summary>The objects an object stream holds, by the number and offset pairs at its start (/N of them, the first
+    /// object at /First): each object's number and the length of its text.</summary>
+    private static List<(int Number, int Length)> Members(PdfObjectStream os)
+    {
+        var list = new List<(int, int)>();
+        if (os.Stream?.UnfilteredValue is not { } text) return list;
+        int n = os.Elements.GetInteger("/N"), first = os.Elements.GetInteger("/First");
+        if (first <= 0 || first > text.Length) return list;
+        var pairs = System.Text.Encoding.ASCII.GetString(text, 0, first)
+            .Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Select(t => int.TryParse(t, out var v) ? v : -1).ToArray();
+        for (int i = 0; i < n && 2 * i + 1 < pairs.Length; i++)
+        {
+            int start = pairs[2 * i + 1], end = 2 * i + 3 < pairs.Length ? pairs[2 * i + 3] : text.Length - first;
+            if (pairs[2 * i] >= 0 && start >= 0 && end >= start) list.Add((pairs[2 * i], end - start));
+        }
+        return list;
     }
 
     /// <summary>Position named by the last "startxref" in the file's final kilobyte, the trailer area that follows the
