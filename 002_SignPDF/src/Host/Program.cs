@@ -2106,12 +2106,12 @@ internal sealed class Api
             List<object> fonts;
             try
             {
-                // Fonts are grouped by name ignoring case. A font counts as embedded if any
-                // instance is, and count is how many instances share the name.
+                // Fonts are grouped by name ignoring case. EmbeddedFonts lists only embedded fonts,
+                // so each is embedded, and count is how many instances share the name.
                 fonts = PdfOptimizer.EmbeddedFonts(path)
                     .GroupBy(f => f.Item1, StringComparer.OrdinalIgnoreCase)
                     .OrderBy(g => g.Key, StringComparer.OrdinalIgnoreCase)
-                    .Select(g => (object)new { name = g.Key, embedded = g.Any(f => f.Item2), count = g.Count() })
+                    .Select(g => (object)new { name = g.Key, embedded = true, count = g.Count() })
                     .ToList();
             }
             catch
