@@ -685,7 +685,8 @@ internal static class PdfOptimizer
         IProgress<(string Status, int Done, int Total)>? progress, CancellationToken ct)
     {
         // Page count is checked before any rendering, so a file missing pages fails fast.
-        if (PdfStamper.ReadPages(result).Item1.Count != pages)
+        var geoms = PdfStamper.ReadPages(result).Item1;
+        if (geoms.Count != pages)
             throw new InvalidOperationException(L.T("The compressed file doesn't have all the pages. It wasn't saved."));
         try
         {
@@ -693,8 +694,11 @@ internal static class PdfOptimizer
             {
                 ct.ThrowIfCancellationRequested();
                 progress?.Report((L.T("Checking pages"), p, pages));
-                using var a = PdfRasterizer.RenderAsync(original, p, 160).GetAwaiter().GetResult();
-                using var b = PdfRasterizer.RenderAsync(result, p, 160).GetAwaiter().GetResult();
+                // The renderer takes a pixel width: 160 dpi is the shown page width in points
+                // (1/72 inch) times 160 / 72.
+                var width = (int)Math.Round(geoms[p].VisualWidth * 160 / 72);
+                using var a = PdfRasterizer.RenderAsync(original, p, width).GetAwaiter().GetResult();
+                using var b = PdfRasterizer.RenderAsync(result, p, width).GetAwaiter().GetResult();
                 // Pages are rendered at 160 dpi. A mean channel difference above 18 rejects the
                 // whole result.
                 if (MeanDifference(a, b) > 18)
