@@ -31,10 +31,11 @@ public class OptimizeTests
         public Raw(string version) => Put($"%PDF-{version}\n");
         public void Put(string s) => Ms.Write(Encoding.ASCII.GetBytes(s), 0, s.Length);
 
+        /// <summary>An object; a stream's dictionary gets its /Length here.</summary>
         public void Obj(int n, string dict, byte[]? data = null)
         {
             At[n] = Ms.Position;
-            Put($"{n} 0 obj\n{dict}");
+            Put($"{n} 0 obj\n{(data is null ? dict : dict[..^2] + $"/Length {data.Length} >>")}");
             if (data is not null) { Put("\nstream\n"); Ms.Write(data, 0, data.Length); Put("\nendstream"); }
             Put("\nendobj\n");
         }
@@ -64,13 +65,13 @@ public class OptimizeTests
         f.Obj(1, "<< /Type /Catalog /Pages 2 0 R >>");
         f.Obj(3, "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 20 0 R >> /XObject << /Im1 12 0 R >> >> /Contents 7 0 R >>");
         var text = Encoding.ASCII.GetBytes("q 64 0 0 64 300 300 cm /Im1 Do Q\n" + string.Concat(Enumerable.Repeat("BT /F1 12 Tf 72 700 Td (Gaps in the numbering) Tj ET\n", 40)));
-        f.Obj(7, $"<< /Length {text.Length} >>", text);
+        f.Obj(7, "<< >>", text);
         var pixels = Enumerable.Range(0, 64 * 64).Select(i => (byte)(i * 7)).ToArray();
-        f.Obj(12, "<< /Type /XObject /Subtype /Image /Width 64 /Height 64 /ColorSpace /DeviceGray /BitsPerComponent 8 /Length 4096 >>", pixels);
+        f.Obj(12, "<< /Type /XObject /Subtype /Image /Width 64 /Height 64 /ColorSpace /DeviceGray /BitsPerComponent 8 >>", pixels);
         const string pages = "<< /Type /Pages /Kids [3 0 R] /Count 1 >>", font = "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>";
         var head = $"2 0 20 {pages.Length + 1} ";
         var body = Encoding.ASCII.GetBytes(head + pages + "\n" + font);
-        f.Obj(15, $"<< /Type /ObjStm /N 2 /First {head.Length} /Length {body.Length} >>", body);
+        f.Obj(15, $"<< /Type /ObjStm /N 2 /First {head.Length} >>", body);
         f.At[16] = f.Ms.Position;
         var xref = new List<byte>();
         for (var n = 0; n <= 20; n++)
@@ -79,13 +80,15 @@ public class OptimizeTests
             var (type, field, index) = f.At.TryGetValue(n, out var pos) ? (1, pos, 0) : n is 2 or 20 ? (2, 15L, n == 2 ? 0 : 1) : (0, 0L, 0);
             xref.AddRange(new[] { (byte)type, (byte)(field >> 24), (byte)(field >> 16), (byte)(field >> 8), (byte)field, (byte)(index >> 8), (byte)index });
         }
-        f.Obj(16, $"<< /Type /XRef /Size 21 /W [1 4 2] /Root 1 0 R /Length {xref.Count} >>", xref.ToArray());
+        f.Obj(16, "<< /Type /XRef /Size 21 /W [1 4 2] /Root 1 0 R >>", xref.ToArray());
         f.Put($"startxref\n{f.At[16]}\n%%EOF\n");
         (content, image) = (text.Length, pixels.Length);
         return f.Save("gaps.pdf", xrefTable: false);
     }
 
-    /// <summary>Two pages: a large photo with bars, the same logo twice, text in an embedded font, a form
+    private static readonly Lazy<string> SampleFile = new(Sample);
+
+    /// <summary>Two pages: a large photo, the same logo twice, text in an embedded font, a form
     /// field, a comment and a link; then a black-and-white scan at 300 ppi.</summary>
     private static string Sample()
     {
@@ -95,22 +98,19 @@ public class OptimizeTests
         f.Obj(3, "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 400 300] /Annots [20 0 R 21 0 R 22 0 R] /Contents 5 0 R "
             + "/Resources << /Font << /F1 10 0 R >> /XObject << /Ph 30 0 R /L1 31 0 R /L2 32 0 R >> >> >>");
         f.Obj(4, "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 288 216] /Contents 6 0 R /Resources << /XObject << /Sc 33 0 R >> >> >>");
-        const string page1 = "q 320 0 0 240 40 40 cm /Ph Do Q q 40 0 0 40 10 250 cm /L1 Do Q q 40 0 0 40 350 250 cm /L2 Do Q BT /F1 14 Tf 60 20 Td (Embedded font) Tj ET";
-        f.Obj(5, $"<< /Length {page1.Length} >>", Encoding.ASCII.GetBytes(page1));
-        f.Obj(6, "<< /Length 29 >>", Encoding.ASCII.GetBytes("q 288 0 0 216 0 0 cm /Sc Do Q"));
-        f.Obj(10, "<< /Type /Font /Subtype /TrueType /BaseFont /DejaVuSansMono /FirstChar 32 /LastChar 126 /Encoding /WinAnsiEncoding "
-            + $"/Widths [{string.Join(" ", Enumerable.Repeat(602, 95))}] /FontDescriptor 11 0 R >>");
-        f.Obj(11, "<< /Type /FontDescriptor /FontName /DejaVuSansMono /Flags 33 /FontBBox [-558 -375 718 1028] /ItalicAngle 0 /Ascent 760 "
-            + "/Descent -240 /CapHeight 729 /StemV 80 /FontFile2 12 0 R >>");
+        f.Obj(5, "<< >>", Encoding.ASCII.GetBytes("q 320 0 0 240 40 40 cm /Ph Do Q q 40 0 0 40 10 250 cm /L1 Do Q q 40 0 0 40 350 250 cm /L2 Do Q BT /F1 14 Tf 60 20 Td (Embedded font) Tj ET"));
+        f.Obj(6, "<< >>", Encoding.ASCII.GetBytes("q 288 0 0 216 0 0 cm /Sc Do Q"));
+        f.Obj(10, "<< /Type /Font /Subtype /TrueType /BaseFont /DejaVuSansMono /Encoding /WinAnsiEncoding /FontDescriptor 11 0 R >>");
+        f.Obj(11, "<< /Type /FontDescriptor /FontName /DejaVuSansMono /Flags 33 /FontFile2 12 0 R >>");
         var ttf = File.ReadAllBytes(Font);
-        f.Obj(12, $"<< /Length {ttf.Length} /Length1 {ttf.Length} >>", ttf);
+        f.Obj(12, $"<< /Length1 {ttf.Length} >>", ttf);
         f.Obj(20, "<< /Type /Annot /Subtype /Widget /FT /Tx /T (name) /V (Filled) /Rect [60 60 200 80] /F 4 /P 3 0 R /AP << /N 23 0 R >> >>");
         f.Obj(21, "<< /Type /Annot /Subtype /Text /Rect [300 100 320 120] /Contents (A comment) /F 4 >>");
         f.Obj(22, "<< /Type /Annot /Subtype /Link /Rect [10 10 50 30] /Border [0 0 0] /Dest [4 0 R /Fit] >>");
-        const string field = "BT /Helv 12 Tf 2 5 Td (Filled) Tj ET";
-        f.Obj(23, "<< /Type /XObject /Subtype /Form /BBox [0 0 140 20] /Resources << /Font << /Helv << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> >> >> "
-            + $"/Length {field.Length} >>", Encoding.ASCII.GetBytes(field));
-        // The photo: soft colours under black and white bars on its left half, 1200 x 900 shown 320 pt wide (270 ppi).
+        f.Obj(23, "<< /Type /XObject /Subtype /Form /BBox [0 0 140 20] /Resources << /Font << /Helv << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> >> >> >>",
+            Encoding.ASCII.GetBytes("BT /Helv 12 Tf 2 5 Td (Filled) Tj ET"));
+        // The photo: soft colours under a checker of black 8 px squares, which 160 dpi still shows; 1200 x 900 shown
+        // 320 pt wide (270 ppi).
         using (var photo = new SKBitmap(1200, 900))
         {
             for (var y = 0; y < 900; y++)
@@ -118,11 +118,11 @@ public class OptimizeTests
                     photo.SetPixel(x, y, (x / 8 + y / 8) % 2 == 0 ? SKColors.Black
                         : new SKColor((byte)(x / 5), (byte)(128 + 100 * Math.Sin(y / 60.0)), (byte)((x + y) / 9)));
             using var jpg = photo.Encode(SKEncodedImageFormat.Jpeg, 95);
-            f.Obj(30, $"<< /Type /XObject /Subtype /Image /Width 1200 /Height 900 /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode /Length {jpg.Size} >>", jpg.ToArray());
+            f.Obj(30, "<< /Type /XObject /Subtype /Image /Width 1200 /Height 900 /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode >>", jpg.ToArray());
         }
         var logo = Enumerable.Range(0, 64 * 64 * 3).Select(i => (byte)(i % 3 == 0 ? 200 : i / 192 * 4)).ToArray();
         for (var n = 31; n <= 32; n++)
-            f.Obj(n, "<< /Type /XObject /Subtype /Image /Width 64 /Height 64 /ColorSpace /DeviceRGB /BitsPerComponent 8 /Length 12288 >>", logo);
+            f.Obj(n, "<< /Type /XObject /Subtype /Image /Width 64 /Height 64 /ColorSpace /DeviceRGB /BitsPerComponent 8 >>", logo);
         // The scan: lines of word-like marks and a few specks, 1 = white, rows of 150 bytes.
         var bits = Enumerable.Repeat((byte)0xFF, 150 * 900).ToArray();
         var rnd = new Random(1);
@@ -132,7 +132,7 @@ public class OptimizeTests
                     for (var i = x; i < Math.Min(1160, x + rnd.Next(20, 30)); i++)
                         if ((i * 7 + y * 3) % 11 < 4 || rnd.Next(1000) == 0)
                             bits[y * 150 + i / 8] &= (byte)~(0x80 >> (i & 7));
-        f.Obj(33, "<< /Type /XObject /Subtype /Image /Width 1200 /Height 900 /ColorSpace /DeviceGray /BitsPerComponent 1 /Length 135000 >>", bits);
+        f.Obj(33, "<< /Type /XObject /Subtype /Image /Width 1200 /Height 900 /ColorSpace /DeviceGray /BitsPerComponent 1 >>", bits);
         return f.Save("sample.pdf");
     }
 
@@ -157,7 +157,7 @@ public class OptimizeTests
     [Fact]
     public void EachBuiltInPresetWritesASmallerFileThatLooksTheSameWithTheScanInGroup4()
     {
-        var input = Sample();
+        var input = SampleFile.Value;
         var scan = Render(input, 1, 1200);
         foreach (var preset in new[] { OptimizeOptions.Standard, OptimizeOptions.Mobile })
         {
@@ -176,7 +176,7 @@ public class OptimizeTests
     [Fact]
     public void DiscardingCommentsAndUnembeddingAFontRemoveThem()
     {
-        var input = Sample();
+        var input = SampleFile.Value;
         Assert.Equal(new[] { ("DejaVuSansMono", false) }, PdfOptimizer.EmbeddedFonts(input));
         var o = OptimizeOptions.Standard with { User = new DiscardUserData(Comments: true), Unembed = ["dejavusansmono"] };
         var r = PdfOptimizer.RunAsync(input, PdfOptimizer.TargetFor(input), o).GetAwaiter().GetResult();
@@ -190,7 +190,7 @@ public class OptimizeTests
     [Fact]
     public void ARunThatIsCancelledOrLooksDifferentLeavesNoFile()
     {
-        var input = Sample();
+        var input = SampleFile.Value;
         var target = PdfOptimizer.TargetFor(input);
         using var cts = new CancellationTokenSource();
         // Cancelled when the check of the saved pages begins.
@@ -215,7 +215,7 @@ public class OptimizeTests
         Assert.InRange(sums["content"], content, content + 60);
         Assert.InRange(sums["images"], image, image + 160);
         Assert.InRange(sums["fonts"], 20, 150);
-        var sample = Audit(Sample(), out var total);
+        var sample = Audit(SampleFile.Value, out var total);
         Assert.InRange(sample["images"], 135000 + 2 * 12288, total);
         Assert.InRange(sample["fonts"], File.ReadAllBytes(Font).Length, total);
         Assert.True(sample["content"] > 0 && sample["forms"] > 0 && sample["comments"] > 0 && sample["links"] > 0);
