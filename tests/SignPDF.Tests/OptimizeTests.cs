@@ -109,13 +109,13 @@ public class OptimizeTests
         f.Obj(22, "<< /Type /Annot /Subtype /Link /Rect [10 10 50 30] /Border [0 0 0] /Dest [4 0 R /Fit] >>");
         f.Obj(23, "<< /Type /XObject /Subtype /Form /BBox [0 0 140 20] /Resources << /Font << /Helv << /Type /Font /Subtype /Type1 /BaseFont /Helvetica >> >> >> >>",
             Encoding.ASCII.GetBytes("BT /Helv 12 Tf 2 5 Td (Filled) Tj ET"));
-        // The photo: soft colours under a checker of black 8 px squares, which 160 dpi still shows; 1200 x 900 shown
+        // The photo: soft colours under a checker of black 12 px squares, which 160 dpi still shows; 1200 x 900 shown
         // 320 pt wide (270 ppi).
         using (var photo = new SKBitmap(1200, 900))
         {
             for (var y = 0; y < 900; y++)
                 for (var x = 0; x < 1200; x++)
-                    photo.SetPixel(x, y, (x / 8 + y / 8) % 2 == 0 ? SKColors.Black
+                    photo.SetPixel(x, y, (x / 12 + y / 12) % 2 == 0 ? SKColors.Black
                         : new SKColor((byte)(x / 5), (byte)(128 + 100 * Math.Sin(y / 60.0)), (byte)((x + y) / 9)));
             using var jpg = photo.Encode(SKEncodedImageFormat.Jpeg, 95);
             f.Obj(30, "<< /Type /XObject /Subtype /Image /Width 1200 /Height 900 /ColorSpace /DeviceRGB /BitsPerComponent 8 /Filter /DCTDecode >>", jpg.ToArray());
