@@ -8,7 +8,7 @@ State lives in memory. Add a service by adding its handlers to ROUTES (or COGNIT
     python3 stubs/Server/server.py [PORT]      (default: the port of SIGNPDF_SERVER, else 8765; 0: a free one)
 It prints its address as the first line.
 """
-import base64, hashlib, hmac, json, os, secrets, sys, threading, time, urllib.parse, uuid
+import base64, glob, hashlib, hmac, json, os, secrets, sys, threading, time, urllib.parse, uuid
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 SECRET = secrets.token_bytes(32)   # signs this server's own ID tokens
@@ -284,6 +284,33 @@ ROUTES = {
     ("GET", "/latest.json"): latest,
     ("GET", "/live"): live,
 }
+
+
+# ---------- OCR language data (the tessdata of Debian's tesseract-ocr-* packages) ----------
+# Debian ships one model per language, so it is served as both the fast and the best one.
+TESSDATA = {os.path.basename(f)[:-12]: f for f in sorted(glob.glob("/usr/share/tesseract-ocr/*/tessdata/*.traineddata"))
+            if not f.endswith("/osd.traineddata")}
+
+
+def ocr_index(req, body):
+    return [{"code": c, "fastSize": os.path.getsize(f), "bestSize": os.path.getsize(f)} for c, f in TESSDATA.items()]
+
+
+def ocr_file(path):
+    def send(req, body):
+        with open(path, "rb") as f:
+            data = f.read()
+        req.send_response(200)
+        req.send_header("Content-Type", "application/octet-stream")
+        req.send_header("Content-Length", str(len(data)))
+        req.end_headers()
+        req.wfile.write(data)
+    return send
+
+
+ROUTES[("GET", "/tessdata/index.json")] = ocr_index
+ROUTES.update({("GET", f"/tessdata/{mode}/{code}.traineddata"): ocr_file(f)
+               for code, f in TESSDATA.items() for mode in ("fast", "best")})
 
 
 class Handler(BaseHTTPRequestHandler):
