@@ -158,7 +158,14 @@ public sealed class ExportTests : IDisposable
         var text = ToPdf.FreePath(_dir, "notes");
         ToPdf.Text(txt, text);
 
-        using (var d = PdfReader.Open(images, PdfDocumentOpenMode.Import)) Assert.Equal(2, d.PageCount);
+        using (var d = PdfReader.Open(images, PdfDocumentOpenMode.Import))
+        using (var first = Image.FromFile(a))
+        {
+            Assert.Equal(2, d.PageCount);
+            // A page is its image's size at the image's own resolution.
+            Assert.Equal(200 * 72 / first.HorizontalResolution, d.Pages[0].Width.Point, 1);
+        }
+
         Assert.NotNull(PdfRasterizer.ReadContent(images, 1));
         Assert.Contains("First line of the notes", PdfRasterizer.ExtractText(text, 0)!.Value.Text);
         // The next PDF for the same name does not overwrite the first.
