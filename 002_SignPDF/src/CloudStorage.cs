@@ -39,7 +39,7 @@ internal static class CloudStorage {
 
   /// <summary>One management action for the signed-in account and its full JSON answer, so
   /// commands work without the GUI. Failures are thrown as <see cref="CloudException"/>.</summary>
-  public static Task<JsonNode?> RawAsync(HttpMethod method, string path, object? body) => CallAsync(method, path, body);
+  public static Task<JsonNode?> RawAsync(HttpMethod method, string path, object? body = null) => CallAsync(method, path, body);
 
   private static CloudFileInfo File(JsonNode f) => new(
     f["id"]!.GetValue<string>(), f["name"]?.GetValue<string>() ?? "", f["size"]?.GetValue<long>() ?? 0,

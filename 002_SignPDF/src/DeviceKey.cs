@@ -43,8 +43,7 @@ internal static class DeviceKey
             {
                 // No key yet, or one this user can't read: a new pair, kept for the next runs.
                 rsa.Dispose();
-                rsa = RSA.Create();
-                rsa.KeySize = 2048;
+                rsa = new RSACryptoServiceProvider(2048);
                 Directory.CreateDirectory(AppSettings.Dir);
                 File.WriteAllBytes(FilePath, ProtectedData.Protect(Encoding.UTF8.GetBytes(rsa.ToXmlString(true)), Entropy,
                     DataProtectionScope.CurrentUser));

@@ -247,7 +247,8 @@ def live(req, body):
     if uid is None or req.headers.get("Upgrade", "").lower() != "websocket":
         raise Reply(401, {"error": "unauthenticated"})
     accept = base64.b64encode(hashlib.sha1((req.headers["Sec-WebSocket-Key"] +
-                                            "258EAFA5-E914-47DA-95CA-C5AB0DC11B65").encode()).digest()).decode()
+                                            "258EAFA5-E914-47DA-95CA-C5AB0DC85B11").encode()).digest()).decode()
+    req.protocol_version = "HTTP/1.1"
     req.send_response(101)
     for k, v in {"Upgrade": "websocket", "Connection": "Upgrade", "Sec-WebSocket-Accept": accept}.items():
         req.send_header(k, v)
