@@ -1,5 +1,3 @@
-using Drawing = System.Drawing;
-
 namespace SignPDF;
 
 sealed partial class Workspace : IDisposable
@@ -11,15 +9,15 @@ sealed partial class Workspace : IDisposable
         var em = marks[index]; var p = it.Pages[page];
         using var bmp = await PdfRasterizer.RenderAsync(it.Path, page, (int)(p.VisualWidth * 2));
         // Detection runs off the UI thread on a raster rendered at twice the page's visual width.
-        var box = await Task.Run(() => Autodetect.Find(bmp, em.Box, PdfPageRenderer.VisualMatrix(p)));
+        var box = await Task.Run(() => StampDetector.Find(bmp, bmp.Width / p.VisualWidth, em.At));
         if (box is null) { Say(L.T("Page {0}: the stamp couldn't be detected. Move the mark onto the stamp or use Manual frame.", page + 1), NoticeKind.Warning); return "star"; }
         // The await above can let the marks list change, so the page and index are checked again
         // before writing; a stale index returns "" and records nothing.
         if (!it.Existing.TryGetValue(page, out marks) || index >= marks.Count) return "";
         Record(it, L.T("Frame Existing Stamp"));
         // The mark is copied out by value, so the new box only sticks once it is written back into
-        // the list.
-        em.Box = box.Value; marks[index] = em;
+        // the list. Its point moves to the centre of the new box.
+        em.Box = box.Value; em.At = new PointF(em.Box.X + em.Box.Width / 2f, em.Box.Y + em.Box.Height / 2f); marks[index] = em;
         Touch(it); return "found";
     }
 
@@ -28,6 +26,7 @@ sealed partial class Workspace : IDisposable
     {
         Record(it, L.T("Apply to All Pages"));
         StartWork(it, L.T("Applying to all pages"), it.Pages.Count);
+        int stamped = 0;
         try
         {
             for (var p = 0; p < it.Pages.Count; p++) {
@@ -35,18 +34,19 @@ sealed partial class Workspace : IDisposable
                 // Pages already saved, holding an existing stamp, or already carrying placements
                 // are skipped, so running this twice adds nothing.
                 if (it.SavedPages.Contains(p) || HasExisting(it, p) || (it.Places.TryGetValue(p, out var cur) && cur.Count > 0)) continue;
-                var r = await PlacePageAsync(it, p);
+                var r = await ComputePlacementsAsync(it, p);
                 if (r.Count == 0) continue;
-                // Date and continuation issues for this page are cleared before dates are applied
-                // again, so none stay stale.
-                it.Issues.RemoveAll(x => (x.Kind == IssueKind.NoDate || x.Kind == IssueKind.Continuing) && x.Page == p);
+                // Date issues for this page are cleared before dates are applied again, so none
+                // stay stale.
+                it.Issues.RemoveAll(x => x.Kind == IssueKind.NoDate && x.Page == p);
                 await ApplyPageDatesAsync(it, p, r, it.Issues);
                 // Elements are copied by value, so each is changed and stored back.
                 for (var i = 0; i < r.Count; i++) { var x = r[i]; x.Added = true; r[i] = x; }
                 it.Places[p] = r;
+                stamped++;
             }
             RefreshStatus(it); Touch(it);
-            Say(L.T("Stamps applied on {0}.", L.Pages(it.Pages.Count)), NoticeKind.Success);
+            Say(L.T("Stamps applied on {0}.", L.Pages(stamped)), NoticeKind.Success);
         }
         catch (Exception ex) { Say(L.T("Error: ") + Friendly(ex), NoticeKind.Error); }
         finally { EndWork(it); }
@@ -75,19 +75,21 @@ sealed partial class Workspace : IDisposable
                 progress?.Report((progressed, targets.Count));
                 var keep = opt.Filter switch
                 {
+                    RestFilter.Portrait => it.Pages[p].VisualHeight >= it.Pages[p].VisualWidth,
+                    RestFilter.Landscape => it.Pages[p].VisualWidth > it.Pages[p].VisualHeight,
                     RestFilter.Text => (await FactsAsync(it, p)).Contains(opt.Text),
                     RestFilter.HasDate => (await FactsAsync(it, p)).Dates.Count > 0,
                     RestFilter.NoDate => (await FactsAsync(it, p)).Dates.Count == 0,
                     _ => true,
                 };
                 if (!keep) continue;
-                var r = await PlacePageAsync(it, p, new[] { opt.Slot });
+                var r = await ComputePlacementsAsync(it, p, new[] { opt.Slot });
                 if (r.Count == 0) continue;
-                it.Issues.RemoveAll(x => (x.Kind == IssueKind.NoDate || x.Kind == IssueKind.Continuing) && x.Page == p);
+                it.Issues.RemoveAll(x => x.Kind == IssueKind.NoDate && x.Page == p);
                 switch (opt.DateMode)
                 {
                     case RestDate.FromPage:
-                        await ApplyPageDatesAsync(it, p, r, it.Issues, dateOnly: true);
+                        await ApplyPageDatesAsync(it, p, r, it.Issues, fromPage: true);
                         break;
                     case RestDate.Fixed:
                         for (var i = 0; i < r.Count; i++) { var x = r[i]; x.Date = opt.FixedDate; r[i] = x; }

@@ -115,10 +115,14 @@ internal sealed partial class Workspace : IDisposable
                 // Its settings (size, margin, placement, style, automation) are copied onto
                 // the matching stamp. The image the project brings replaces the
                 // device's copy of the same stamp.
-                foreach (var old in new[] { des.SignaturePath, des.SignatureSourcePath, file.Rule.LogoPath })
+                var cur = it.Slots[match];
+                var olds = new[] { cur.Design.SignaturePath, cur.Design.SignatureSourcePath, cur.Rule.LogoPath };
+                StampFile.Apply(cur, file);
+                cur.Design.SignaturePath = des.SignaturePath;
+                cur.Design.SignatureSourcePath = des.SignatureSourcePath;
+                foreach (var old in olds)
                     if (!string.IsNullOrEmpty(old) && InAppDir(old) && !SlotUsesFile(old))
                         try { File.Delete(old); } catch { }
-                StampFile.Apply(it.Slots[match], file);
                 it.Slots[match].Date = ps.Date;                    // the document's date is its own, not the library's
                 it.Slots[match].DateTouched = true;
             }
@@ -158,9 +162,9 @@ internal sealed partial class Workspace : IDisposable
         }
         // The project's issues are kept for the stamps that were brought in.
         var issues = project.Issues.Where(i => map.ContainsKey(i.Slot))
-                            .Select(i => new PageIssue(i.Page, map[i.Slot], i.Kind,
-                                i.Dates.Select(d => new FoundDate(d.D, d.Raw, new RectangleF(d.X, d.Y, d.W, d.H), d.Index)).ToList(),
-                                 i.Resolved)).ToList();
+                            .Select(i => new PageIssue { Page = i.Page, Slot = map[i.Slot], Kind = i.Kind,
+                                Dates = i.Dates.Select(d => new FoundDate(d.Date, d.Raw, new RectangleF(d.X, d.Y, d.W, d.H), d.Index)).ToList(),
+                                Resolved = i.Resolved }).ToList();
         // Comments: the project's are merged with the document's.
         if (project.Comments != null)
             it.Comments = MergeComments(it.Comments, project.Comments);
@@ -173,8 +177,7 @@ internal sealed partial class Workspace : IDisposable
         StartWork(it, label ?? L.T("Opening the project"), 0);
         try
         {
-            var (pages, _) = await Task.Run(() => PdfStamper.ReadPages(it.Path));
-            it.Pages = pages;
+            (it.Pages, it.SavedPages) = await Task.Run(() => PdfStamper.ReadPages(it.Path));
             it.Status = ItemStatus.Ready;
             RefreshStatus(it);
             if (it.Places.Count > 0)
@@ -249,7 +252,7 @@ internal sealed partial class Workspace : IDisposable
     }
 
     /// <summary>Whether a document does have something to save: stamps or comments.</summary>
-    public static bool CanSign(PdfItem it) => it.Status is not (ItemStatus.Loading or ItemStatus.Error)
+    public static bool CanSign(PdfItem it) => it.Status is not (ItemStatus.Analyzing or ItemStatus.Error)
         && (it.Places.Count > 0 || it.Comments.Count > 0);
 
     /// <summary>

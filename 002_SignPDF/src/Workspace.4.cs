@@ -120,6 +120,51 @@ internal sealed partial class Workspace : IDisposable
             if (pg != page && list.Any(x => x.Slot == slot && x.Copy == 0 && !x.Added)) add(it, pg);
     }
 
+    // Which documents and pages a change would touch, asked before it's made. "move": the pages
+    // that follow the slot's stamp moved on 'page'; "date": the pages of 'it' where a stamp of the
+    // slot would take 'date'; "remove": every page the slot is on; any other kind changes the
+    // slot itself, so analysis places again the own pages of every document that places it
+    // automatically (listed even with no pages yet). Without a document, every open one is asked.
+    public List<ImpactDoc> Impact(string kind, int slot, PdfItem? it, int page, int copy, string? date)
+    {
+        var result = new Dictionary<PdfItem, SortedSet<int>>();
+        // SortedSet keeps each document's pages ascending and ignores duplicates.
+        void Add(PdfItem doc, int p)
+        {
+            if (!result.TryGetValue(doc, out var a)) result[doc] = a = new SortedSet<int>();
+            a.Add(p);
+        }
+        var docs = it != null ? new List<PdfItem> { it } : _items;
+        switch (kind)
+        {
+            case "move":
+                // Only the first copy carries the spot, as in MoveStamp.
+                if (it != null && copy <= 0 && slot >= 0 && slot < it.Slots.Count) MoveImpact(it, page, slot, Add);
+                break;
+            case "date":
+                // A placement with no date of its own falls back to the slot's date before comparing.
+                if (it != null && date != null)
+                    foreach (var (p, list) in it.Places)
+                        if (list.Any(x => x.Slot == slot && (x.Date ?? SlotDate(it, slot)) != date)) Add(it, p);
+                break;
+            case "remove":
+                foreach (var d in docs)
+                    foreach (var (p, list) in d.Places)
+                        if (list.Any(x => x.Slot == slot)) Add(d, p);
+                break;
+            default:
+                // Analysis keeps only the stamps added by hand, so every page with another one changes.
+                foreach (var d in docs.Where(d => d.AutoSlots.Contains(slot)))
+                {
+                    if (!result.ContainsKey(d)) result[d] = new SortedSet<int>();
+                    foreach (var (p, list) in d.Places)
+                        if (list.Any(x => !x.Added)) Add(d, p);
+                }
+                break;
+        }
+        return result.Select(kv => new ImpactDoc(kv.Key.Id, kv.Key.Name, kv.Value.ToList())).ToList();
+    }
+
     // The open issues of a file: the unresolved ones, and every stamp that doesn't fit or is at
     // risk (on accepted pages only the stamps off the page), by page and slot.
     public static List<PageIssue> OpenIssues(PdfItem it)
@@ -148,10 +193,10 @@ internal sealed partial class Workspace : IDisposable
 
     private static void RefreshStatus(PdfItem it)
     {
-        // Files being processed or failed keep their status; only Ok and Warning are switched
-        // here.
-        if (it.Status == ItemStatus.Processing || it.Status == ItemStatus.Error) return;
-        it.Status = OpenIssues(it).Any() ? ItemStatus.Warning : ItemStatus.Ok;
+        // Files being processed or failed keep their status; only Ready and NeedsCheck are
+        // switched here.
+        if (it.Status == ItemStatus.Analyzing || it.Status == ItemStatus.Error) return;
+        it.Status = OpenIssues(it).Any() ? ItemStatus.NeedsCheck : ItemStatus.Ready;
     }
 
     public static Placement PlacementOf(IssueRef r)
@@ -333,7 +378,7 @@ internal sealed partial class Workspace : IDisposable
             return want with { Rect = r.Item1, Scale = r.Item2 };
         // The minimum scale setting is held to 25 to 100 percent before use as a fraction.
         float floor = Math.Clamp(it.Slots[k].MinScalePercent, 25, 100) / 100f;
-        var p = SpaceFinder.Find(bmp, page, StampsOf(it).SizePts(k), HPosition.Auto, floor, avoid, it.Zones?.GetValueOrDefault(pi));
+        var p = SpaceFinder.Find(bmp, page, StampsOf(it).SizePts(k), HPosition.Right, floor, avoid, it.Zones?.GetValueOrDefault(pi));
         // The finder's placement has no slot, so it's set here.
         p.Slot = k;
         return p;
@@ -381,7 +426,7 @@ internal sealed partial class Workspace : IDisposable
             it.Slots[slot].CustomPosX = (r.X + r.Width / 2f) / g.VisualWidth;
             it.Slots[slot].CustomPosY = (r.Y + r.Height / 2f) / g.VisualHeight;
             QueueSave();
-            ApplyCustomPositionAsync(slot, it, page);
+            SaveCustomPositionAsync(it, page, slot);
         }
         Touch(it);
     }

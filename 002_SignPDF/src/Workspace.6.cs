@@ -507,7 +507,7 @@ namespace SignPDF
 
 		private IEnumerable<PdfItem?> AllLists() => _items.Cast<PdfItem?>().Prepend(null);
 
-		private void AfterSlotsChanged(PdfItem? it, bool reanalyze = true)
+		private void AfterSlotsChanged(PdfItem? it, bool rerun = true)
 		{
 			StampsOf(it).Rebuild();
 
@@ -524,7 +524,7 @@ namespace SignPDF
 			// Page sizes are what auto-detection is about; when only a
 			// signature or dates changed, there is nothing to rescan.
 
-			if (reanalyze && it.AutoSlots.Count > 0)
+			if (rerun && it.AutoSlots.Count > 0)
 				AnalyzeAsync(it);
 			else
 				Touch(it);
@@ -724,6 +724,9 @@ namespace SignPDF
 			for (int i = 0; i < n; i++)
 				map[old[i]] = i;
 
+			// Indices outside the list, such as -1 for a detached mark, pass through unchanged.
+			int Map(int s) => s < 0 || s >= n ? s : map[s];
+
 			// Every list of the same length is reordered the same way, and
 			// the document's recorded indices follow.
 
@@ -741,10 +744,10 @@ namespace SignPDF
 				l.Clear();
 				l.AddRange(reordered);
 
-				RemapAuto(b, i => map[i]);
+				RemapAuto(b, i => Map(i));
 
 				if (b != null)
-					RenumberDoc(b, i => map[i]);
+					RenumberDoc(b, Map);
 			}
 
 			AfterListChanged();

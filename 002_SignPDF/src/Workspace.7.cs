@@ -212,6 +212,8 @@ internal sealed partial class Workspace : IDisposable
 
   private void Say(string text, NoticeKind kind = NoticeKind.Info) => Notice?.Invoke(text, kind);
   private void Touch(PdfItem it) => Changed?.Invoke(it);
+  // A change to the desk as a whole (a document added or removed): no single item.
+  private void Touch() => Changed?.Invoke(null!);
   private void StartWork(PdfItem it, string label, int total = 0)
   {
     it.Work = new WorkProgress { Label = label, Total = total };

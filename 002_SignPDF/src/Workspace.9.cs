@@ -10,7 +10,6 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using PdfSharp.Pdf.IO;
 
 namespace SignPDF;
 
@@ -31,35 +30,7 @@ internal sealed partial class Workspace : IDisposable
             if (it.Pages.Count == 0)
             {
                 StartWork(it, L.T("Opening the document"), 0);
-                (it.Pages, it.SavedPages) = await Task.Run(() =>
-                {
-                    var list = new List<PageGeom>();
-                    var saved = new HashSet<int>();
-                    using var doc = PdfReader.Open(OpenInput(it.Path), it.Password);
-                    foreach (var page in doc.Pages)
-                    {
-                        // Points per centimetre (72 points per inch / 2.54), so an A4 MediaBox of
-                        // 595×842 pt becomes about 21.0×29.7 cm.
-                        const double cm = 72 / 2.54;
-                        string raw = page.Elements.GetString("/MediaBox");
-                        // The MediaBox is read as raw text and its numbers pulled out. Its width
-                        // is |x2−x1|, so a box that does not start at the origin still measures
-                        // right. With fewer than four numbers, the page's own size is used
-                        // instead.
-                        double[] n = System.Text.RegularExpressions.Regex.Matches(raw, @"-?\d+(?:\.\d+)?")
-                            .Select(m => double.Parse(m.Value, CultureInfo.InvariantCulture)).ToArray();
-                        double ax = n.Length >= 4 ? Math.Abs(n[2] - n[0]) : page.Width.Point;
-                        double ay = n.Length >= 4 ? Math.Abs(n[3] - n[1]) : page.Height.Point;
-                        double w = ax / cm, h = ay / cm;
-                        // Normalises /Rotate into 0..359 even for negative values, e.g. -90 gives
-                        // 270.
-                        double rot = ((page.Elements.GetInteger("/Rotate") % 360) + 360) % 360;
-                        list.Add(new PageGeom(w, h, rot));
-                        if (HasUserStampOnPage(it, list.Count - 1, page))
-                            saved.Add(list.Count - 1);
-                    }
-                    return (list, saved);
-                });
+                (it.Pages, it.SavedPages) = await Task.Run(() => PdfStamper.ReadPages(it.Path));
                 Touch(it);
                 LoadTextIndex(it);
                 if (it.SavedPages.Count > 0)
@@ -85,14 +56,14 @@ internal sealed partial class Workspace : IDisposable
             foreach (var i in it.Issues.Where(i => i.Resolved && i.Kind != IssueKind.NoSpace))
                 if (it.Places.TryGetValue(i.Page, out var ps))
                 {
-                    var p = ps.FirstOrDefault(p => p.Slot == i.Slot);
+                    var p = ps.FirstOrDefault(p => p.Slot == i.Slot && p.Copy == 0);
                     if (p.Date != null) resolvedDates[(i.Page, i.Slot)] = p.Date;
                 }
-            // Dates of earlier non-added placements, used to fill fresh placements that came back
-            // without a date.
+            // Dates of earlier non-added first copies, used to fill fresh placements that came back
+            // without a date. Only a date of its own is carried, never one a slot takes from the page.
             var dates = new Dictionary<(int, int), string>();
             foreach (var (page, l) in it.Places)
-                foreach (var p in l.Where(p => !p.Added))
+                foreach (var p in l.Where(p => !p.Added && p.Copy == 0 && p.Date != null && p.Slot < it.Slots.Count && !it.Slots[p.Slot].DateFromPage))
                     dates[(page, p.Slot)] = p.Date;
             // Only primary (Copy 0) stamps that were moved by hand are replayed. Copies follow
             // their own placement.
@@ -103,19 +74,21 @@ internal sealed partial class Workspace : IDisposable
 
             var placements = new Dictionary<int, List<Placement>>();
             var issues = new List<PageIssue>();
-            var pages = TargetPages(it.Pages.Count).Where(p => !kept.ContainsKey(p)).ToList();
+            // Pages already stamped in the file itself are not offered again.
+            var pages = TargetPages(it.Pages.Count).Where(p => !kept.ContainsKey(p) && !it.SavedPages.Contains(p)).ToList();
             StartWork(it, L.T("Analyzing pages"), pages.Count);
             int donePages = 0;
             foreach (int p in pages)
             {
                 StepWork(it, donePages++);
-                // Slots already held by a kept stamp on this page are not placed again.
-                var targets = (await SlotsForPageAsync(it, p)).Where(s => !kept.TryGetValue(p, out var l) || !l.Any(x => x.Slot == s)).ToList();
+                // Slots already held by a kept stamp, or by a marked existing stamp, on this page are
+                // not placed again.
+                var targets = (await SlotsForPageAsync(it, p)).Where(s => (!kept.TryGetValue(p, out var l) || !l.Any(x => x.Slot == s)) && !HasExisting(it, p, s)).ToList();
                 // Stop without writing anything if a newer analysis started while this one was
                 // waiting.
                 if (version != it.Version) return;
                 if (targets.Count == 0) continue;
-                var r = await PlacePageAsync(it, p, targets);
+                var r = await ComputePlacementsAsync(it, p, targets);
                 await ApplyPageDatesAsync(it, p, r, issues);
                 if (version != it.Version) return;
                 if (r.Count > 0) placements[p] = r;
@@ -130,7 +103,7 @@ internal sealed partial class Workspace : IDisposable
                 }
             foreach (var (page, l) in placements)
                 for (int i = 0; i < l.Count; i++)
-                    if (l[i].Date == null && dates.TryGetValue((page, l[i].Slot), out var filled))
+                    if (l[i].Date == null && l[i].Copy == 0 && dates.TryGetValue((page, l[i].Slot), out var filled))
                     { var f = l[i]; f.Date = filled; l[i] = f; }
             var manual = new HashSet<int>();
             foreach (var (page, l) in placements)
@@ -165,9 +138,9 @@ internal sealed partial class Workspace : IDisposable
                 if (!placements.TryGetValue(page, out var cur)) placements[page] = sav;
                 else foreach (var p in sav)
                         if (p.Copy > 0 || !cur.Any(c => c.Slot == p.Slot && c.Copy == 0)) cur.Add(p);
-            // A carried-over issue is added only where the fresh run raised none for the same page
-            // and slot, so no issue appears twice.
-            issues.AddRange(savedIssues.Where(i => !issues.Any(n => n.Page == i.Page && n.Slot == i.Slot)));
+            // A carried-over issue is added only where the fresh run raised none for the same page,
+            // slot and kind, so no issue appears twice.
+            issues.AddRange(savedIssues.Where(i => !issues.Any(n => n.Page == i.Page && n.Slot == i.Slot && n.Kind == i.Kind)));
 
             it.Places = placements;
             it.Issues = issues;
@@ -177,7 +150,7 @@ internal sealed partial class Workspace : IDisposable
             // replaced.
             ClearHistory(it);
             it.Message = "";
-            it.Status = OpenIssues(it).Any() ? ItemStatus.NeedsAttention : ItemStatus.Ready;
+            it.Status = OpenIssues(it).Any() ? ItemStatus.NeedsCheck : ItemStatus.Ready;
             // The search index is built at most once per item. An existing task is reused.
             it.IndexTask ??= BuildSearchIndexAsync(it);
         }
@@ -215,13 +188,9 @@ internal sealed partial class Workspace : IDisposable
                     // The page is rendered at about 2 pixels per point of visual width for
                     // placement.
                     using var bmp = await PdfRasterizer.RenderAsync(it.Path, page, (int)(geom.VisualWidth * 2));
-                    // The moved stamp's current rectangle is passed as the spot to aim for. The
-                    // page's other primary stamps are passed as areas to avoid.
-                    var fresh = await Task.Run(() =>
-                        PlacementEngine.PlaceOne($"{it.Name}·{page}·{slot}", geom.VisualWidth, geom.VisualHeight, geom.Rotation,
-                            _stampImg, bmp, Opt().Wrap, default, StampsOf(it).SizesPts(),
-                            others, new[] { it.Places[page][idx].Rect },
-                            Opt().Color, 0.5f, 0, ColumnsOf(it, page)));
+                    // The slot's custom spot, which the move has just stored, is the spot to aim
+                    // for. The page's other primary stamps are passed as areas to avoid.
+                    var fresh = await Task.Run(() => FitCustom(it, page, slot, bmp, others));
                     // The extra risk check runs only for a placement that is final, fits and isn't
                     // on a dark area.
                     if (!fresh.Pending && fresh.Fits && !fresh.Dark)

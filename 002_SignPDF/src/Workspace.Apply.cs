@@ -52,15 +52,15 @@ internal sealed partial class Workspace
                 var zones = it.Zones?.GetValueOrDefault(pi);
                 var made = new List<Placement>();
                 var placed = st.Position == HPosition.Custom
-                    ? await Task.Run(() => Stamper.PlaceCustom(size, page, st.CustomRect ?? EDefaultRect(), zones))
-                    : await Task.Run(() => Stamper.Place(size, page, st.Position, bmp, zones, avoid, min));
+                    ? await Task.Run(() => FitCustom(it, pi, k, bmp, avoid))
+                    : await Task.Run(() => SpaceFinder.Find(bmp, pageSize, size, st.Position, min, avoid, zones));
                 placed.Slot = k;
                 made.Add(placed);
 
                 var ev = Checked(made, bmp, pageSize);
-                // Old date and text issues for this page and slot are cleared before the dates are
-                // read again, so a repeat run does not stack duplicates.
-                it.Issues.RemoveAll(i => i.Page == pi && i.Slot == k && (i.Kind is IssueKind.NoDate or IssueKind.OnText or IssueKind.ChooseDate));
+                // Old issues for this page and slot are cleared before the dates are read again, so
+                // a repeat run does not stack duplicates.
+                it.Issues.RemoveAll(i => i.Page == pi && i.Slot == k);
 
                 await ApplyPageDatesAsync(it, pi, ev, it.Issues);
 
@@ -118,16 +118,16 @@ internal sealed partial class Workspace
         Record(it, L.T("Apply {0}", SlotName(it, slot)));
 
         if (!it.Places.TryGetValue(page, out var all)) it.Places[page] = all = [];
-        var mine = all.Where(p => p.Slot == slot && p.Manual && !p.Pending).ToList();
-        // The first manual copy is 0 and later ones take the highest copy plus one, so gaps left
-        // by removed copies are not reused.
+        var mine = all.Where(p => p.Slot == slot).ToList();
+        // The first copy of the slot on the page is 0, placed automatically or by hand; later ones
+        // take the highest copy plus one, so gaps left by removed copies are not reused.
         var n = mine.Count == 0 ? 0 : mine.Max(p => p.Copy) + 1;
         all.Add(list[0] with { Copy = n, Date = list[0].Date ?? it.Slots[slot].Date });
         // Only the first copy replaces the page's issues for this slot; extra copies leave them as
         // they are.
         if (n == 0)
         {
-            it.Issues.RemoveAll(i => i.Page == page && i.Slot == slot && i.Kind is IssueKind.NoDate or IssueKind.OnText or IssueKind.ChooseDate);
+            it.Issues.RemoveAll(i => i.Page == page && i.Slot == slot && i.Kind is IssueKind.NoDate or IssueKind.ChooseDate);
             it.Issues.AddRange(found);
         }
         it.Manual.Add(page);
@@ -152,7 +152,7 @@ internal sealed partial class Workspace
         foreach (var k in set.Where(k => it.Slots[k].Position == HPosition.Custom))
         {
             var avoid = made.Where(p => !p.Pending).Select(p => p.Rect).ToList();
-            made.Add(await Task.Run(() => Stamper.PlaceCustom(StampsOf(it).SizePts(k), it.Pages[pi], it.Slots[k].CustomRect ?? EDefaultRect(), it.Zones?.GetValueOrDefault(pi)) with { Slot = k }));
+            made.Add(await Task.Run(() => FitCustom(it, pi, k, bmp, avoid)));
         }
 
         set = [.. set.Where(k => it.Slots[k].Position != HPosition.Custom)];
@@ -167,7 +167,7 @@ internal sealed partial class Workspace
             var st = it.Slots[k];
             var pos = st.Position;
             var min = Math.Clamp(st.MinScalePercent, 25, MaxHistory) / 100f;
-            var placed = await Task.Run(() => Stamper.Place(size, it.Pages[pi], pos, bmp, zones, avoid, min));
+            var placed = await Task.Run(() => SpaceFinder.Find(bmp, pageSize, size, pos, min, avoid, zones));
             placed.Slot = k;
             made.Add(placed);
         }

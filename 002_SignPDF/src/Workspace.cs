@@ -169,7 +169,7 @@ internal sealed partial class Workspace : IDisposable
             it.CloudState = "pending";
             // Pulled silently so the retry merges with the server version instead of overwriting
             // it.
-            await PullCloudAsync(it, silent: true);
+            await PullCloudAsync(it);
             // Up to 3 conflicts trigger a retry through CloudAgain; the 4th stops with state
             // "conflict". The counter resets to 0 after any successful save.
             if (++it.CloudConflicts <= 3) it.CloudAgain = true;
@@ -480,7 +480,7 @@ internal sealed partial class Workspace : IDisposable
         if (it.CloudId == null) return;
         try
         {
-            var node = await CloudStorage.RawAsync(HttpMethod.Get, "/v1/cloud/files/" + it.CloudId + "/comments");
+            var node = await CloudStorage.RawAsync(HttpMethod.Get, "/v1/cloud/files/" + it.CloudId + "/comments", null);
             int remoteVer = node["version"]?.GetValue<int>() ?? 0;
             // A comments-only PATCH (my own save) bumps cloudFiles.version without a
             // local version bump: pull it once anyway so we adopt that counter,

@@ -1248,7 +1248,7 @@ internal sealed class Api
         _bridge.On("existing.acceptSuggested", c => _ws.AcceptSuggestedSeals(Doc(c)));
         _bridge.On("docs.stampAllPages", async c =>
         {
-            await _ws.StampAllPagesAsync(Doc(c));
+            await _ws.ApplyEverywhereAsync(Doc(c));
             return null;
         });
         _bridge.On("docs.clearStamps", c => _ws.ClearStamps(Doc(c)));
@@ -2252,7 +2252,7 @@ internal sealed class Api
         _bridge.On("existing.redetect", async c =>
         {
             var it = Doc(c);
-            return await _ws.RedetectExistingAsync(it, Page(c, it), CallParams.Int(c, "index"));
+            return await _ws.DetectExistingAsync(it, Page(c, it), CallParams.Int(c, "index"));
         });
         _bridge.On("existing.frame", c =>
         {
@@ -2262,7 +2262,7 @@ internal sealed class Api
         _bridge.On("stamp.placeManual", async c =>
         {
             var it = Doc(c);
-            var (error, copy) = await _ws.PlaceManualAsync(it, Page(c, it), CallParams.Int(c, "slot"),
+            var (error, copy) = await _ws.PlaceSlotAtAsync(it, CallParams.Int(c, "slot"), Page(c, it),
                 new PointF(CallParams.Float(c, "x"), CallParams.Float(c, "y")));
             return new { error, copy };
         });
@@ -2307,7 +2307,7 @@ internal sealed class Api
         });
         _bridge.On("issues.acceptAllSmall", _ => _ws.AcceptAllSmall());
         _bridge.On("issues.resolveAllDates", c =>
-            _ws.ResolveAllDates(CallParams.Str(c, "kind") == "noDate" ? IssueKind.NoDate : IssueKind.DifferentDate));
+            _ws.ResolveAllDates(CallParams.Str(c, "kind") == "noDate" ? IssueKind.NoDate : IssueKind.ChooseDate));
         // The stamp on the remaining pages.
         _bridge.On("rest.apply", async c =>
         {
@@ -2329,7 +2329,7 @@ internal sealed class Api
                 FixedDate = CallParams.StrOr(c, "fixedIso") is { } iso ? _ws.FromIso(iso) ?? _ws.Today() : _ws.Today(),
             };
             // Passes null as the third argument and returns how many pages got the stamp.
-            return new { count = await _ws.StampRestAsync(it, options, null) };
+            return new { count = await _ws.ApplyRestAsync(it, options, null) };
         });
     }
 
@@ -2834,7 +2834,7 @@ internal sealed class Api
         _bridge.On("slots.duplicate", c => _ws.Duplicate(SlotIndex(c)));
         _bridge.On("slots.applyAllPages", async c =>
         {
-            var (count, error) = await _ws.ApplySlotToAllPagesAsync(Doc(c), CallParams.Int(c, "slot"));
+            var (count, error) = await _ws.ApplyAllPagesAsync(Doc(c), CallParams.Int(c, "slot"));
             return new { count, error };
         });
         _bridge.On("slots.removeAllPages", c => _ws.RemoveSlotFromAllPages(Doc(c), CallParams.Int(c, "slot")));
