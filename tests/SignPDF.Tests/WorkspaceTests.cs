@@ -21,7 +21,11 @@ public class WorkspaceTests : IDisposable
         _ws.Notice += (t, _) => { lock (_notices) _notices.Add(t); };
     }
 
-    public void Dispose() => _ws.Dispose();
+    public void Dispose()
+    {
+        _ws.Dispose();
+        try { Directory.Delete(_dir, true); } catch { }
+    }
 
     // Text lines down from the top of an A4 page (visual y 62 to about 62 + 20 per line); 20
     // letters at least, or the page is read by OCR.
@@ -213,7 +217,7 @@ public class WorkspaceTests : IDisposable
     [Fact]
     public async Task ExistingStampIsMarkedRedetectedAndKeptFromAnalysis()
     {
-        var it = await Open(Pdf("e.pdf", (595, 842, Frame + Text(780, Report)), Page(Report)), auto: false);
+        var it = await Open(Pdf("e.pdf", (595, 842, Text(780, Report) + Frame), Page(Report)), auto: false);
         var at = new PointF(470, 727);
         Assert.Equal("found", await _ws.ToggleExistingAsync(it, 0, -1, at));
         var mark = it.Existing[0].Single();
