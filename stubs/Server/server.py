@@ -249,7 +249,6 @@ def live(req, body):
         raise Reply(401, {"error": "unauthenticated"})
     accept = base64.b64encode(hashlib.sha1((req.headers["Sec-WebSocket-Key"] +
                                             "258EAFA5-E914-47DA-95CA-C5AB0DC85B11").encode()).digest()).decode()
-    # Web socket clients take only an HTTP/1.1 status line (this server answers 1.0 otherwise).
     req.protocol_version = "HTTP/1.1"
     req.send_response(101)
     for k, v in {"Upgrade": "websocket", "Connection": "Upgrade", "Sec-WebSocket-Accept": accept}.items():
