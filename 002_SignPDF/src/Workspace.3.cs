@@ -132,7 +132,9 @@ internal sealed partial class Workspace : IDisposable
                                          Date = ps.Date, DateTouched = true, Enabled = false };
                 StampFile.Apply(sl, file);
                 AddToAll(sl);
-                it.Slots.Add(sl.Copy());
+                // AddToAll reaches the document's own list once it is on the desk (a pull); a
+                // project still opening gets its copy here.
+                if (!_items.Contains(it)) it.Slots.Add(sl.Copy());
                 match = it.Slots.Count - 1;
                 slotsChanged = true;
             }

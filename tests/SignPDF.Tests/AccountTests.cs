@@ -18,7 +18,7 @@ public class AccountTests
     /// Signs in through the browser as the window does: the opener hands the callback link over the
     /// single-instance pipe, where the test, as the running program, delivers it.
     /// </summary>
-    private static async Task SignInAsync(AccessService access, string email, bool add = false)
+    internal static async Task SignInAsync(AccessService access, string email, bool add = false)
     {
         using var pipe = new NamedPipeServerStream("SignPDF_SingleInstance_Pipe", PipeDirection.In);
         var signIn = access.SignInWithBrowserAsync(false, add, email);

@@ -1,0 +1,119 @@
+using System.Security.Cryptography;
+using System.Text;
+using SignPDF;
+
+namespace SignPDF.Tests;
+
+// Cloud documents against the stand-in server (stubs/Server), signed in through the browser as
+// AccountTests does; behind the licence gate, so through the Workspace as the cloud.* commands call it.
+[Collection("Account")]
+public class CloudTests : IDisposable
+{
+    readonly string _dir = Path.Combine(Path.GetTempPath(), "cloud_" + Guid.NewGuid().ToString("N"));
+    readonly List<Workspace> _desks = new();
+
+    public CloudTests() => Directory.CreateDirectory(_dir);
+
+    public void Dispose()
+    {
+        foreach (var ws in _desks) ws.Dispose();
+        try { Directory.Delete(_dir, true); } catch { }
+    }
+
+    static async Task SignIn()
+    {
+        var access = new AccessService();
+        await access.SignOutAllAsync();
+        await AccountTests.SignInAsync(access, "cloud@example.com");
+    }
+
+    // Another workspace, as on another computer of the same account.
+    Workspace Desk()
+    {
+        var s = new AppSettings();
+        s.EnsureSlots();
+        var ws = new Workspace(s);
+        _desks.Add(ws);
+        return ws;
+    }
+
+    // Two A4 pages of text, each with a dark mark (the picture) at the top, left on the first and right on the second.
+    string Pdf()
+    {
+        const string mark = "0 g 0 0 100 70 re f 1 g 12 12 30 46 re f 0.5 g 58 30 30 28 re f\n";
+        string Page(int x, string line) => $"q 1 0 0 1 {x} 720 cm {mark}Q BT /F1 12 Tf 72 600 Td ({line}) Tj ET\n";
+        var pages = new[] { Page(60, "Inspection report, first page"), Page(430, "Inspection report, second page") };
+        var objs = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", $"<< /Type /Pages /Kids [5 0 R 7 0 R] /Count 2 >>",
+                                      "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>" };
+        foreach (var ops in pages)
+        {
+            objs.Add($"<< /Length {ops.Length} >>\nstream\n{ops}\nendstream");
+            objs.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 3 0 R >> >> /Contents {objs.Count} 0 R >>");
+        }
+        var sb = new StringBuilder("%PDF-1.4\n");
+        var at = new List<int>();
+        for (int i = 0; i < objs.Count; i++) { at.Add(sb.Length); sb.Append($"{i + 1} 0 obj\n{objs[i]}\nendobj\n"); }
+        int xref = sb.Length;
+        sb.Append($"xref\n0 {objs.Count + 1}\n0000000000 65535 f \n").Append(string.Concat(at.Select(o => $"{o:D10} 00000 n \n")));
+        sb.Append($"trailer\n<< /Size {objs.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+        var path = Path.Combine(_dir, "report.pdf");
+        File.WriteAllText(path, sb.ToString(), Encoding.ASCII);
+        return path;
+    }
+
+    static async Task Until(Func<bool> done, int seconds = 30)
+    {
+        for (int i = 0; i < seconds * 20 && !done(); i++) await Task.Delay(50);
+        Assert.True(done());
+    }
+
+    static Task Settled(PdfItem it) => Until(() => it.Status != ItemStatus.Analyzing && it.Work == null, 60);
+
+    static string Places(PdfItem it) => string.Join(";", it.Places.OrderBy(kv => kv.Key)
+        .SelectMany(kv => kv.Value.Select(p => $"{kv.Key}/{p.Slot}/{Rectangle.Round(p.Rect)}")));
+
+    static void Nudge(Workspace ws, PdfItem it, int page)
+    {
+        var p = it.Places[page][0];
+        ws.MoveStamp(it, page, p.Slot, new RectangleF(p.Rect.X + 10, p.Rect.Y, p.Rect.Width, p.Rect.Height), p.Angle);
+    }
+
+    [Fact]
+    public async Task APdfSavedToTheCloudOpensElsewhereWithItsStampsAndASaveFromAnOlderBaseIsPulledAndRetried()
+    {
+        await SignIn();
+        var (ws1, ws2) = (Desk(), Desk());
+        var it = ws1.AddFiles(new[] { Pdf() }).Single();
+        await Settled(it);
+        Assert.Null(ws1.SetAuto(it, 0, true));
+        await Settled(it);
+        Assert.True(await ws1.SaveToCloudAsync(it));
+        var listed = (await ws1.CloudListAsync()).Files.Single(f => f.Id == it.CloudId);
+        using var hash = SHA256.Create();
+        var sha = string.Concat(hash.ComputeHash(File.ReadAllBytes(it.Path)).Select(b => b.ToString("x2")));
+        Assert.Equal((new FileInfo(it.Path).Length, sha, 1), (listed.Size, listed.Sha256, listed.ProjectVersion));
+
+        var it2 = await ws2.OpenFromCloudAsync(it.CloudId!);
+        await Settled(it2!);
+        Assert.Equal((Places(it), 1), (Places(it2!), it2!.CloudVersion));
+
+        // Each side moves the stamp of another page and saves on its own; the second saves from version 1
+        // after the first saved 2.
+        ws1.CloudLive = ws2.CloudLive = true;
+        Nudge(ws1, it, 0);
+        await Until(() => it.CloudVersion == 2 && it.CloudState == "saved");
+        Nudge(ws2, it2, 1);
+        await Until(() => it2.CloudVersion == 3 && it2.CloudState == "saved");
+        Assert.Equal(new[] { 1 }, await ws1.PullCloudAsync(it));
+        Assert.Equal(Places(it), Places(it2));
+
+        // A stamp new to the second desk comes in once, in step with its list.
+        ws1.AddSlot();
+        ws1.SetAuto(it, 0, false);
+        Assert.Null(ws1.SetAuto(it, 1, true));
+        await Settled(it);
+        Assert.True(await ws1.SaveToCloudAsync(it));
+        await ws2.PullCloudAsync(it2);
+        Assert.Equal((ws2.Settings.Slots.Count, Places(it)), (it2.Slots.Count, Places(it2)));
+    }
+}
