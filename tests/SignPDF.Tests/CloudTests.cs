@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
 using SignPDF;
@@ -18,6 +19,32 @@ public class CloudTests : IDisposable
     {
         foreach (var ws in _desks) ws.Dispose();
         try { Directory.Delete(_dir, true); } catch { }
+    }
+
+    // The workspace's timers hand back to the thread they were set on, the window's in the program: here
+    // a loop on the test's thread stands for it while the steps run.
+    sealed class Loop : SynchronizationContext
+    {
+        readonly BlockingCollection<(SendOrPostCallback, object?)> _work = new();
+
+        public override void Post(SendOrPostCallback d, object? state)
+        {
+            try { _work.Add((d, state)); } catch (InvalidOperationException) { }
+        }
+
+        public static void Run(Func<Task> steps)
+        {
+            var loop = new Loop();
+            SetSynchronizationContext(loop);
+            try
+            {
+                var run = steps();
+                run.ContinueWith(_ => loop._work.CompleteAdding(), TaskScheduler.Default);
+                foreach (var (d, state) in loop._work.GetConsumingEnumerable()) d(state);
+                run.GetAwaiter().GetResult();
+            }
+            finally { SetSynchronizationContext(null); }
+        }
     }
 
     static async Task SignIn()
@@ -72,6 +99,17 @@ public class CloudTests : IDisposable
     static string Places(PdfItem it) => string.Join(";", it.Places.OrderBy(kv => kv.Key)
         .SelectMany(kv => kv.Value.Select(p => $"{kv.Key}/{p.Slot}/{Rectangle.Round(p.Rect)}")));
 
+    // docs.add with the first slot on, then docs.saveToCloud.
+    async Task<PdfItem> Uploaded(Workspace ws)
+    {
+        var it = ws.AddFiles(new[] { Pdf() }).Single();
+        await Settled(it);
+        Assert.Null(ws.SetAuto(it, 0, true));
+        await Settled(it);
+        Assert.True(await ws.SaveToCloudAsync(it));
+        return it;
+    }
+
     static void Nudge(Workspace ws, PdfItem it, int page)
     {
         var p = it.Places[page][0];
@@ -79,15 +117,11 @@ public class CloudTests : IDisposable
     }
 
     [Fact]
-    public async Task APdfSavedToTheCloudOpensElsewhereWithItsStampsAndASaveFromAnOlderBaseIsPulledAndRetried()
+    public void APdfSavedToTheCloudOpensElsewhereWithItsStampsAndASaveFromAnOlderBaseIsPulledAndRetried() => Loop.Run(async () =>
     {
         await SignIn();
         var (ws1, ws2) = (Desk(), Desk());
-        var it = ws1.AddFiles(new[] { Pdf() }).Single();
-        await Settled(it);
-        Assert.Null(ws1.SetAuto(it, 0, true));
-        await Settled(it);
-        Assert.True(await ws1.SaveToCloudAsync(it));
+        var it = await Uploaded(ws1);
         var listed = (await ws1.CloudListAsync()).Files.Single(f => f.Id == it.CloudId);
         using var hash = SHA256.Create();
         var sha = string.Concat(hash.ComputeHash(File.ReadAllBytes(it.Path)).Select(b => b.ToString("x2")));
@@ -115,5 +149,71 @@ public class CloudTests : IDisposable
         Assert.True(await ws1.SaveToCloudAsync(it));
         await ws2.PullCloudAsync(it2);
         Assert.Equal((ws2.Settings.Slots.Count, Places(it)), (it2.Slots.Count, Places(it2)));
-    }
+    });
+
+    [Fact]
+    public void CommentsAddedOnBothSidesMeetOnBoth() => Loop.Run(async () =>
+    {
+        await SignIn();
+        var (ws1, ws2) = (Desk(), Desk());
+        var it = await Uploaded(ws1);
+        var it2 = (await ws2.OpenFromCloudAsync(it.CloudId!))!;
+        await Until(() => it2.CommentsBase != null);
+        PdfComment Note(string text) => new("", 1, "note", 10, 10, 20, 20, null, null, "", text, "", default, null!, false);
+        ws1.AddComment(it, Note("Check the date"));
+        ws2.AddComment(it2, Note("Signed by hand"));
+        // One of the two saves second, from the older base: it pulls, merges and saves again.
+        await Until(() => Math.Max(it.CommentsVersion, it2.CommentsVersion) == 2 && !it.CommentsSaving && !it2.CommentsSaving);
+        await ws1.PullCommentsAsync(it);
+        await ws2.PullCommentsAsync(it2);
+        string Texts(PdfItem d) => string.Join("|", d.Comments.Select(c => c.Text).OrderBy(t => t));
+        Assert.Equal(("Check the date|Signed by hand", Texts(it)), (Texts(it), Texts(it2)));
+    });
+
+    [Fact]
+    public void RenameAndDeleteShowInTheListAndTheCacheCountsAndClears() => Loop.Run(async () =>
+    {
+        await SignIn();
+        var ws1 = Desk();
+        var it = await Uploaded(ws1);
+        var id = it.CloudId!;
+        Assert.True(await ws1.CloudRenameAsync(id, "Renamed.pdf"));
+        Assert.Equal(("Renamed.pdf", "Renamed"), ((await ws1.CloudListAsync()).Files.Single(f => f.Id == id).Name, it.CloudName));
+        // Opened on another desk, it is downloaded into this computer's cache; a desk without it open frees it.
+        await Desk().OpenFromCloudAsync(id);
+        Assert.Contains(id, CloudStorage.CachedIds());
+        Assert.True(CloudStorage.CacheSize().Bytes >= new FileInfo(it.Path).Length);
+        Assert.True(await Desk().CloudCacheClearAsync() > 0);
+        Assert.Equal((0L, 0), CloudStorage.CacheSize());
+        Assert.True(await ws1.CloudDeleteAsync(id));
+        Assert.DoesNotContain((await ws1.CloudListAsync()).Files, f => f.Id == id);
+        Assert.Null(it.CloudId);
+    });
+
+    [Fact]
+    public void AChangeInTheCloudRaisesTheLiveEvent() => Loop.Run(async () =>
+    {
+        await SignIn();
+        var ws = Desk();
+        var it = await Uploaded(ws);
+        var told = new List<string>();
+        Action<string> on = k => { lock (told) told.Add(k); };
+        LiveLink.Cloud += on;
+        LiveLink.Start();
+        try
+        {
+            // The link connects in the background: the document is renamed until the change is told.
+            for (int i = 0; i < 40 && told.Count == 0; i++)
+            {
+                await ws.CloudRenameAsync(it.CloudId!, $"Report {i}.pdf");
+                await Task.Delay(250);
+            }
+            Assert.Contains("files", told);
+        }
+        finally
+        {
+            LiveLink.Stop();
+            LiveLink.Cloud -= on;
+        }
+    });
 }
