@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
-using System.Text;
 using SignPDF;
 
 namespace SignPDF.Tests;
@@ -10,15 +9,11 @@ namespace SignPDF.Tests;
 [Collection("Account")]
 public class CloudTests : IDisposable
 {
-    readonly string _dir = Path.Combine(Path.GetTempPath(), "cloud_" + Guid.NewGuid().ToString("N"));
     readonly List<Workspace> _desks = new();
-
-    public CloudTests() => Directory.CreateDirectory(_dir);
 
     public void Dispose()
     {
         foreach (var ws in _desks) ws.Dispose();
-        try { Directory.Delete(_dir, true); } catch { }
     }
 
     // The workspace's timers hand back to the thread they were set on, the window's in the program: here
@@ -64,28 +59,12 @@ public class CloudTests : IDisposable
         return ws;
     }
 
-    // Two A4 pages of text, each with a dark mark (the picture) at the top, left on the first and right on the second.
-    string Pdf()
+    // Two Letter pages of text, each with a dark mark (the picture) at the top, left on the first and right on the second.
+    static string Pdf()
     {
-        const string mark = "0 g 0 0 100 70 re f 1 g 12 12 30 46 re f 0.5 g 58 30 30 28 re f\n";
-        string Page(int x, string line) => $"q 1 0 0 1 {x} 720 cm {mark}Q BT /F1 12 Tf 72 600 Td ({line}) Tj ET\n";
-        var pages = new[] { Page(60, "Inspection report, first page"), Page(430, "Inspection report, second page") };
-        var objs = new List<string> { "<< /Type /Catalog /Pages 2 0 R >>", $"<< /Type /Pages /Kids [5 0 R 7 0 R] /Count 2 >>",
-                                      "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica >>" };
-        foreach (var ops in pages)
-        {
-            objs.Add($"<< /Length {ops.Length} >>\nstream\n{ops}\nendstream");
-            objs.Add($"<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 3 0 R >> >> /Contents {objs.Count} 0 R >>");
-        }
-        var sb = new StringBuilder("%PDF-1.4\n");
-        var at = new List<int>();
-        for (int i = 0; i < objs.Count; i++) { at.Add(sb.Length); sb.Append($"{i + 1} 0 obj\n{objs[i]}\nendobj\n"); }
-        int xref = sb.Length;
-        sb.Append($"xref\n0 {objs.Count + 1}\n0000000000 65535 f \n").Append(string.Concat(at.Select(o => $"{o:D10} 00000 n \n")));
-        sb.Append($"trailer\n<< /Size {objs.Count + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
-        var path = Path.Combine(_dir, "report.pdf");
-        File.WriteAllText(path, sb.ToString(), Encoding.ASCII);
-        return path;
+        static string Page(int x, string line) =>
+            $"q 1 0 0 1 {x} 680 cm 0 g 0 0 100 70 re f 1 g 12 12 30 46 re f 0.5 g 58 30 30 28 re f Q\n" + EngineTests.Text(72, 600, 12, line);
+        return EngineTests.Pdf(0, Page(60, "Inspection report, first page"), Page(450, "Inspection report, second page"));
     }
 
     static async Task Until(Func<bool> done, int seconds = 30)
