@@ -59,12 +59,13 @@ public class CloudTests : IDisposable
         return ws;
     }
 
-    // Two Letter pages of text, each with a dark mark (the picture) at the top, left on the first and right on the second.
+    // Two Letter pages of text, each with a dark mark (the picture) at the top, left on the first and right on the
+    // second; a number of its own keeps the cloud from taking it for one already there.
     static string Pdf()
     {
         static string Page(int x, string line) =>
             $"q 1 0 0 1 {x} 680 cm 0 g 0 0 100 70 re f 1 g 12 12 30 46 re f 0.5 g 58 30 30 28 re f Q\n" + EngineTests.Text(72, 600, 12, line);
-        return EngineTests.Pdf(0, Page(60, "Inspection report, first page"), Page(450, "Inspection report, second page"));
+        return EngineTests.Pdf(0, Page(60, "Inspection report " + Guid.NewGuid().ToString("N")), Page(450, "Inspection report, page 2"));
     }
 
     static async Task Until(Func<bool> done, int seconds = 30)
