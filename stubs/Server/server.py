@@ -323,7 +323,7 @@ CLOUD_DIR = os.environ.get("SIGNPDF_CLOUD_DIR") or tempfile.mkdtemp(prefix="sign
 CLOUD_LIMIT, MAX_FILE = 5 << 30, 2 << 30
 CLOUD = {}      # uid -> {file id -> entry}
 LINKS = {}      # token -> (what: "upload" | "pdf" | "project", uid, file id)
-ASSISTANT = {}  # uid -> {"turns", "inputTokens", "outputTokens"} this month
+ASSISTANT = {}  # (uid, "YYYY-MM") -> {"turns", "inputTokens", "outputTokens"}
 PUBLIC = ("id", "name", "size", "sha256", "createdAt", "updatedAt", "projectVersion", "projectId")
 
 
@@ -487,7 +487,7 @@ def assistant(req, body):
         else "This is the stand-in assistant; the last message had no text."
     used = {"input_tokens": len(json.dumps(messages)) // 4, "output_tokens": len(text) // 4}
     with LOCK:
-        u = ASSISTANT.setdefault(uid, {"turns": 0, "inputTokens": 0, "outputTokens": 0})
+        u = ASSISTANT.setdefault((uid, time.strftime("%Y-%m")), {"turns": 0, "inputTokens": 0, "outputTokens": 0})
         u["turns"] += 1
         u["inputTokens"] += used["input_tokens"]
         u["outputTokens"] += used["output_tokens"]
@@ -497,7 +497,8 @@ def assistant(req, body):
 
 def assistant_usage(req, body):
     uid = signed_in(req)
-    return {"month": time.strftime("%Y-%m"), **ASSISTANT.get(uid, {"turns": 0, "inputTokens": 0, "outputTokens": 0})}
+    month = time.strftime("%Y-%m")
+    return {"month": month, **ASSISTANT.get((uid, month), {"turns": 0, "inputTokens": 0, "outputTokens": 0})}
 
 
 ROUTES[("GET", "/v1/cloud")] = cloud_list
