@@ -16,11 +16,18 @@ internal sealed class MainWindow : Form
         private static extern bool SetWindowPos(nint hWnd, nint after, int x, int y, int cx, int cy, uint flags);
         [DllImport("user32.dll")] public static extern bool ReleaseCapture();
         [DllImport("user32.dll")] public static extern nint SendMessage(nint hWnd, int msg, nint wParam, nint lParam);
-        [DllImport("user32.dll")] public static extern bool IsZoomed(nint hWnd);
+        [DllImport("user32.dll", EntryPoint = "IsZoomed")] private static extern bool IsZoomedWin(nint hWnd);
+        // Mono has no user32: there the frame is never treated as zoomed.
+        public static bool IsZoomed(nint hWnd)
+        {
+            try { return IsZoomedWin(hWnd); } catch (DllNotFoundException) { return false; }
+        }
 
-        // Makes Windows recalculate the frame without moving or resizing the window
-        public static void RefreshFrame(nint h) =>
-            SetWindowPos(h, 0, 0, 0, 0, 0, 0x0004 | 0x0002 | 0x0020 | 0x0001);
+        // Makes Windows recalculate the frame without moving or resizing the window; Mono has no user32
+        public static void RefreshFrame(nint h)
+        {
+            try { SetWindowPos(h, 0, 0, 0, 0, 0, 0x0004 | 0x0002 | 0x0020 | 0x0001); } catch (DllNotFoundException) { }
+        }
 
         public static void UseDarkMode(nint hwnd, bool dark)
         {
@@ -48,6 +55,9 @@ internal sealed class MainWindow : Form
     private bool _loginLayout;
     private bool _wasMaximized = true;
 
+    // Mono has no Control.DeviceDpi: the window's DPI as its graphics report it.
+    private new int DeviceDpi { get { using var g = CreateGraphics(); return (int)g.DpiX; } }
+
     public MainWindow(Workspace ws, string[] args)
     {
         _ws = ws;
@@ -69,7 +79,8 @@ internal sealed class MainWindow : Form
     {
         if (Native.IsZoomed(Handle)) return;   // maximized: every edge is closed
         int hit = edge == "left" ? HTTOPLEFT : edge == "right" ? HTTOPRIGHT : HTTOP;
-        Native.ReleaseCapture();
+        // Mono has no user32: the drag isn't handed over there.
+        try { Native.ReleaseCapture(); } catch (DllNotFoundException) { return; }
         var p = Cursor.Position;
         // Packs the screen point into lParam with y in the high word and x in the low word, the
         // form WM_NCLBUTTONDOWN expects.
@@ -292,7 +303,7 @@ internal sealed class MainWindow : Form
     private static bool IsAppUrl(string uri) =>
         uri.StartsWith("https://app.signpdf/", StringComparison.OrdinalIgnoreCase) || uri.StartsWith("about:", StringComparison.OrdinalIgnoreCase);
 
-    private static void OpenExternal(string uri)
+    internal static void OpenExternal(string uri)
     {
         if (!Uri.TryCreate(uri, UriKind.Absolute, out var u)
             || (u.Scheme != Uri.UriSchemeHttps && u.Scheme != Uri.UriSchemeMailto)) return;

@@ -145,7 +145,7 @@ internal sealed class Api
 
             // Opened in the default browser through Shell. A failure to start the browser is
             // swallowed there.
-            Shell("https://vendor.example" + path);
+            Shell(CloudConfig.Website + path);
         });
     }
 
@@ -209,7 +209,7 @@ internal sealed class Api
             has && Account.SubscriptionActive ? Account.Plan : null,
             has && Account.SubscriptionActive ? Plans.Find(Account.Plan)?.Name : null,
             has && Account.SubscriptionActive ? Account.ExpiresUtc.ToLocalTime().ToString("yyyy-MM-dd") : null,
-            "https://vendor.example", a.Finishing,
+            CloudConfig.Website, a.Finishing,
             has ? Account.Photo : null,
             has ? Account.Name : null,
             Account.Accounts.Select(x => new AccountItemDto(x.Uid, x.Email, x.Name, x.Photo, x.Current)).ToArray(),
@@ -315,7 +315,7 @@ internal sealed class Api
             var hits = await _ws.FindTextAsync(it, CallParams.Str(c, "text"), Workspace.SearchPages(it, CallParams.StrOr(c, "pages")));
             // Pages go out 1-based. The interface and the assistant count from 1, the workspace
             // from 0.
-            return hits.Select(h => new { page = h.page + 1, left = h.left, top = h.top }).ToList();
+            return hits.Select(h => new { page = h.Page + 1, count = h.Count, preview = h.Preview }).ToList();
         });
         // Looks either for an image sent as base64 or for a region cropped from a page of this
         // document.
@@ -331,12 +331,12 @@ internal sealed class Api
             var hits = await _ws.FindImageAsync(it, pagePng, Workspace.SearchPages(it, CallParams.StrOr(c, "pages")));
             return hits.Select(h =>
             {
-                var geom = it.Pages[h.page];
+                var geom = it.Pages[h.Page];
                 return new
                 {
-                    page = h.page + 1,
-                    left = MathF.Round(((h.rect.X + h.rect.Width / 2f) / geom.VisualWidth) * 1000f) / 10f,
-                    top = MathF.Round(((h.rect.Y + h.rect.Height / 2f) / geom.VisualHeight) * 1000f) / 10f,
+                    page = h.Page + 1,
+                    left = MathF.Round(((h.Box.X + h.Box.Width / 2f) / geom.VisualWidth) * 1000f) / 10f,
+                    top = MathF.Round(((h.Box.Y + h.Box.Height / 2f) / geom.VisualHeight) * 1000f) / 10f,
                 };
             }).ToList();
         });
@@ -931,6 +931,9 @@ internal sealed class Api
         // The interface asks for the full state once it has loaded.
         _bridge.On("app.ready", _ => _snap.State());
         _bridge.On("app.defaultPdfApp", _ => FileAssociation.OpenDefaultAppsSettings());
+        // Both are open before the account is verified (Bridge.OpenWithoutAccess).
+        _bridge.On("app.version", _ => UpdateService.Current);
+        _bridge.On("app.openUrl", c => MainWindow.OpenExternal(CallParams.Str(c, "url")));
     }
 
     private void RegisterWindow()
@@ -2307,7 +2310,7 @@ internal sealed class Api
         });
         _bridge.On("issues.acceptAllSmall", _ => _ws.AcceptAllSmall());
         _bridge.On("issues.resolveAllDates", c =>
-            _ws.ResolveAllDates(CallParams.Str(c, "kind") == "noDate" ? IssueKind.NoDate : IssueKind.DifferentDate));
+            _ws.ResolveAllDates(CallParams.Str(c, "kind") == "noDate" ? IssueKind.NoDate : IssueKind.ChooseDate));
         // The stamp on the remaining pages.
         _bridge.On("rest.apply", async c =>
         {
