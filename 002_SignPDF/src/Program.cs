@@ -32,6 +32,9 @@ static class Program
         // A second launch forwards every argument, URLs included, and exits without touching
         // settings or the registry.
         if (!firstInstance) { SingleInstance.SendToRunning(PipeName, args); return; }
+        // Mono doesn't share a named mutex between processes: there a pipe that takes the arguments
+        // tells of a running first instance.
+        if (Type.GetType("Mono.Runtime") != null && SingleInstance.SendToRunning(PipeName, args, 300)) return;
 
         // Code pages are registered once here, before any workspace or document code runs.
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
@@ -76,7 +79,8 @@ static class FileAssociation
     {
         try
         {
-            var exe = Environment.ProcessPath ?? Application.ExecutablePath;
+            // Under Mono Environment.ProcessPath names mono itself; ExecutablePath is the exe.
+            var exe = Application.ExecutablePath;
             // The path is quoted so executable locations containing spaces still parse; %1 is the
             // opened file or link.
             var command = $"\"{exe}\" \"%1\"";
@@ -173,18 +177,19 @@ static class SingleInstance
     /// <summary>
     /// Any failure, including no server within 3 seconds, silently drops the arguments.
     /// </summary>
-    public static void SendToRunning(string pipeName, string[] args)
+    public static bool SendToRunning(string pipeName, string[] args, int timeout = 3000)
     {
         try
         {
             using var c = new NamedPipeClientStream(".", pipeName, PipeDirection.Out);
-            c.Connect(3000);
+            c.Connect(timeout);
             using var w = new StreamWriter(c, Encoding.UTF8);
             // Normalise paths but keep URIs as they are.
             w.Write(string.Join("\n", args.Select(a =>
                 a.Contains("://", StringComparison.Ordinal) ? a : Path.GetFullPath(a))));
+            return true;
         }
-        catch { }
+        catch { return false; }
     }
 
     public static void Listen(string pipeName, Form form, Action<string[]> open)
