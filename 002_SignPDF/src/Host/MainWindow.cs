@@ -17,16 +17,16 @@ internal sealed class MainWindow : Form
         [DllImport("user32.dll")] public static extern bool ReleaseCapture();
         [DllImport("user32.dll")] public static extern nint SendMessage(nint hWnd, int msg, nint wParam, nint lParam);
         [DllImport("user32.dll", EntryPoint = "IsZoomed")] private static extern bool IsZoomedWin(nint hWnd);
-        // Mono has no user32: there the frame is never treated as zoomed.
+        // Mono's user32 lacks it: there the frame is never treated as zoomed.
         public static bool IsZoomed(nint hWnd)
         {
-            try { return IsZoomedWin(hWnd); } catch (DllNotFoundException) { return false; }
+            try { return IsZoomedWin(hWnd); } catch { return false; }
         }
 
-        // Makes Windows recalculate the frame without moving or resizing the window; Mono has no user32
+        // Makes Windows recalculate the frame without moving or resizing the window; Mono's user32 lacks it
         public static void RefreshFrame(nint h)
         {
-            try { SetWindowPos(h, 0, 0, 0, 0, 0, 0x0004 | 0x0002 | 0x0020 | 0x0001); } catch (DllNotFoundException) { }
+            try { SetWindowPos(h, 0, 0, 0, 0, 0, 0x0004 | 0x0002 | 0x0020 | 0x0001); } catch { }
         }
 
         public static void UseDarkMode(nint hwnd, bool dark)
@@ -79,8 +79,8 @@ internal sealed class MainWindow : Form
     {
         if (Native.IsZoomed(Handle)) return;   // maximized: every edge is closed
         int hit = edge == "left" ? HTTOPLEFT : edge == "right" ? HTTOPRIGHT : HTTOP;
-        // Mono has no user32: the drag isn't handed over there.
-        try { Native.ReleaseCapture(); } catch (DllNotFoundException) { return; }
+        // Mono's user32 lacks it: the drag isn't handed over there.
+        try { Native.ReleaseCapture(); } catch { return; }
         var p = Cursor.Position;
         // Packs the screen point into lParam with y in the high word and x in the low word, the
         // form WM_NCLBUTTONDOWN expects.

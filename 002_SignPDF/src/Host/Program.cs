@@ -944,7 +944,8 @@ internal sealed class Api
         _bridge.On("window.toggleMaximize", _ => _owner.WindowState =
             _owner.WindowState == FormWindowState.Maximized ? FormWindowState.Normal : FormWindowState.Maximized);
         // Close is queued on the window's thread instead of running inside the bridge call.
-        _bridge.On("window.close", _ => _owner.BeginInvoke(_owner.Close));
+        // A block, so the call answers null rather than the unserialisable IAsyncResult.
+        _bridge.On("window.close", _ => { _owner.BeginInvoke(_owner.Close); });
         _bridge.On("window.resizeTop", c =>
         {
             var edge = CallParams.Str(c, "edge");
