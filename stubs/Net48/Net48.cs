@@ -72,5 +72,16 @@ namespace System.IO.Compression
 
         public BrotliStream(Stream stream, CompressionLevel level, bool leaveOpen = false) : base(stream, CompressionMode.Compress, leaveOpen) =>
             SetQuality(level == CompressionLevel.Fastest ? 1 : level == CompressionLevel.NoCompression ? 0 : 11);
+
+        // BrotliSharpLib's Read never returns when asked for less than the whole array (as BinaryReader asks):
+        // such reads go through an array of the asked size.
+        public override int Read(byte[] buffer, int offset, int count)
+        {
+            if (offset == 0 && count == buffer.Length) return base.Read(buffer, offset, count);
+            var part = new byte[count];
+            int n = base.Read(part, 0, count);
+            Array.Copy(part, 0, buffer, offset, n);
+            return n;
+        }
     }
 }
