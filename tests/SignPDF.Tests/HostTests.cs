@@ -1,0 +1,141 @@
+using System.Collections.Concurrent;
+using System.Text.Json.Nodes;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.WinForms;
+using SignPDF.Host;
+
+namespace SignPDF.Tests;
+
+/// <summary>
+/// The window and the bridge as the program joins them, the page's side over the WebView2 stand-in's
+/// standard input and output (here a queue and a writer the test holds).
+/// </summary>
+[Collection("Account")]
+public class HostTests
+{
+    /// <summary>Lines the page posts, handed over as the test writes them.</summary>
+    private sealed class Page : TextReader
+    {
+        public readonly BlockingCollection<string> Lines = new();
+        public override string? ReadLine() => Lines.Take();
+    }
+
+    /// <summary>
+    /// One UI thread for every test here: under Mono, WindowsFormsSynchronizationContext posts to the
+    /// thread that first made one, so the window must live there, as under Application.Run.
+    /// </summary>
+    private static readonly BlockingCollection<Action> Ui = StartUi();
+
+    private static BlockingCollection<Action> StartUi()
+    {
+        var work = new BlockingCollection<Action>();
+        var t = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            foreach (var a in work.GetConsumingEnumerable()) a();
+        }) { IsBackground = true };
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+        return work;
+    }
+
+    private static void OnUiThread(Action<Page, StringWriter> body)
+    {
+        var (page, output, stdin, stdout) = (new Page(), new StringWriter(), Console.In, Console.Out);
+        Console.SetIn(page);
+        Console.SetOut(output);
+        var done = new TaskCompletionSource<bool>();
+        Ui.Add(() =>
+        {
+            try { body(page, output); done.SetResult(true); }
+            catch (Exception e) { done.SetException(e); }
+        });
+        try { done.Task.GetAwaiter().GetResult(); }
+        finally { Console.SetIn(stdin); Console.SetOut(stdout); }
+    }
+
+    /// <summary>Pumps the window until a line it wrote holds <paramref name="text"/>.</summary>
+    private static JsonNode Wait(StringWriter output, string text)
+    {
+        var end = DateTime.UtcNow.AddSeconds(90);
+        while (DateTime.UtcNow < end)
+        {
+            Application.DoEvents();
+            var line = output.ToString().Split('\n').FirstOrDefault(l => l.Contains(text));
+            if (line != null) return JsonNode.Parse(line)!;
+            Thread.Sleep(10);
+        }
+        throw new TimeoutException(text + " in:\n" + output);
+    }
+
+    /// <summary>Posts one message, as the page would, and waits for its answer.</summary>
+    private static JsonNode Call(Page page, StringWriter output, string method, string? paramsJson = null, params string[] files)
+    {
+        var id = Guid.NewGuid().ToString("N");
+        var msg = new JsonObject { ["id"] = id, ["method"] = method, ["params"] = paramsJson == null ? null : JsonNode.Parse(paramsJson) };
+        if (files.Length > 0) msg["files"] = new JsonArray(files.Select(f => (JsonNode)f).ToArray());
+        page.Lines.Add(msg.ToJsonString());
+        return Wait(output, "\"id\":\"" + id + "\"");
+    }
+
+    [Fact]
+    public void TheWindowAnswersAccessAndKeepsTheGateClosed()
+    {
+        new AccessService().SignOutAllAsync().GetAwaiter().GetResult();
+        OnUiThread((page, output) =>
+        {
+            using var form = new MainWindow(new Workspace(AppSettings.Load()), Array.Empty<string>());
+            form.Show();
+            // The check at start ends in an access event; then the command answers the same.
+            Wait(output, "\"state\":\"signIn\"");
+            Assert.Equal("signIn", (string?)Call(page, output, "access.get")["result"]!["state"]);
+            var gated = Call(page, output, "docs.pick");
+            Assert.Equal((false, "The account hasn't been verified."), ((bool)gated["ok"]!, (string?)gated["error"]));
+        });
+    }
+
+    [Fact]
+    public void BehindTheGateEachJobRunsThroughApi()
+    {
+        var pdf = EngineTests.Pdf(0, EngineTests.Text(72, 700, 14, "Invoice 12.03.2025"), EngineTests.Text(72, 700, 14, "Terms"));
+        var other = EngineTests.Pdf(0, EngineTests.Text(72, 700, 14, "Invoice 14.03.2025"));
+        OnUiThread((page, output) =>
+        {
+            var ws = new Workspace(AppSettings.Load());
+            using var form = new MainWindow(ws, Array.Empty<string>());
+            using var view = new WebView2();
+            view.EnsureCoreWebView2Async().GetAwaiter().GetResult();
+            var web = view.CoreWebView2!;
+            // As MainWindow joins them, with an access check that passes.
+            new AppOrigin(web, ws);
+            var bridge = new Bridge(web, () => true);
+            var snap = new Snapshot(ws);
+            new Api(bridge, ws, snap, new StatePublisher(bridge, ws, snap), form, new AccessService(), new UpdateService());
+            web.Navigate(AppOrigin.Root);
+
+            JsonNode Ok(string method, string? p = null, params string[] files)
+            {
+                var r = Call(page, output, method, p, files);
+                Assert.True((bool)r["ok"]!, method + ": " + r["error"]);
+                return r["result"]!;
+            }
+            var id = (string)Ok("docs.drop", null, pdf)[0]!;
+            var doc = $"\"docId\":\"{id}\"";
+            Ok("slots.rename", "{\"slot\":0,\"name\":\"Received\"}");
+            Ok("stamp.placeAt", $"{{{doc},\"page\":0,\"slot\":0,\"x\":300,\"y\":400}}");
+            Assert.Equal("Check", (string?)Ok("comments.add", $"{{{doc},\"comment\":{{\"page\":0,\"kind\":\"note\",\"x\":10,\"y\":10,\"w\":0,\"h\":0,\"text\":\"Check\"}}}}")["text"]);
+            Assert.True((int)Ok("compare.run", $"{{\"oldPath\":\"{other}\",\"newPath\":\"{pdf}\"}}")["total"]! > 0);
+            Ok("docs.openConvert", $"{{\"path\":\"{pdf}\"}}");
+            Assert.True(File.Exists((string?)Ok("optimize.run", $"{{\"path\":\"{pdf}\",\"options\":{{}}}}")["target"]));
+            // The stand-in scanner is connected while its paper folder is set (ScanTests may have set one).
+            if (Environment.GetEnvironmentVariable("SIGNPDF_SCANNER_PAPER") == null)
+                Environment.SetEnvironmentVariable("SIGNPDF_SCANNER_PAPER", Path.GetTempPath());
+            Assert.Contains("stand-in", Ok("scan.devices", "{\"driver\":\"sane\"}").ToJsonString(), StringComparison.OrdinalIgnoreCase);
+            Ok("options.update", "{\"options\":{\"position\":\"Right\",\"minScalePercent\":50,\"pages\":\"LastPage\",\"customPages\":\"\",\"oneStampPerPage\":true,\"dateFormat\":\"dd.MM.yyyy\",\"sameFolder\":true,\"outputFolder\":\"\",\"suffix\":\"_signed\",\"recentFiles\":[]}}");
+            Assert.StartsWith("data:image/png", (string?)Ok("editor.render", "{\"draft\":{\"design\":{},\"inner\":\"\"}}")["image"]);
+            // The page comes from the app's origin as the view would load it.
+            page.Lines.Add($"GET https://app.signpdf/page/{id}/0?w=400");
+            Assert.Equal((200, "image/jpeg"), ((int)Wait(output, "\"get\"")["status"]!, (string?)Wait(output, "\"get\"")["type"]));
+        });
+    }
+}
