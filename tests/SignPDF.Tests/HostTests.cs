@@ -121,6 +121,8 @@ public class HostTests
             }
             var id = (string)Ok("docs.drop", null, pdf)[0]!;
             var doc = $"\"docId\":\"{id}\"";
+            // Its pages are read in the background; the state event tells when.
+            Wait(output, "\"pageCount\":2");
             Ok("slots.rename", "{\"slot\":0,\"name\":\"Received\"}");
             Ok("stamp.placeAt", $"{{{doc},\"page\":0,\"slot\":0,\"x\":300,\"y\":400}}");
             Assert.Equal("Check", (string?)Ok("comments.add", $"{{{doc},\"comment\":{{\"page\":0,\"kind\":\"note\",\"x\":10,\"y\":10,\"w\":0,\"h\":0,\"text\":\"Check\"}}}}")["text"]);
