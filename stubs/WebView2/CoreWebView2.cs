@@ -130,7 +130,10 @@ namespace Microsoft.Web.WebView2.Core
         public event EventHandler<CoreWebView2WebResourceRequestedEventArgs>? WebResourceRequested;
         public event EventHandler<CoreWebView2NavigationStartingEventArgs>? NavigationStarting;
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs>? NavigationCompleted;
+        // Nothing raises it here: the stand-in page opens no windows.
+#pragma warning disable CS0067
         public event EventHandler<CoreWebView2NewWindowRequestedEventArgs>? NewWindowRequested;
+#pragma warning restore CS0067
 
         public void AddWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext context) => _filters.Add(uri);
 

@@ -79,9 +79,9 @@ public class HostTests
     }
 
     [Fact]
-    public void TheWindowAnswersAccessAndKeepsTheGateClosed()
+    public async Task TheWindowAnswersAccessAndKeepsTheGateClosed()
     {
-        new AccessService().SignOutAllAsync().GetAwaiter().GetResult();
+        await new AccessService().SignOutAllAsync();
         OnUiThread((page, output) =>
         {
             using var form = new MainWindow(new Workspace(AppSettings.Load()), Array.Empty<string>());
