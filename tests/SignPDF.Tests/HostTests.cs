@@ -78,6 +78,24 @@ public class HostTests
         return Wait(output, "\"id\":\"" + id + "\"");
     }
 
+    /// <summary>
+    /// Answers the next file dialog as a user would: types the path and presses Open or Save (Mono's dialog
+    /// is a form of its own, run modally inside the command).
+    /// </summary>
+    private static void AnswerDialog(string path)
+    {
+        static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+        var t = new System.Windows.Forms.Timer { Interval = 100 };
+        t.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal) is not { } d) return;
+            t.Dispose();
+            All(d).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+            All(d).OfType<Button>().First(b => b.Text is "Open" or "Save").PerformClick();
+        };
+        t.Start();
+    }
+
     [Fact]
     public async Task TheWindowAnswersAccessAndKeepsTheGateClosed()
     {
@@ -127,7 +145,14 @@ public class HostTests
             Ok("stamp.placeAt", $"{{{doc},\"page\":0,\"slot\":0,\"x\":300,\"y\":400}}");
             Assert.Equal("Check", (string?)Ok("comments.add", $"{{{doc},\"comment\":{{\"page\":0,\"kind\":\"note\",\"x\":10,\"y\":10,\"w\":0,\"h\":0,\"text\":\"Check\"}}}}")["text"]);
             Assert.True((int)Ok("compare.run", $"{{\"oldPath\":\"{other}\",\"newPath\":\"{pdf}\"}}")["total"]! > 0);
-            Ok("docs.openConvert", $"{{\"path\":\"{pdf}\"}}");
+            var text = Path.ChangeExtension(EngineTests.Save(new byte[0]), ".txt");
+            AnswerDialog(text);
+            Ok("export.run", $"{{\"path\":\"{pdf}\",\"format\":\"text\"}}");
+            Assert.Contains("Invoice", File.ReadAllText(text));
+            var png = EngineTests.Save(new byte[0], ".png");
+            using (var bmp = new Bitmap(200, 100)) bmp.Save(png);
+            AnswerDialog(png);
+            Assert.Single(Ok("topdf.create")["created"]!.AsArray());
             Assert.True(File.Exists((string?)Ok("optimize.run", $"{{\"path\":\"{pdf}\",\"options\":{{}}}}")["target"]));
             // The stand-in scanner is connected while its paper folder is set (ScanTests may have set one).
             if (Environment.GetEnvironmentVariable("SIGNPDF_SCANNER_PAPER") == null)
