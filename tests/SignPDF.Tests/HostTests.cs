@@ -162,7 +162,8 @@ public class HostTests
             Assert.StartsWith("data:image/png", (string?)Ok("editor.render", "{\"draft\":{\"design\":{},\"inner\":\"\"}}")["image"]);
             // The page comes from the app's origin as the view would load it.
             page.Lines.Add($"GET https://app.signpdf/page/{id}/0?w=400");
-            Assert.Equal((200, "image/jpeg"), ((int)Wait(output, "\"get\"")["status"]!, (string?)Wait(output, "\"get\"")["type"]));
+            var got = Wait(output, "\"get\"");
+            Assert.Equal((200, "image/jpeg"), ((int)got["status"]!, (string?)got["type"]));
         });
     }
 }
