@@ -307,8 +307,7 @@ internal sealed class MainWindow : Form
     {
         if (!Uri.TryCreate(uri, UriKind.Absolute, out var u)
             || (u.Scheme != Uri.UriSchemeHttps && u.Scheme != Uri.UriSchemeMailto)) return;
-        try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(u.ToString()) { UseShellExecute = true }); }
-        catch { }
+        Api.Shell(u.ToString());
     }
 
     /// <summary>Files dropped on the window's icon or opened with the app.</summary>

@@ -1003,12 +1003,14 @@ internal sealed class Api
     }
 
     // Opens a file (or URL) with what the system offers.
-    private static void Shell(string target)
+    internal static void Shell(string target)
     {
         try
         {
             // A failure to start the handler is ignored, so the interface gets no error.
-            Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
+            try { Process.Start(new ProcessStartInfo(target) { UseShellExecute = true }); }
+            // Mono's shell execute fails even where the desktop's opener is present: it is run as the shell would run it.
+            catch (System.ComponentModel.Win32Exception) { Process.Start(new ProcessStartInfo("xdg-open", "\"" + target + "\"") { UseShellExecute = false }); }
         }
         catch
         {
