@@ -1,11 +1,16 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
+using System.Text.Json.Nodes;
+using System.Windows.Forms;
+using Microsoft.Web.WebView2.WinForms;
+using SignPDF.Host;
 using SignPDF;
 
 namespace SignPDF.Tests;
 
-// Cloud documents against the stand-in server (stubs/Server), signed in through the browser as
-// AccountTests does; behind the licence gate, so through the Workspace as the cloud.* commands call it.
+// Cloud documents and the assistant against the stand-in server (stubs/Server), signed in through the
+// browser as AccountTests does; behind the licence gate, so through the Workspace as the cloud.* commands
+// call it, and through the Api as HostTests joins it.
 [Collection("Account")]
 public class CloudTests : IDisposable
 {
@@ -196,4 +201,55 @@ public class CloudTests : IDisposable
             LiveLink.Cloud -= on;
         }
     });
+
+    [Fact]
+    public void BehindTheGateTheCloudAndAssistantCommandsRunThroughApi()
+    {
+        SignIn().GetAwaiter().GetResult();
+        var pdf = Pdf();
+        HostTests.OnUiThread((page, output) =>
+        {
+            // As HostTests joins the window, the bridge and the Api, with an access check that passes.
+            var ws = new Workspace(AppSettings.Load());
+            using var form = new MainWindow(ws, Array.Empty<string>());
+            using var view = new WebView2();
+            view.EnsureCoreWebView2Async().GetAwaiter().GetResult();
+            var web = view.CoreWebView2!;
+            new AppOrigin(web, ws);
+            var bridge = new Bridge(web, () => true);
+            var snap = new Snapshot(ws);
+            new Api(bridge, ws, snap, new StatePublisher(bridge, ws, snap), form, new AccessService(), new UpdateService());
+            web.Navigate(AppOrigin.Root);
+            JsonNode Ok(string method, string? p = null, params string[] files)
+            {
+                var r = HostTests.Call(page, output, method, p, files);
+                Assert.True((bool)r["ok"]!, method + ": " + r["error"]);
+                return r["result"]!;
+            }
+            var id = (string)Ok("docs.drop", null, pdf)[0]!;
+            var doc = $"\"docId\":\"{id}\"";
+            HostTests.Wait(output, "\"pageCount\":2");
+            var it = ws.Find(id)!;
+            Ok("stamp.placeManual", $"{{{doc},\"page\":0,\"slot\":0,\"x\":300,\"y\":400}}");
+            Assert.True((bool)Ok("docs.saveToCloud", $"{{{doc}}}"));
+            Assert.Contains(Ok("cloud.list")["files"]!.AsArray(), f => (string?)f!["id"] == it.CloudId && (long)f["size"]! == new FileInfo(pdf).Length);
+
+            // With the live option the moved stamp is saved well before the usual 3 seconds.
+            Ok("cloud.live", "{\"on\":true}");
+            var r = it.Places[0][0].Rect;
+            var moved = DateTime.UtcNow;
+            Ok("stamp.move", $"{{{doc},\"page\":0,\"slot\":0,\"rect\":{{\"x\":{r.X + 20},\"y\":{r.Y},\"w\":{r.Width},\"h\":{r.Height}}},\"angle\":0}}");
+            while (it.CloudVersion < 2 && DateTime.UtcNow - moved < TimeSpan.FromSeconds(10)) { Application.DoEvents(); Thread.Sleep(10); }
+            Assert.True(it.CloudVersion == 2 && DateTime.UtcNow - moved < TimeSpan.FromSeconds(2.5), $"{it.CloudVersion} {DateTime.UtcNow - moved}");
+
+            var turn = Ok("assistant.turn", "{\"messages\":[{\"role\":\"user\",\"content\":\"Where is the stamp?\"}]}");
+            Assert.Contains("Where is the stamp?", turn["content"]![0]!["text"]!.ToString());
+            Assert.True((int)Ok("assistant.usage")["turns"]! >= 1);
+            var words = Ok("assistant.findText", $"{{{doc},\"text\":\"inspection report\"}}");
+            Assert.Equal(new[] { 1, 2 }, words.AsArray().Select(h => (int)h!["page"]!));
+            // The mark cropped from the first page is found there and on the second, right of it.
+            var marks = Ok("assistant.findImage", $"{{{doc},\"page\":0,\"left\":8,\"top\":4,\"width\":20,\"height\":12}}");
+            Assert.Equal(new[] { (1, 18), (2, 82) }, marks.AsArray().Select(h => ((int)h!["page"]!, (int)Math.Round((double)h["left"]!))));
+        });
+    }
 }

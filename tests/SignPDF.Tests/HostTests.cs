@@ -14,7 +14,7 @@ namespace SignPDF.Tests;
 public class HostTests
 {
     /// <summary>Lines the page posts, handed over as the test writes them.</summary>
-    private sealed class Page : TextReader
+    internal sealed class Page : TextReader
     {
         public readonly BlockingCollection<string> Lines = new();
         public override string? ReadLine() => Lines.Take();
@@ -39,7 +39,7 @@ public class HostTests
         return work;
     }
 
-    private static void OnUiThread(Action<Page, StringWriter> body)
+    internal static void OnUiThread(Action<Page, StringWriter> body)
     {
         var (page, output, stdin, stdout) = (new Page(), new StringWriter(), Console.In, Console.Out);
         Console.SetIn(page);
@@ -55,7 +55,7 @@ public class HostTests
     }
 
     /// <summary>Pumps the window until a line it wrote holds <paramref name="text"/>.</summary>
-    private static JsonNode Wait(StringWriter output, string text)
+    internal static JsonNode Wait(StringWriter output, string text)
     {
         var end = DateTime.UtcNow.AddSeconds(90);
         while (DateTime.UtcNow < end)
@@ -69,7 +69,7 @@ public class HostTests
     }
 
     /// <summary>Posts one message, as the page would, and waits for its answer.</summary>
-    private static JsonNode Call(Page page, StringWriter output, string method, string? paramsJson = null, params string[] files)
+    internal static JsonNode Call(Page page, StringWriter output, string method, string? paramsJson = null, params string[] files)
     {
         var id = Guid.NewGuid().ToString("N");
         var msg = new JsonObject { ["id"] = id, ["method"] = method, ["params"] = paramsJson == null ? null : JsonNode.Parse(paramsJson) };
