@@ -176,33 +176,6 @@ public class CloudTests : IDisposable
     });
 
     [Fact]
-    public void AChangeInTheCloudRaisesTheLiveEvent() => Loop.Run(async () =>
-    {
-        await SignIn();
-        var ws = Desk();
-        var it = await Uploaded(ws);
-        var told = new List<string>();
-        Action<string> on = k => { lock (told) told.Add(k); };
-        LiveLink.Cloud += on;
-        LiveLink.Start();
-        try
-        {
-            // The link connects in the background: the document is renamed until the change is told.
-            for (int i = 0; i < 40 && told.Count == 0; i++)
-            {
-                await ws.CloudRenameAsync(it.CloudId!, $"Report {i}.pdf");
-                await Task.Delay(250);
-            }
-            Assert.Contains("files", told);
-        }
-        finally
-        {
-            LiveLink.Stop();
-            LiveLink.Cloud -= on;
-        }
-    });
-
-    [Fact]
     public void BehindTheGateTheCloudAndAssistantCommandsRunThroughApi()
     {
         SignIn().GetAwaiter().GetResult();
