@@ -180,25 +180,9 @@ public class CloudTests : IDisposable
     {
         SignIn().GetAwaiter().GetResult();
         var pdf = Pdf();
-        HostTests.OnUiThread((page, output) =>
+        // As HostTests joins the window, the bridge and the Api, with an access check that passes.
+        HostTests.BehindTheGate((page, output, ws, Ok) =>
         {
-            // As HostTests joins the window, the bridge and the Api, with an access check that passes.
-            var ws = new Workspace(AppSettings.Load());
-            using var form = new MainWindow(ws, Array.Empty<string>());
-            using var view = new WebView2();
-            view.EnsureCoreWebView2Async().GetAwaiter().GetResult();
-            var web = view.CoreWebView2!;
-            new AppOrigin(web, ws);
-            var bridge = new Bridge(web, () => true);
-            var snap = new Snapshot(ws);
-            new Api(bridge, ws, snap, new StatePublisher(bridge, ws, snap), form, new AccessService(), new UpdateService());
-            web.Navigate(AppOrigin.Root);
-            JsonNode Ok(string method, string? p = null, params string[] files)
-            {
-                var r = HostTests.Call(page, output, method, p, files);
-                Assert.True((bool)r["ok"]!, method + ": " + r["error"]);
-                return r["result"]!;
-            }
             var id = (string)Ok("docs.drop", null, pdf)[0]!;
             var doc = $"\"docId\":\"{id}\"";
             HostTests.Wait(output, "\"pageCount\":2");

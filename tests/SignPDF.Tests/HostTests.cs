@@ -69,6 +69,34 @@ public class HostTests
     }
 
     /// <summary>Posts one message, as the page would, and waits for its answer.</summary>
+    internal delegate JsonNode OkCall(string method, string? paramsJson = null, params string[] files);
+
+    /// <summary>
+    /// The window, the bridge and the Api joined as MainWindow joins them, with an access check that passes;
+    /// <c>Ok</c> calls a command and asserts it answered.
+    /// </summary>
+    internal static void BehindTheGate(Action<Page, StringWriter, Workspace, OkCall> body) => OnUiThread((page, output) =>
+    {
+        var ws = new Workspace(AppSettings.Load());
+        using var form = new MainWindow(ws, Array.Empty<string>());
+        using var view = new WebView2();
+        view.EnsureCoreWebView2Async().GetAwaiter().GetResult();
+        var web = view.CoreWebView2!;
+        new AppOrigin(web, ws);
+        var bridge = new Bridge(web, () => true);
+        var snap = new Snapshot(ws);
+        new Api(bridge, ws, snap, new StatePublisher(bridge, ws, snap), form, new AccessService(), new UpdateService());
+        web.Navigate(AppOrigin.Root);
+
+        JsonNode Ok(string method, string? p = null, params string[] files)
+        {
+            var r = Call(page, output, method, p, files);
+            Assert.True((bool)r["ok"]!, method + ": " + r["error"]);
+            return r["result"]!;
+        }
+        body(page, output, ws, Ok);
+    });
+
     internal static JsonNode Call(Page page, StringWriter output, string method, string? paramsJson = null, params string[] files)
     {
         var id = Guid.NewGuid().ToString("N");
@@ -117,26 +145,8 @@ public class HostTests
     {
         var pdf = EngineTests.Pdf(0, EngineTests.Text(72, 700, 14, "Invoice 12.03.2025"), EngineTests.Text(72, 700, 14, "Terms"));
         var other = EngineTests.Pdf(0, EngineTests.Text(72, 700, 14, "Invoice 14.03.2025"));
-        OnUiThread((page, output) =>
+        BehindTheGate((page, output, ws, Ok) =>
         {
-            var ws = new Workspace(AppSettings.Load());
-            using var form = new MainWindow(ws, Array.Empty<string>());
-            using var view = new WebView2();
-            view.EnsureCoreWebView2Async().GetAwaiter().GetResult();
-            var web = view.CoreWebView2!;
-            // As MainWindow joins them, with an access check that passes.
-            new AppOrigin(web, ws);
-            var bridge = new Bridge(web, () => true);
-            var snap = new Snapshot(ws);
-            new Api(bridge, ws, snap, new StatePublisher(bridge, ws, snap), form, new AccessService(), new UpdateService());
-            web.Navigate(AppOrigin.Root);
-
-            JsonNode Ok(string method, string? p = null, params string[] files)
-            {
-                var r = Call(page, output, method, p, files);
-                Assert.True((bool)r["ok"]!, method + ": " + r["error"]);
-                return r["result"]!;
-            }
             var id = (string)Ok("docs.drop", null, pdf)[0]!;
             var doc = $"\"docId\":\"{id}\"";
             // Its pages are read in the background; the state event tells when.
