@@ -238,7 +238,8 @@ static class PdfStamper
         var pw = Math.Max(1, (int)Math.Ceiling(cw * density));
         var ph = Math.Max(1, (int)Math.Ceiling(ch * density));
         var canvas = new Bitmap(pw, ph, PixelFormat.Format32bppArgb);
-        canvas.SetResolution(src.HorizontalResolution, src.VerticalResolution);
+        // A new Bitmap under Mono reads 0 dpi, which SetResolution refuses: the canvas keeps its own then.
+        if (src.HorizontalResolution > 0 && src.VerticalResolution > 0) canvas.SetResolution(src.HorizontalResolution, src.VerticalResolution);
         using (var g = Graphics.FromImage(canvas))
         {
             g.Clear(Color.Transparent);

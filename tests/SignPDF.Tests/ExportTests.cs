@@ -48,7 +48,7 @@ public sealed class ExportTests : IDisposable
             g.DrawString("Alpha", cell, XBrushes.Black, 80, 180);
             g.DrawString("Beta", cell, XBrushes.Black, 230, 180);
             g.DrawString("Gamma", cell, XBrushes.Black, 80, 210);
-            g.DrawString("Delta", cell, XBrushes.Black, 230, 210);
+            g.DrawString("Delta-4", cell, XBrushes.Black, 230, 210);
             using var img = XImage.FromStream(Png(100, 80, g2 => g2.FillEllipse(Brushes.Blue, 10, 10, 80, 60)));
             g.DrawImage(img, 72, 260, 100, 80);
         }
@@ -82,6 +82,11 @@ public sealed class ExportTests : IDisposable
                 // An A4 page at 72 dpi is 595 pixels wide.
                 using (var img = Image.FromFile(file)) Assert.Equal(595, img.Width);
                 return "";
+            case ExportFormat.Ps or ExportFormat.Eps:
+                // Read as printed: Ghostscript's text device gives the glyphs the fonts draw.
+                var gs = new System.Diagnostics.ProcessStartInfo("gs", $"-q -dSAFER -dBATCH -dNOPAUSE -sDEVICE=txtwrite -sOutputFile=- \"{file}\"")
+                    { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = System.Text.Encoding.UTF8 };
+                using (var run = System.Diagnostics.Process.Start(gs)!) return run.StandardOutput.ReadToEnd();
             default:
                 return File.ReadAllText(file);
         }
@@ -104,7 +109,7 @@ public sealed class ExportTests : IDisposable
             var files = (await PdfExporter.ExportAsync(pdf, f, target, 72, null, default, null, null)).ToList();
             var text = ReadBack(f, Assert.Single(files));
             if (f is ExportFormat.Jpg or ExportFormat.Png or ExportFormat.Tiff) continue;
-            foreach (var s in new[] { "Quarterly Report", "Plain words", "red italic words", "Alpha", "Beta", "Gamma", "Delta" })
+            foreach (var s in new[] { "Quarterly Report", "Plain words", "red italic words", "Alpha", "Beta", "Gamma", "Delta-4" })
                 Assert.True(text.Contains(s), $"{f}: {s}");
         }
     }

@@ -277,6 +277,8 @@ public class WorkspaceTests : IDisposable
     public async Task SigningStopsAtTheLicenceAndTheStepsAfterItWriteTheStamps()
     {
         var it = await Open(Pdf("sign.pdf", Page(Report), Page(Report)));
+        // stamp.move turns the first page's stamp, which is then re-drawn upright when written.
+        _ws.MoveStamp(it, 0, 0, it.Places[0][0].Rect, 20, spread: false);
         Assert.Equal(0, await _ws.SignAsync(new[] { it }));
         Assert.False(await _ws.SaveAsAsync(it, Path.Combine(_dir, "as.pdf")));
         Assert.Equal(2, _notices.Count(n => n == "The license couldn't be verified. Connect to the internet and try again."));
@@ -288,7 +290,8 @@ public class WorkspaceTests : IDisposable
             Assert.Equal(2, places.Count);
             PdfStamper.Stamp(it.Path, target, places, it.Existing.Keys.ToList(), null, it.Comments.ToList());
         }
-        var placed = it.Places.ToDictionary(kv => kv.Key, kv => (it.Pages[kv.Key].VisualWidth, kv.Value.Select(p => p.Rect).ToList()));
+        // The upright stamp lands where it was placed; Stamp itself checked the turned one's bounding box.
+        var placed = it.Places.Where(kv => kv.Key > 0).ToDictionary(kv => kv.Key, kv => (it.Pages[kv.Key].VisualWidth, kv.Value.Select(p => p.Rect).ToList()));
         Assert.Empty(StampVerifier.Check(it.Path, target, placed));
         // The signed copy's pages are known as stamped: analysis leaves them, and so does its project.
         var signed = await Open(target);
