@@ -27,8 +27,14 @@ public class AccountTests
             pipe.WaitForConnection();
             return new StreamReader(pipe, Encoding.UTF8).ReadToEnd();
         });
-        // A sign-in that ends before the browser comes back shows its own failure here.
-        if (await Task.WhenAny(link, signIn, Task.Delay(30_000)) != link) await signIn;
+        // A sign-in that ends before the browser comes back shows its own failure here; one still waiting for
+        // the browser is cancelled, so the test fails instead of waiting for ever.
+        if (await Task.WhenAny(link, signIn, Task.Delay(30_000)) != link)
+        {
+            access.CancelBrowser();
+            await signIn;
+            Assert.Fail("The browser never handed the sign-in back.");
+        }
         Assert.True(BrowserSignIn.Deliver(link.Result));
         await signIn;
     }

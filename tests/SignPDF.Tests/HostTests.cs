@@ -25,13 +25,14 @@ public class HostTests
     /// thread that first made one, so the window must live there, as under Application.Run.
     /// </summary>
     private static readonly BlockingCollection<Action> Ui = StartUi();
+    private static SynchronizationContext? _uiContext;
 
     private static BlockingCollection<Action> StartUi()
     {
         var work = new BlockingCollection<Action>();
         var t = new Thread(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            SynchronizationContext.SetSynchronizationContext(_uiContext = new WindowsFormsSynchronizationContext());
             foreach (var a in work.GetConsumingEnumerable()) a();
         }) { IsBackground = true };
         t.SetApartmentState(ApartmentState.STA);
@@ -50,7 +51,18 @@ public class HostTests
             try { body(page, output); done.SetResult(true); }
             catch (Exception e) { done.SetException(e); }
         });
-        try { done.Task.GetAwaiter().GetResult(); }
+        try
+        {
+            if (Task.WaitAny([done.Task], TimeSpan.FromMinutes(5)) < 0)
+            {
+                // A dialog nobody answers holds the thread in its modal loop, never back in Wait's own limit:
+                // it is closed from outside, and the body left to end, so the thread is free for the next test.
+                _uiContext!.Post(_ => { foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) f.Close(); }, null);
+                Task.WaitAny([done.Task], TimeSpan.FromMinutes(2));
+                throw new TimeoutException("The window's thread was held past the test's limit in:\n" + output);
+            }
+            done.Task.GetAwaiter().GetResult();
+        }
         finally { Console.SetIn(stdin); Console.SetOut(stdout); }
     }
 
@@ -108,15 +120,22 @@ public class HostTests
 
     /// <summary>
     /// Answers the next file dialog as a user would: types the path and presses Open or Save (Mono's dialog
-    /// is a form of its own, run modally inside the command).
+    /// is a form of its own, run modally inside the command). A dialog already open, such as the one answered
+    /// before that may not have gone yet, is not the one the next command opens.
     /// </summary>
     private static void AnswerDialog(string path)
     {
         static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x));
+        // Mono's dialog makes thumbnails of the pictures in the folder it shows on a thread that calls the
+        // window's thread while holding a lock, and closing the dialog waits for that lock: a click then hangs
+        // for ever. The dialog opens in its last folder, Mono's own setting, here an empty one.
+        var empty = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "signpdf-dialog-" + Guid.NewGuid().ToString("N"))).FullName;
+        typeof(Form).Assembly.GetType("System.Windows.Forms.MWFConfig")!.GetMethod("SetValue")!.Invoke(null, ["FileDialog", "LastFolder", empty]);
+        var before = Application.OpenForms.Cast<Form>().ToList();
         var t = new System.Windows.Forms.Timer { Interval = 100 };
         t.Tick += (_, _) =>
         {
-            if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal) is not { } d) return;
+            if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Modal && !before.Contains(f)) is not { } d) return;
             t.Dispose();
             All(d).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
             All(d).OfType<Button>().First(b => b.Text is "Open" or "Save").PerformClick();
@@ -127,6 +146,9 @@ public class HostTests
     [Fact]
     public async Task TheWindowAnswersAccessAndKeepsTheGateClosed()
     {
+        // The accounts an earlier test or run left are read first, as the program's start reads them, so
+        // every one of them is signed out.
+        Account.Load();
         await new AccessService().SignOutAllAsync();
         OnUiThread((page, output) =>
         {
