@@ -22,14 +22,15 @@ public class CloudTests : IDisposable
     }
 
     // The workspace's timers hand back to the thread they were set on, the window's in the program: here
-    // a loop on the test's thread stands for it while the steps run.
+    // a loop on the test's thread stands for it while the steps run. What comes back after the steps (a page
+    // still being read, holding the OCR gate) runs on the pool, as the window would still run it, not dropped.
     sealed class Loop : SynchronizationContext
     {
         readonly BlockingCollection<(SendOrPostCallback, object?)> _work = new();
 
         public override void Post(SendOrPostCallback d, object? state)
         {
-            try { _work.Add((d, state)); } catch (InvalidOperationException) { }
+            try { _work.Add((d, state)); } catch (InvalidOperationException) { ThreadPool.QueueUserWorkItem(_ => d(state)); }
         }
 
         public static void Run(Func<Task> steps)

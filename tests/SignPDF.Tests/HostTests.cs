@@ -33,7 +33,13 @@ public class HostTests
         var t = new Thread(() =>
         {
             SynchronizationContext.SetSynchronizationContext(_uiContext = new WindowsFormsSynchronizationContext());
-            foreach (var a in work.GetConsumingEnumerable()) a();
+            // Between tests the thread goes on pumping, as the window's thread does under Application.Run: work a
+            // test left running (a page still being read, holding the OCR gate) ends instead of waiting for ever.
+            while (true)
+            {
+                if (work.TryTake(out var a, 10)) a();
+                else Application.DoEvents();
+            }
         }) { IsBackground = true };
         t.SetApartmentState(ApartmentState.STA);
         t.Start();
