@@ -124,6 +124,10 @@ public class HostTests
         return Wait(output, "\"id\":\"" + id + "\"");
     }
 
+    /// <summary>A folder of this run with nothing in it, where the file dialogs open.</summary>
+    private static readonly string EmptyFolder =
+        Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "signpdf-dialog-" + Guid.NewGuid().ToString("N"))).FullName;
+
     /// <summary>
     /// Answers the next file dialog as a user would: types the path and presses Open or Save (Mono's dialog
     /// is a form of its own, run modally inside the command). A dialog already open, such as the one answered
@@ -135,8 +139,7 @@ public class HostTests
         // Mono's dialog makes thumbnails of the pictures in the folder it shows on a thread that calls the
         // window's thread while holding a lock, and closing the dialog waits for that lock: a click then hangs
         // for ever. The dialog opens in its last folder, Mono's own setting, here an empty one.
-        var empty = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "signpdf-dialog-" + Guid.NewGuid().ToString("N"))).FullName;
-        typeof(Form).Assembly.GetType("System.Windows.Forms.MWFConfig")!.GetMethod("SetValue")!.Invoke(null, ["FileDialog", "LastFolder", empty]);
+        typeof(Form).Assembly.GetType("System.Windows.Forms.MWFConfig")!.GetMethod("SetValue")!.Invoke(null, ["FileDialog", "LastFolder", EmptyFolder]);
         var before = Application.OpenForms.Cast<Form>().ToList();
         var t = new System.Windows.Forms.Timer { Interval = 100 };
         t.Tick += (_, _) =>
