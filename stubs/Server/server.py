@@ -557,6 +557,13 @@ class Handler(BaseHTTPRequestHandler):
         self.end_headers()
         self.wfile.write(data)
 
+    def send_response(self, code, message=None):
+        super().send_response(code, message)
+        # The server closes each connection after its reply (HTTP/1.0); saying so keeps a client from sending its next
+        # request on it. The live channel's upgrade keeps its connection open.
+        if code != 101:
+            self.send_header("Connection", "close")
+
     def read_body(self):
         if self.headers.get("Transfer-Encoding", "").lower() != "chunked":
             return self.rfile.read(int(self.headers.get("Content-Length") or 0))
