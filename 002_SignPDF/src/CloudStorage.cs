@@ -135,10 +135,16 @@ internal static class CloudStorage {
           var buf = new byte[1 << 20]; long got = 0; int k;
           while ((k = await src.ReadAsync(buf, ct)) > 0) { await dst.WriteAsync(buf.AsMemory(0, k), ct); got += k; progress?.Report(file.Size == 0 ? 1 : (double)got / file.Size); }
         }
+        // Bytes that don't match the cloud's recorded size and SHA-256 (a transfer cut short, or
+        // another file) never reach the cache.
+        if (new FileInfo(tmp).Length != file.Size || await Task.Run(() => Sha256(tmp), ct) != file.Sha256)
+          throw new CloudException(L.T("The document couldn't be downloaded from the cloud. Try again."), false);
         // The move overwrites the old cached copy only after the download has finished. Once
         // moved, the temp path no longer exists, so the cleanup in finally only catches leftovers
         // from a failed download.
         System.IO.File.Move(tmp, pdf, overwrite: true);
+        // A copy cached under the document's earlier name goes, so CachedPdf finds only this one.
+        foreach (var stale in Directory.EnumerateFiles(dir, "*.pdf").Where(f => f != pdf).ToList()) try { System.IO.File.Delete(stale); } catch { }
       } finally { try { if (System.IO.File.Exists(tmp)) System.IO.File.Delete(tmp); } catch { } }
     }
     progress?.Report(1);

@@ -85,10 +85,10 @@ internal static class DateFinder {
     }
 
     /// <summary>
-    /// Two-digit years are always read in 2000 to 2099, so "95" becomes 2095, which Make still
-    /// accepts.
+    /// Two-digit years from 90 are read in 1990 to 1999, where Make's range starts, and the rest in
+    /// 2000 to 2089, so "95" becomes 1995.
     /// </summary>
-    private static int Year(string s) { int y = int.Parse(s); return s.Length == 2 ? 2000 + y : y; }
+    private static int Year(string s) { int y = int.Parse(s); return s.Length == 2 ? (y >= 90 ? 1900 : 2000) + y : y; }
     /// <summary>
     /// The whole word must be a month name or the start of one ("sept", "febr"), so "marketing" is no month.
     /// </summary>

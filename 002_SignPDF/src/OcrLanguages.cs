@@ -85,9 +85,11 @@ public static class OcrLanguages
         // The UI culture follows the display language, which can differ from the formatting
         // culture.
         var culture = CultureInfo.CurrentUICulture;
-        // Tries the full name first ("de-CH" keeps Swiss German), then the two-letter code
-        // ("fr-FR" gives "fr"), then "en-US". The final lookup is on a tag in the list, so the
+        // Tries the full name first ("de-CH" keeps Swiss German), then its parent and the parent's
+        // parent ("zh-CN" goes through zh-CHS to zh-Hans, "zh-HK" to zh-Hant), then the two-letter
+        // code ("fr-FR" gives "fr"), then "en-US". The final lookup is on a tag in the list, so the
         // null-forgiving operator holds while "en-US" stays in All.
-        return (Find(culture.Name) ?? Find(culture.TwoLetterISOLanguageName) ?? Find("en-US"))!.Tag;
+        return (Find(culture.Name) ?? Find(culture.Parent.Name) ?? Find(culture.Parent.Parent.Name)
+                ?? Find(culture.TwoLetterISOLanguageName) ?? Find("en-US"))!.Tag;
     }
 }

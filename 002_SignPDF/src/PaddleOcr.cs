@@ -109,7 +109,7 @@ internal static class PaddleOcr
 
     /// <summary>
     ///     Transcribe a bitmap; (text, per-source-char rects in PDF points). <paramref name="k" /> is the
-    ///     render zoom, used to map the model's pixel boxes back to page points.
+    ///     page points per render pixel, used to map the model's pixel boxes back to page points.
     /// </summary>
     public static async Task<(string Text, RectangleF[] Boxes)?> ReadAsync(Bitmap bmp, float k, OcrScript script = OcrScript.Latin, int resize = 1600)
     {

@@ -134,8 +134,8 @@ internal static class PageGroups
             // gets "" and only matches other keys without one.
             string orientation = cut >= 0 ? kind.TypeKey[(cut + 1)..] : "";
             // Only letters are kept, so spacing, punctuation and digit marks do not split two
-            // titles.
-            string letters = new(cut >= 0 ? kind.TypeKey[..cut].Where(char.IsLetter).ToArray() : kind.TypeKey.Where(char.IsLetter).ToArray());
+            // titles. An untitled page has none, whatever its placeholder key spells.
+            string letters = kind.Title.Length == 0 ? "" : new(cut >= 0 ? kind.TypeKey[..cut].Where(char.IsLetter).ToArray() : kind.TypeKey.Where(char.IsLetter).ToArray());
             float[]? finger = fingers != null && i < fingers.Length ? fingers![i] : null;
             PageGroup? group = null;
             // Each page is compared with the first page of each family, not with every member. It

@@ -76,13 +76,16 @@ internal static class PageReader
 
     static Windows.Media.Ocr.OcrEngine? Engine()
     {
-        // The engine is created once. A failed creation is remembered as null too, so it is never
-        // retried.
-        if (_engineTried) return _engine;
-        _engineTried = true;
-        _engine = Windows.Media.Ocr.OcrEngine.TryCreateFromUserProfileLanguages()
-               ?? Windows.Media.Ocr.OcrEngine.TryCreateFromLanguage(new Windows.Globalization.Language("en-US"));
-        return _engine;
+        // The engine is created once, under the lock, so a page read at the same time waits for it.
+        // A failed creation is remembered as null too, so it is never retried.
+        lock (Engines)
+        {
+            if (_engineTried) return _engine;
+            _engineTried = true;
+            _engine = Windows.Media.Ocr.OcrEngine.TryCreateFromUserProfileLanguages()
+                   ?? Windows.Media.Ocr.OcrEngine.TryCreateFromLanguage(new Windows.Globalization.Language("en-US"));
+            return _engine;
+        }
     }
 
     /// <summary>Engines for explicit OCR languages; a language without an installed

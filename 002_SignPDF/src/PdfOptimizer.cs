@@ -145,13 +145,14 @@ internal static class PdfOptimizer
     /// without a usable appearance stream go with the form.</summary>
     private static void FlattenForms(PdfDocument doc)
     {
+        // The names are numbered across the document: pages often share one resources dictionary.
+        var n = 0;
         foreach (var page in doc.Pages.Cast<PdfPage>())
         {
             if (page.Elements.GetArray("/Annots") is not { } annots)
                 continue;
             var content = new StringBuilder();
             var kept = new List<PdfSharp.Pdf.PdfItem>();
-            var n = 0;
             foreach (var item in annots.Elements.ToList())
             {
                 if (Dict(item) is not { } annot || annot.Elements.GetName("/Subtype") != "/Widget")
@@ -194,7 +195,10 @@ internal static class PdfOptimizer
             if (content.Length > 0)
             {
                 // A new stream is appended to the page contents, so flattened widgets paint above
-                // the existing page.
+                // the existing page; the existing contents go inside q/Q, so a matrix they leave
+                // set doesn't move the widgets.
+                page.Contents.PrependContent().CreateStream(Encoding.ASCII.GetBytes("q\n"));
+                content.Insert(0, "Q\n");
                 var stream = page.Contents.AppendContent();
                 var bytes = Encoding.ASCII.GetBytes(content.ToString());
                 if (stream.Stream is not null)
@@ -403,18 +407,20 @@ internal static class PdfOptimizer
     }
 
     /// <summary>Splice out outline entries, bottom-up.</summary>
-    private static void PruneOutlines(PdfDictionary parent, Func<PdfSharp.Pdf.PdfItem, bool> valid)
+    private static void PruneOutlines(PdfDictionary parent, Func<PdfSharp.Pdf.PdfItem, bool> valid, HashSet<PdfDictionary>? seen = null)
     {
         // Cap the walks: /First and /Next are attacker-controlled, and a
         // crafted cycle would spin here forever.
         var kids = new List<PdfDictionary>();
-        // The walk stops after 100000 siblings.
-        for (var k = Dict(parent.Elements["/First"]); k is not null && kids.Count < 100000; k = Dict(k.Elements["/Next"]))
+        // The walk stops after 100000 siblings, and at an entry already walked (a /First or /Next
+        // back to an ancestor or a sibling), so a cycle never recurses.
+        seen ??= [parent];
+        for (var k = Dict(parent.Elements["/First"]); k is not null && kids.Count < 100000 && seen.Add(k); k = Dict(k.Elements["/Next"]))
             kids.Add(k);
         var keep = new List<PdfDictionary>();
         foreach (var k in kids)
         {
-            PruneOutlines(k, valid);
+            PruneOutlines(k, valid, seen);
             var dest = k.Elements["/Dest"]
                 ?? (Dict(k.Elements["/A"]) is { } act && act.Elements.GetName("/S") == "/GoTo" ? act.Elements["/D"] : null);
             // An entry with children stays even when its own destination is gone, so the children
@@ -423,7 +429,11 @@ internal static class PdfOptimizer
                 continue; // point of the entry is gone and it has no children
             keep.Add(k);
         }
-        // Nothing removed: the existing links, /Count included, stay untouched.
+        // An open entry (/Count above 0) counts its kept children and their open descendants; a
+        // closed one (below 0) the same, negated.
+        if (parent.Elements.GetInteger("/Count") is var count and not 0)
+            parent.Elements.SetInteger("/Count", Math.Sign(count) * (keep.Count + keep.Sum(k => Math.Max(0, k.Elements.GetInteger("/Count")))));
+        // Nothing removed: the existing links stay untouched.
         if (keep.Count == kids.Count)
             return;
         for (var i = 0; i < keep.Count; i++)
@@ -1082,8 +1092,8 @@ internal static class PdfOptimizer
     }
 
     /// <summary>Components per pixel of the image's color space: 0 when it is
-    /// implicit or unsupported, the flag telling which. The color space name
-    /// is left unset.</summary>
+    /// implicit or unsupported, the flag telling which. The name is set for a
+    /// calibrated or ICC space, which a recoded image keeps.</summary>
     private static int Components(PdfDictionary.DictionaryElements el, out string? cs, out bool supported)
     {
         cs = null;
@@ -1102,6 +1112,7 @@ internal static class PdfOptimizer
                         return 0;
                 }
             case PdfArray { Elements.Count: >= 2 } arr:
+                cs = (Deref(arr.Elements[0]) as PdfName)?.Value;
                 switch (Deref(arr.Elements[0]) as PdfName)
                 {
                     case { Value: "/CalGray" }:

@@ -365,7 +365,7 @@ internal static partial class PdfRasterizer
         foreach (string sfx in new[] { "PSMT", "MT", "PS", "Std", "Pro", "LT" })
             if (fam.EndsWith(sfx, StringComparison.Ordinal) && fam.Length > sfx.Length + 2)
                 fam = fam[..^sfx.Length];
-        foreach (string kill in new[] { "Bold", "Italic", "Oblique", "Regular", "Semibold", "SemiBold" })
+        foreach (string kill in new[] { "Semibold", "SemiBold", "Bold", "Italic", "Oblique", "Regular" })
             fam = fam.Replace(kill, "");
         // CamelCase subset names: "LiberationSerif" -> "Liberation Serif".
         fam = Regex.Replace(fam, "(?<=[a-z])(?=[A-Z])", " ").Trim();

@@ -211,6 +211,8 @@ static class PdfStamper
         }
         finally
         {
+            // Disposed here too when a step before the save threw, so the PNG files aren't held.
+            foreach (var xi in ximages.Values) xi.Dispose();
             foreach (var p in imgPaths.Values) TryDelete(p);
             foreach (var (b, _) in made.Values) b.Dispose();
             // After a successful move the temp path no longer exists, so this only cleans up after

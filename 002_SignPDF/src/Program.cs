@@ -39,9 +39,6 @@ static class Program
         // Code pages are registered once here, before any workspace or document code runs.
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         ApplicationConfiguration.Initialize();
-        // Rewritten on every start so the registered command follows the current executable path
-        // if the app moves.
-        FileAssociation.Register();
 
         // URLs aren't files — they never seed the workspace.
         var files = args.Where(a => !a.StartsWith("--", StringComparison.Ordinal)
@@ -51,6 +48,9 @@ static class Program
         // language.
         var settings = AppSettings.Load();
         L.Init(settings.Language);
+        // Rewritten on every start so the registered command follows the current executable path
+        // if the app moves.
+        FileAssociation.Register();
         var ws = new Workspace(settings);
         // The workspace is disposed when the main window closes.
         var form = new MainWindow(ws, files);
@@ -184,9 +184,9 @@ static class SingleInstance
             using var c = new NamedPipeClientStream(".", pipeName, PipeDirection.Out);
             c.Connect(timeout);
             using var w = new StreamWriter(c, Encoding.UTF8);
-            // Normalise paths but keep URIs as they are.
+            // Normalise paths but keep URIs and options as they are.
             w.Write(string.Join("\n", args.Select(a =>
-                a.Contains("://", StringComparison.Ordinal) ? a : Path.GetFullPath(a))));
+                a.Contains("://", StringComparison.Ordinal) || a.StartsWith("--", StringComparison.Ordinal) ? a : Path.GetFullPath(a))));
             return true;
         }
         catch { return false; }
@@ -208,6 +208,8 @@ static class SingleInstance
                     // ReadToEnd returns only once the sender disposes its end, so each connection
                     // carries one complete batch.
                     var files = r.ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);
+                    // A window still starting has no handle to post to yet, so the batch waits for it.
+                    while (!form.IsHandleCreated && !form.IsDisposed) Thread.Sleep(50);
                     // After the window closes the thread stops; it is a background thread, so it
                     // never keeps the process alive.
                     if (form.IsDisposed) break;

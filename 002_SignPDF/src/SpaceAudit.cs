@@ -45,8 +45,8 @@ internal static class SpaceAudit
 
     private static (List<Row>, long) Run(string path)
     {
-        // On-disk footprint of each classified object: from its own position in the file to the next object's position
-        // (the positions sorted), so an object's bytes are measured by where the file actually puts them and no
+        // On-disk footprint of each classified object: from its own position in the file to its endobj, or else to the
+        // next object's position (the positions sorted), so an object's bytes are measured by where the file actually puts them and no
         // classification can double count. Classification reads the object graph of the unedited file, so object N
         // is whichever dictionary that graph says it is, wherever its bytes sit.
         // Opened for import, which keeps the numbers the file writes: opened for editing, PDFsharp renumbers the
@@ -83,7 +83,7 @@ internal static class SpaceAudit
             // The sentinel itself has no bytes of its own. Anything past it is left to the
             // overhead line below.
             if (obj == null) continue;
-            long bytes = spans[i + 1].Start - start;
+            long bytes = EndOf(file, start, spans[i + 1].Start) - start;
             // Objects kept inside an object stream have no position of their own: the stream's bytes are shared among
             // them by the length of each one's text in it, and each share goes to that object's category.
             if (obj is PdfObjectStream os && Members(os) is { Count: > 0 } members)
@@ -94,9 +94,9 @@ internal static class SpaceAudit
                         sums[mk] += bytes * length / text;
                 continue;
             }
-            // Each object's bytes run from its own position to the next span's start. Example:
-            // objects at 100 and 400, the end marker at 900, gives 300 bytes for the first and 500
-            // for the second. Objects the classifier did not claim go to "overhead" here, but that
+            // Each object's bytes run from its own position to its endobj, at most to the next span's
+            // start. Example: objects at 100 and 400, the end marker at 900, give at most 300 bytes for
+            // the first and 500 for the second. Objects the classifier did not claim go to "overhead" here, but that
             // sum is replaced further down.
             sums[kind.TryGetValue(obj, out var k) ? k : "overhead"] += bytes;
         }
@@ -109,6 +109,15 @@ internal static class SpaceAudit
         var rowsOut = Categories.Select(c => new Row(c.Key, c.Label, sums[c.Key])).Where(r =>
                      r.Bytes > 0 || r.Key is "images" or "content" or "fonts").ToList();
         return (rowsOut, fileSize);
+    }
+
+    /// <summary>Where the object at <paramref name="start"/> ends: after its first "endobj" before <paramref name="next"/>,
+    /// else at <paramref name="next"/>. What lies between (an earlier revision's xref table and trailer, objects it
+    /// superseded) is overhead.</summary>
+    private static long EndOf(byte[] b, long start, long next)
+    {
+        int at = b.AsSpan((int)start, (int)(next - start)).IndexOf(System.Text.Encoding.ASCII.GetBytes("endobj"));
+        return at < 0 ? next : start + at + 6;
     }
 
     /// <summary>True when the bytes at this file position begin with the object's own number followed by a space.</summary>

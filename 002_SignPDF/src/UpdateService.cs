@@ -193,7 +193,7 @@ internal sealed class UpdateService : IDisposable
         && u.Scheme == Uri.UriSchemeHttps
         && u.Host.Equals(new Uri(CloudConfig.DownloadBase).Host, StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>For example 2.0.0 vs 2.0.0-20260513.0754: the build date (hour:minute) decides which is newer.</summary>
+    /// <summary>For example 2.0.0 vs 2.0.0-20260513.0754: the build's day and time decide which is newer.</summary>
     public static int Compare(string a, string b)
     {
         var (va, da) = Parse(a);

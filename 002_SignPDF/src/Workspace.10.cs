@@ -11,9 +11,9 @@ sealed partial class Workspace : IDisposable
         // Detection runs off the UI thread on a raster rendered at twice the page's visual width.
         var box = await Task.Run(() => StampDetector.Find(bmp, bmp.Width / p.VisualWidth, em.At));
         if (box is null) { Say(L.T("Page {0}: the stamp couldn't be detected. Move the mark onto the stamp or use Manual frame.", page + 1), NoticeKind.Warning); return "star"; }
-        // The await above can let the marks list change, so the page and index are checked again
-        // before writing; a stale index returns "" and records nothing.
-        if (!it.Existing.TryGetValue(page, out marks) || index >= marks.Count) return "";
+        // The await above can let the marks list change, so the mark is looked up again by value
+        // before writing; a mark gone or changed returns "" and records nothing.
+        if (!it.Existing.TryGetValue(page, out marks) || (index = marks.IndexOf(em)) < 0) return "";
         Record(it, L.T("Frame Existing Stamp"));
         // The mark is copied out by value, so the new box only sticks once it is written back into
         // the list. Its point moves to the centre of the new box.
@@ -65,6 +65,7 @@ sealed partial class Workspace : IDisposable
         StartWork(it, L.T("Applying to remaining pages"), targets.Count);
         var done = 0;
         var progressed = 0;
+        var failed = false;
         try
         {
             foreach (var p in targets)
@@ -102,11 +103,12 @@ sealed partial class Workspace : IDisposable
                 if (++done % 5 == 0) Touch(it);
             }
         }
-        catch (Exception ex) { Say(L.T("Error: ") + Friendly(ex), NoticeKind.Error); }
+        catch (Exception ex) { failed = true; Say(L.T("Error: ") + Friendly(ex), NoticeKind.Error); }
         finally { SetBusy(false); EndWork(it); }
         // This runs after the finally as well, so status is refreshed even when the loop stopped
-        // on an error.
+        // on an error; the error notice is then the last word.
         RefreshStatus(it); Touch(it);
+        if (failed) return done;
         var open = OpenIssues(it).Count;
         if (done == 0) Say(L.T("No page matches the filter."), NoticeKind.Warning);
         else Say(L.T("{0} applied on {1}.", SlotName(it, opt.Slot), L.Pages(done)) + (open > 0 ? L.T(" {0} to review.", open) : ""), NoticeKind.Success);

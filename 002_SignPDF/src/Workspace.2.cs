@@ -228,8 +228,8 @@ sealed partial class Workspace : IDisposable
         if (!File.Exists(path) || !path.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)) return null;
         path = Path.GetFullPath(path);
         var item = _items.FirstOrDefault(i => string.Equals(i.Path, path, StringComparison.OrdinalIgnoreCase));
-        // An already loaded document is returned unchanged, whatever its current mode.
-        if (item is not null) return item;
+        // An already loaded document switches to convert mode and keeps the pages it has read.
+        if (item is not null) { item.Tool = "convert"; QueueSave(); Touch(item); return item; }
 
         item = new PdfItem { Path = path, Status = ItemStatus.Analyzing, Tool = "convert" };
         GiveSlots(item, null);

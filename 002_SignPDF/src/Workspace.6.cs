@@ -844,6 +844,8 @@ namespace SignPDF
 				}
 
 				b.Issues.RemoveAll(i => i.Slot == k);
+				foreach (HistoryStep h in b.UndoSteps.Concat(b.RedoSteps))
+					h.State.Issues.RemoveAll(i => i.Slot == k);
 
 				foreach (List<ExistingMark> list in b.Existing.Values)
 					for (int i = 0; i < list.Count; i++)
@@ -856,8 +858,9 @@ namespace SignPDF
 							list[i] = em;
 						}
 
-				// Runs after removal, so only indices above k are left to shift down.
-				RenumberDoc(b, i => i > k ? i - 1 : i);
+				// Runs after removal, so only indices above k are left to shift down; marks of k
+				// in past states are detached as the current ones are.
+				RenumberDoc(b, i => i > k ? i - 1 : i == k ? -1 : i);
 				RefreshStatus(b);
 			}
 

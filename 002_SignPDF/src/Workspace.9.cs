@@ -42,6 +42,7 @@ internal sealed partial class Workspace : IDisposable
             if (it.Zones == null)
                 StartWork(it, L.T("Reading the document's text"), 0);
             await EnsureZonesAsync(it);
+            if (version != it.Version) return;
 
             // Pages that hold any Added placement are kept as they are and are not re-analysed.
             // Only their Added entries survive.

@@ -28,6 +28,7 @@ internal sealed partial class Workspace
         StartWork(it, L.T("Applying to all pages"), todo.Count);
         var applied = 0;
         var step = 0;
+        string? error = null;
 
         var st = it.Slots[k];
         var size = StampsOf(it).SizePts(k);
@@ -74,7 +75,8 @@ internal sealed partial class Workspace
         }
         catch (Exception ex)
         {
-            Say(L.T("Error: ", []) + Friendly(ex), NoticeKind.Error);
+            error = Friendly(ex);
+            Say(L.T("Error: ", []) + error, NoticeKind.Error);
         }
         finally
         {
@@ -84,6 +86,8 @@ internal sealed partial class Workspace
 
         RefreshStatus(it);
         Touch(it);
+        // A run stopped by an error reports it, with the pages stamped before it.
+        if (error is not null) return (applied, error);
         var open = OpenIssues(it).Count;
         Say(L.T("{0} applied on {1}.", SlotName(it, k), L.Pages(applied)) + (open > 0 ? L.T(" {0} to review.", open) : ""), NoticeKind.Success);
         return (applied, null);

@@ -171,6 +171,12 @@ public class CloudTests : IDisposable
         Assert.True(CloudStorage.CacheSize().Bytes >= new FileInfo(it.Path).Length);
         Assert.True(await Desk().CloudCacheClearAsync() > 0);
         Assert.Equal((0L, 0), CloudStorage.CacheSize());
+        // A download that ends early (the stand-in server's stored copy cut short) never reaches the cache.
+        var stored = Directory.GetDirectories(Path.GetTempPath(), "signpdf-cloud-*")
+            .SelectMany(d => Directory.GetFiles(d, id + ".pdf", SearchOption.AllDirectories)).Single();
+        File.WriteAllBytes(stored, File.ReadAllBytes(stored).Take(100).ToArray());
+        Assert.Null(await Desk().OpenFromCloudAsync(id));
+        Assert.Null(CloudStorage.CachedPdf(id));
         Assert.True(await ws1.CloudDeleteAsync(id));
         Assert.DoesNotContain((await ws1.CloudListAsync()).Files, f => f.Id == id);
         Assert.Null(it.CloudId);

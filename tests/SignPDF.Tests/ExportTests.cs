@@ -115,6 +115,22 @@ public sealed class ExportTests : IDisposable
     }
 
     [Fact]
+    public void TheOcrLanguageFollowsTheDisplayLanguage()
+    {
+        var ui = System.Globalization.CultureInfo.CurrentUICulture;
+        try
+        {
+            // zh-CN reaches zh-Hans through zh-CHS; zh-HK is a child of zh-Hant.
+            foreach (var (name, tag) in new[] { ("zh-CN", "zh-Hans"), ("zh-HK", "zh-Hant") })
+            {
+                System.Globalization.CultureInfo.CurrentUICulture = new System.Globalization.CultureInfo(name);
+                Assert.Equal(tag, OcrLanguages.Default());
+            }
+        }
+        finally { System.Globalization.CultureInfo.CurrentUICulture = ui; }
+    }
+
+    [Fact]
     public async Task ScannedPageExportsItsOcrText()
     {
         var pdf = Path.Combine(_dir, "scan.pdf");

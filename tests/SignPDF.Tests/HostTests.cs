@@ -153,6 +153,23 @@ public class HostTests
     }
 
     [Fact]
+    public void FilesSentWhileTheWindowStartsOpenOnceItHasItsHandle()
+    {
+        var pipe = "SignPDF_Test_" + Guid.NewGuid().ToString("N");
+        string[]? got = null;
+        var made = new TaskCompletionSource<Form>();
+        Ui.Add(() => { var f = new Form(); SingleInstance.Listen(pipe, f, files => got = files); made.SetResult(f); });
+        var form = made.Task.Result;
+        Assert.True(SingleInstance.SendToRunning(pipe, ["a.pdf"]));
+        // The batch arrives before the window has its handle, as when a second launch comes while the first starts.
+        Thread.Sleep(500);
+        Ui.Add(() => { _ = form.Handle; });
+        for (var i = 0; i < 100 && got == null; i++) Thread.Sleep(50);
+        Ui.Add(form.Dispose);
+        Assert.Equal(new[] { Path.GetFullPath("a.pdf") }, got);
+    }
+
+    [Fact]
     public async Task TheWindowAnswersAccessAndKeepsTheGateClosed()
     {
         // The accounts an earlier test or run left are read first, as the program's start reads them, so

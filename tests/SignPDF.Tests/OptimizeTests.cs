@@ -203,6 +203,28 @@ public class OptimizeTests
         Assert.Empty(Directory.GetFiles(Path.GetTempPath(), "signpdf_opt_*"));
     }
 
+    [Fact]
+    public void FlatteningDrawsEachPagesOwnFieldWhereItStands()
+    {
+        var f = new Raw("1.4");
+        f.Obj(1, "<< /Type /Catalog /Pages 2 0 R /AcroForm << /Fields [20 0 R 21 0 R] >> >>");
+        f.Obj(2, "<< /Type /Pages /Kids [3 0 R 4 0 R] /Count 2 >>");
+        // The pages share one resources dictionary.
+        f.Obj(3, "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 200] /Resources 5 0 R /Contents 6 0 R /Annots [20 0 R] >>");
+        f.Obj(4, "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 200] /Resources 5 0 R /Contents 6 0 R /Annots [21 0 R] >>");
+        f.Obj(5, "<< /ProcSet [/PDF] >>");
+        f.Obj(6, "<< >>", Encoding.ASCII.GetBytes("0 g"));
+        f.Obj(20, "<< /Type /Annot /Subtype /Widget /FT /Tx /T (a) /Rect [60 30 80 40] /F 4 /P 3 0 R /AP << /N 22 0 R >> >>");
+        f.Obj(21, "<< /Type /Annot /Subtype /Widget /FT /Tx /T (b) /Rect [60 30 80 40] /F 4 /P 4 0 R /AP << /N 23 0 R >> >>");
+        f.Obj(22, "<< /Type /XObject /Subtype /Form /BBox [0 0 20 10] >>", Encoding.ASCII.GetBytes("0 g 0 0 20 10 re f"));
+        f.Obj(23, "<< /Type /XObject /Subtype /Form /BBox [0 0 20 10] >>", Encoding.ASCII.GetBytes("0.6 g 0 0 20 10 re f"));
+        var input = f.Save("fields.pdf");
+        var r = PdfOptimizer.RunAsync(input, PdfOptimizer.TargetFor(input), OptimizeOptions.Standard with { Objects = new DiscardObjects(FlattenForms: true) }).GetAwaiter().GetResult();
+        Assert.Empty(Objects(r.Target, "/Widget"));
+        // The middle of the field, (70, 35): black on the first page, grey on the second.
+        Assert.Equal((0, 153), (Render(r.Target, 0, 200)[165 * 200 + 70] & 0xFF, Render(r.Target, 1, 200)[165 * 200 + 70] & 0xFF));
+    }
+
     private sealed class Reporter(Action<(string Status, int Done, int Total)> on) : IProgress<(string Status, int Done, int Total)>
     {
         public void Report((string Status, int Done, int Total) value) => on(value);

@@ -115,6 +115,12 @@ public class WorkspaceTests : IDisposable
         _ws.RemoveSlot(2);
         Assert.Empty(it.Places);
         Assert.Empty(it.AutoSlots);
+        // A mark of a removed slot comes back from the undo history detached, not on the slot after it.
+        Assert.Equal("star", await _ws.ToggleExistingAsync(it, 0, 0, new PointF(300, 400)));
+        _ws.MoveExisting(it, 0, 1, new RectangleF(310, 400, 0, 0));
+        _ws.RemoveSlot(0);
+        _ws.Undo(it);
+        Assert.All(it.Existing[0], m => Assert.Equal(-1, m.Slot));
     }
 
     [Fact]
@@ -212,6 +218,13 @@ public class WorkspaceTests : IDisposable
         _ws.Undo(it);
         Assert.Equal((2, (string?)null), await _ws.ApplyAllPagesAsync(it, 0));
         Assert.Equal(new[] { 0, 1, 2 }, Pages(it));
+        // A page that can't be read stops the run with its error, and no success is told.
+        _ws.Undo(it);
+        File.Delete(it.Path);
+        PdfRasterizer.Forget(it.Path);
+        _notices.Clear();
+        Assert.NotNull((await _ws.ApplyAllPagesAsync(it, 0)).Error);
+        Assert.DoesNotContain(_notices, n => n.Contains("applied on"));
     }
 
     [Fact]
@@ -325,6 +338,24 @@ public class WorkspaceTests : IDisposable
         for (int i = 0; i < 400 && !_notices.Any(n => n.StartsWith("Position applied")); i++) await Task.Delay(50);
         Assert.Equal(200, it.Places[2][0].Rect.X, 0);
         Assert.Equal(500, it.Places[2][0].Rect.Y, 0);
+    }
+
+    [Fact]
+    public async Task APdfOpenForStampsOpensForConversionInConvertMode()
+    {
+        var it = await Open(Pdf("c.pdf", Page(Report)), auto: false);
+        Assert.Same(it, _ws.OpenForConvert(it.Path));
+        Assert.Equal("convert", it.Tool);
+    }
+
+    [Fact]
+    public void UntitledPagesGroupByTheirOwnLook()
+    {
+        // Three untitled pages: the second 0.06 from the first, within the gap for one title (0.08) but past
+        // the one for no title (0.045); the third 0.01 from the first.
+        var kinds = Enumerable.Repeat(new PageKind("", "#fără text|portrait", null, null), 3).ToList();
+        var groups = PageGroups.Types(kinds, new[] { new[] { 0f }, new[] { 0.06f }, new[] { 0.01f } });
+        Assert.Equal(new[] { new[] { 0, 2 }, new[] { 1 } }, groups.Select(g => g.Pages.ToArray()));
     }
 
     [Fact]

@@ -680,7 +680,8 @@ internal sealed class Api
             var method = CallParams.Str(c, "method");
             var path = CallParams.Str(c, "path");
             // Only paths under /v1/cloud or /v1/notifications, made of letters, digits, '_', '-'
-            // and '/', are forwarded. Anything else is refused before any request.
+            // and '/', with at most one dotted ending (upload.pdf, never ".."), are forwarded.
+            // Anything else is refused before any request.
             if (!CloudPath.IsMatch(path))
             {
                 throw new BridgeException(L.T("Address not allowed."));
@@ -3083,9 +3084,9 @@ internal sealed class Api
 
     /// <summary>
     /// Anchored at both ends. It allows only /v1/cloud or /v1/notifications, optionally followed by
-    /// letters, digits, '_', '-' and '/'.
+    /// letters, digits, '_', '-' and '/', and at most one ending of a dot and a name.
     /// </summary>
-    private static readonly Regex CloudPath = new(@"^/v1/(cloud|notifications)(/[A-Za-z0-9_\-/]*)?$", RegexOptions.Compiled);
+    private static readonly Regex CloudPath = new(@"^/v1/(cloud|notifications)(/[A-Za-z0-9_\-/]*(\.[A-Za-z0-9_\-]+)?)?$", RegexOptions.Compiled);
 
     /// <summary>
     /// Names savePreset refuses. They must match the keys Presets() uses for the built-in options.
