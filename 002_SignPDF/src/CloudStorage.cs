@@ -114,11 +114,13 @@ internal static class CloudStorage {
     var safe = string.Concat(file.Name.Select(ch => Path.GetInvalidFileNameChars().Contains(ch) ? '_' : ch)).Trim();
     if (!safe.EndsWith(".pdf", StringComparison.OrdinalIgnoreCase)) safe += ".pdf";
     var pdf = System.IO.Path.Combine(dir, safe);
-    // The length is compared before hashing, so a cached copy of the wrong size skips reading the
-    // whole file. Only a copy whose size and SHA-256 both match the cloud is reused; anything else
-    // is downloaded again.
-    var have = System.IO.File.Exists(pdf) && new FileInfo(pdf).Length == file.Size &&
-               await Task.Run(() => Sha256(pdf), ct) == file.Sha256;
+    // The length is compared before hashing, so a copy of the wrong size skips reading the whole
+    // file.
+    async Task<bool> Matches(string path) =>
+      new FileInfo(path).Length == file.Size && await Task.Run(() => Sha256(path), ct) == file.Sha256;
+    // Only a cached copy whose size and SHA-256 both match the cloud is reused; anything else is
+    // downloaded again.
+    var have = System.IO.File.Exists(pdf) && await Matches(pdf);
     if (!have) {
       // The download goes to a uniquely named .part file next to the target, so a cut-short
       // transfer never sits at the real name and two downloads of the same document never write
@@ -137,7 +139,7 @@ internal static class CloudStorage {
         }
         // Bytes that don't match the cloud's recorded size and SHA-256 (a transfer cut short, or
         // another file) never reach the cache.
-        if (new FileInfo(tmp).Length != file.Size || await Task.Run(() => Sha256(tmp), ct) != file.Sha256)
+        if (!await Matches(tmp))
           throw new CloudException(L.T("The document couldn't be downloaded from the cloud. Try again."), false);
         // The move overwrites the old cached copy only after the download has finished. Once
         // moved, the temp path no longer exists, so the cleanup in finally only catches leftovers
