@@ -3,7 +3,7 @@ using SignPDF.Scan;
 
 namespace SignPDF;
 
-// The program's way to the scanner part (001_SignPDFScan), which ships beside it with the scanner SDK.
+// The program's way to the scanner part (SignPDFScan), which ships beside it with the scanner SDK.
 internal static class ScanLibrary
 {
     static readonly Lazy<bool> Loaded = new(() =>
