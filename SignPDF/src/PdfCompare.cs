@@ -188,15 +188,15 @@ internal static class PdfCompare
                 float h = Math.Max(1, Math.Max(prev.Box.Height, g.Box.Height));
                 // This is true when the vertical centres differ by more than 0.6 × the taller
                 // glyph, which means the glyph starts a new line.
-                bool sameLine = Math.Abs((prev.Box.Top + prev.Box.Bottom) / 2
-                                         - (g.Box.Top + g.Box.Bottom) / 2) > h * 0.6f;
+                bool newLine = Math.Abs((prev.Box.Top + prev.Box.Bottom) / 2
+                                        - (g.Box.Top + g.Box.Bottom) / 2) > h * 0.6f;
                 bool gap = positioned
                     ? g.Box.Left - prev.Box.Right > h * 1.2f
                     : g.Box.Left - prev.Box.Right > h * 0.25f;
                 // A jump back to the left by more than half a height (a new column or a wrapped
                 // line) also ends the word.
                 gap |= g.Box.Right < prev.Box.Left - h * 0.5f;
-                if (sameLine || gap)
+                if (newLine || gap)
                     Flush();
             }
             sb.Append(g.C);
