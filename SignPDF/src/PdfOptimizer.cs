@@ -1034,9 +1034,9 @@ internal static class PdfOptimizer
             // Scale factor is target ppi over shown ppi. For example, a 2000 × 1000 image shown at
             // 600 ppi with a target of 150 gives 0.25 and becomes 500 × 250. Each side is at least
             // 1 pixel.
-            var target = keepPpi / ppi;
-            var w = Math.Max(1, (int)Math.Round(src.Width * target));
-            var h = Math.Max(1, (int)Math.Round(src.Height * target));
+            var scale = keepPpi / ppi;
+            var w = Math.Max(1, (int)Math.Round(src.Width * scale));
+            var h = Math.Max(1, (int)Math.Round(src.Height * scale));
             var sampling = down switch
             {
                 "subsample" => new SKSamplingOptions(SKFilterMode.Nearest),
