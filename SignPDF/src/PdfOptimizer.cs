@@ -695,7 +695,7 @@ internal static class PdfOptimizer
         IProgress<(string Status, int Done, int Total)>? progress, CancellationToken ct)
     {
         // Page count is checked before any rendering, so a file missing pages fails fast.
-        var geoms = PdfStamper.ReadPages(result).Item1;
+        var geoms = PdfStamper.ReadPages(result).Pages;
         if (geoms.Count != pages)
             throw new InvalidOperationException(L.T("The compressed file doesn't have all the pages. It wasn't saved."));
         try
