@@ -220,17 +220,17 @@ internal static class SpaceAudit
     }
 
     /// <summary>Claim the object(s) an item refers to for a category, following indirect references.</summary>
-    private static void Claim(PdfSharp.Pdf.PdfItem item, string k, ref Dictionary<object, string> _kind, bool force = false)
+    private static void Claim(PdfSharp.Pdf.PdfItem item, string k, ref Dictionary<object, string> kind, bool force = false)
     {
         var t = Deref(item);
         // Without force, the first category to claim an object keeps it.
-        if (t is PdfObject o && o.Reference != null && (force || !_kind.ContainsKey(o))) _kind[o] = k;
+        if (t is PdfObject o && o.Reference != null && (force || !kind.ContainsKey(o))) kind[o] = k;
     }
 
     /// <summary>Claim an object and everything reachable below it (dictionary entries, array members) for a category,
     /// following indirect references up to six levels deep, overriding any other category. It never crosses into a
     /// page and does not follow back-pointers (/P, /A, /Parent, /Prev, /Next, /Dest, /Pg, /Popup).</summary>
-    private static void ClaimTree(PdfSharp.Pdf.PdfItem? item, string k, int depth, ref Dictionary<object, string> _kind)
+    private static void ClaimTree(PdfSharp.Pdf.PdfItem? item, string k, int depth, ref Dictionary<object, string> kind)
     {
         // The depth limit bounds the walk together with the already-claimed check, so cycles
         // through indirect references always stop.
@@ -241,21 +241,21 @@ internal static class SpaceAudit
         {
             // Stopping at an object already in this category also stops the recursion below it. A
             // subtree is only reclaimed when its category differs.
-            if (_kind.TryGetValue(o, out var have) && have == k) return;
+            if (kind.TryGetValue(o, out var have) && have == k) return;
             // Page dictionaries are never claimed here, which keeps a tree from pulling a page and
             // its resources into its own category.
             if (t is PdfDictionary pd && pd.Elements.GetName("/Type") == "/Page") return; // never claim a page's internals wholesale here
-            _kind[o] = k;
+            kind[o] = k;
             // Fall through and recurse into it.
         }
         if (t is PdfDictionary dd)
         {
             foreach (var key in dd.Elements.Keys)
                 if (key is not ("/P" or "/A" or "/Parent" or "/Prev" or "/Next" or "/Dest" or "/Pg" or "/Popup"))
-                    ClaimTree(dd.Elements[key], k, depth + 1, ref _kind);
+                    ClaimTree(dd.Elements[key], k, depth + 1, ref kind);
         }
         else if (t is PdfArray arr)
-            foreach (PdfSharp.Pdf.PdfItem e in arr.Elements) ClaimTree(e, k, depth + 1, ref _kind);
+            foreach (PdfSharp.Pdf.PdfItem e in arr.Elements) ClaimTree(e, k, depth + 1, ref kind);
     }
 
 }
