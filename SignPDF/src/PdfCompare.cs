@@ -410,7 +410,7 @@ internal static class PdfCompare
             core = Myers(a, b, pre, n, m)
                 ?? DiffLinear(n, m); // prea diferit pentru calea exactă: fără similaritate
         foreach (var (op, idx) in core)
-            ops.Add((op, op == '+' ? idx + pre : idx + pre));
+            ops.Add((op, idx + pre));
         for (int i = 0; i < suf; i++)
             ops.Add((' ', a.Length - suf + i));
         return ops;
