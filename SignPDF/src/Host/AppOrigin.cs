@@ -74,7 +74,7 @@ namespace SignPDF.Host
                     e.Response = await ThumbAsync(q["path"] ?? "",
                         int.TryParse(q["w"], out var tw) ? tw : 320)
                         .ConfigureAwait(true);
-                else if (parts is ["stamp", var doc2] && int.TryParse(doc2, out var slot))
+                else if (parts is ["stamp", var slotText] && int.TryParse(slotText, out var slot))
                     e.Response = Stamp(q["doc"], slot, q["date"]);
                 else
                     e.Response = Asset(uri.AbsolutePath);
