@@ -54,10 +54,10 @@ public static class L
     /// <summary>Translates the English text into the current language, with the arguments to be inserted.</summary>
     public static string T(string text, params object[] args)
     {
-        var text2 = _catalog != null && _catalog.TryGetValue(text, out var t) ? t : text;
+        var translated = _catalog != null && _catalog.TryGetValue(text, out var t) ? t : text;
         // Without args, braces in the text are returned as written. With args, literal braces must
         // be doubled.
-        return args.Length == 0 ? text2 : string.Format(Culture, text2, args);
+        return args.Length == 0 ? translated : string.Format(Culture, translated, args);
     }
 
     /// <summary>
