@@ -164,8 +164,8 @@ internal sealed class Snapshot
     public static AccountDto Account()
     {
         // Always reported as available.
-        const bool network = true;
-        return new(network, SignPDF.Account.HasSession, SignPDF.Account.Email, SignPDF.Account.Plan,
+        const bool configured = true;
+        return new(configured, SignPDF.Account.HasSession, SignPDF.Account.Email, SignPDF.Account.Plan,
             Plans.Find(SignPDF.Account.Plan)?.Name,
             SignPDF.Account.ExpiresUtc == default ? null : SignPDF.Account.ExpiresUtc.ToString("yyyy-MM-dd"));
     }
