@@ -123,8 +123,7 @@ internal sealed class MainWindow : Form
             : Height;
 
         // Keeps the left edge inside the work area and never makes the window taller than it was.
-        var b = new Rectangle(Math.Max(wa.Left, Math.Min(Left, wa.Right - w)), Top, w, Math.Min(h, Height));
-        Bounds = b;
+        Bounds = new Rectangle(Math.Max(wa.Left, Math.Min(Left, wa.Right - w)), Top, w, Math.Min(h, Height));
     }
 
     // Tells the interface whether the window is maximized and active, so its title bar can follow.
