@@ -183,7 +183,7 @@ internal sealed class UpdateService : IDisposable
         // The signed message joins every field the update relies on, in a fixed order, so changing
         // any one of them breaks the signature.
         return Base64Url.Verify(
-            "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE/UgSYc1ldIRaEJyXjRUsJ3TaIzW7Im08seI7s5IuQ+G+5Voj1Yg9RUqetSY16M4nSmeW49tcL82DgOpOnpuFXA==",
+            CloudConfig.UpdatePublicKey,
             Encoding.UTF8.GetBytes($"signpdf-update|{i.Version}|{i.Url}|{i.Sha256}|{i.Size}|{i.MinVersion}"),
             i.Sig);
     }
