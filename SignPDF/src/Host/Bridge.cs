@@ -73,7 +73,7 @@ internal sealed class Bridge
     /// navigates to outside websites, and an outside page reaching this channel could
     /// draw a fake access notice over the sign-in box to fish for a password.
     /// </summary>
-    private static bool FromTheApp(string source) => source.StartsWith("https://app.signpdf/", StringComparison.OrdinalIgnoreCase);
+    private static bool FromTheApp(string source) => source.StartsWith(AppOrigin.Root, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
     /// async void because it is an event handler; every exception is caught inside, since one

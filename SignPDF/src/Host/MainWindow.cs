@@ -272,10 +272,10 @@ internal sealed class MainWindow : Form
         // An update may close the app only when the workspace isn't saving.
         _update.CanClose = () => !_ws.Busy;          // no update restart while saving
 
-        var url = L.Language == "en" ? "https://app.signpdf/"
-                  : "https://app.signpdf/?lang=" + L.Language;
+        var url = L.Language == "en" ? AppOrigin.Root
+                  : AppOrigin.Root + "?lang=" + L.Language;
         // When the UI assets are missing, a message is shown and the view stays blank.
-        if (url.StartsWith("https://app.signpdf/", System.StringComparison.Ordinal) && !UiAssets.Available)
+        if (url.StartsWith(AppOrigin.Root, System.StringComparison.Ordinal) && !UiAssets.Available)
         {
             MessageBox.Show(this,
                 L.T("The interface isn't built. Run \"npm run build\" in the ui folder."), "Sign PDF");
@@ -300,7 +300,7 @@ internal sealed class MainWindow : Form
     // ---------- Links out and files from outside ----------
 
     private static bool IsAppUrl(string uri) =>
-        uri.StartsWith("https://app.signpdf/", StringComparison.OrdinalIgnoreCase) || uri.StartsWith("about:", StringComparison.OrdinalIgnoreCase);
+        uri.StartsWith(AppOrigin.Root, StringComparison.OrdinalIgnoreCase) || uri.StartsWith("about:", StringComparison.OrdinalIgnoreCase);
 
     internal static void OpenExternal(string uri)
     {
