@@ -88,7 +88,7 @@ static class FileAssociation
             using var classes = Registry.CurrentUser.CreateSubKey(@"Software\Classes");
 
             // Own protocol — signpdf:// links open in the installed client.
-            using (var protocol = classes.CreateSubKey("signpdf"))
+            using (var protocol = classes.CreateSubKey(CloudConfig.Protocol))
             {
                 protocol.SetValue("", "URL:Sign PDF");
                 // The empty "URL Protocol" value is what marks this key as a link scheme rather
@@ -112,7 +112,7 @@ static class FileAssociation
                 using (var icon = project.CreateSubKey(@"DefaultIcon")) icon.SetValue("", $"\"{exe}\",0");
                 using (var cmd = project.CreateSubKey(@"shell\open\command")) cmd.SetValue("", command);
             }
-            using (var ext = classes.CreateSubKey(".signpdf"))
+            using (var ext = classes.CreateSubKey(ProjectFile.Extension))
             {
                 ext.SetValue("", FileAssociation.ProjectProgId);
                 using var owp = ext.CreateSubKey("OpenWithProgids");
@@ -131,7 +131,7 @@ static class FileAssociation
                 using (var supported = app.CreateSubKey("SupportedTypes"))
                 {
                     supported.SetValue(".pdf", "");
-                    supported.SetValue(".signpdf", "");
+                    supported.SetValue(ProjectFile.Extension, "");
                 }
                 using (var icon = app.CreateSubKey(@"DefaultIcon")) icon.SetValue("", $"\"{exe}\",0");
                 using (var cmd = app.CreateSubKey(@"shell\open\command")) cmd.SetValue("", command);
@@ -147,7 +147,7 @@ static class FileAssociation
                 caps.SetValue("ApplicationIcon", $"\"{exe}\",0");
                 using var fa = caps.CreateSubKey("FileAssociations");
                 fa.SetValue(".pdf", FileAssociation.ProgId);
-                fa.SetValue(".signpdf", FileAssociation.ProjectProgId);
+                fa.SetValue(ProjectFile.Extension, FileAssociation.ProjectProgId);
             }
             using (var ra = Registry.CurrentUser.CreateSubKey(@"Software\RegisteredApplications"))
                 ra.SetValue("Sign PDF", @"Software\Sign PDF\Capabilities");
