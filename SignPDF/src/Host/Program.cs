@@ -695,7 +695,7 @@ internal sealed class Api
                 if (body is { Length: > 2_000_000 } || path.StartsWith("/v1/cloud/upload.", StringComparison.Ordinal))
                 {
                     var fields = c.Params.TryGetProperty("params", out var p)
-                        ? p.EnumerateObject().Select(kv => (kv.Name, (string?)kv.Value.GetString())) : [];
+                        ? p.EnumerateObject().Select(kv => (kv.Name, kv.Value.GetString())) : [];
                     // A PUT may take up to 10 minutes; other methods keep the default timeout.
                     var ceil = method == "PUT" ? TimeSpan.FromMinutes(10) : (TimeSpan?)null;
                     var (r, doc) = await Account.CallMultipartAsync(method, path,
