@@ -871,7 +871,7 @@ internal sealed class Api
         try
         {
             // Reading the page list also tells whether the file opens at all.
-            pages = PdfStamper.ReadPages(path).Item1.Count;
+            pages = PdfStamper.ReadPages(path).Pages.Count;
         }
         catch
         {
@@ -1247,10 +1247,10 @@ internal sealed class Api
             var it = Doc(c);
             var (groups, rest, count) = await _ws.GroupsAsync(it);
             var suggested = Workspace.SuggestedStamps(it);
-            // The 0 is passed as a fixed value. Only the first item of each suggested stamp is
+            // The 0 is passed as a fixed value. Only the page of each suggested stamp is
             // sent.
             return new GroupsDto(groups.Select(ToGroupDto).ToList(), rest.Select(ToGroupDto).ToList(), count, 0,
-                suggested.Select(s => s.Item1).ToList());
+                suggested.Select(s => s.Page).ToList());
         });
         _bridge.On("existing.acceptSuggested", c => _ws.AcceptSuggestedSeals(Doc(c)));
         _bridge.On("docs.stampAllPages", async c =>
@@ -2087,7 +2087,7 @@ internal sealed class Api
             int pages;
             try
             {
-                pages = PdfStamper.ReadPages(path).Item1.Count;
+                pages = PdfStamper.ReadPages(path).Pages.Count;
             }
             catch
             {
@@ -2116,7 +2116,7 @@ internal sealed class Api
                 // Fonts are grouped by name ignoring case. EmbeddedFonts lists only embedded fonts,
                 // so each is embedded, and count is how many instances share the name.
                 fonts = PdfOptimizer.EmbeddedFonts(path)
-                    .GroupBy(f => f.Item1, StringComparer.OrdinalIgnoreCase)
+                    .GroupBy(f => f.Name, StringComparer.OrdinalIgnoreCase)
                     .OrderBy(g => g.Key, StringComparer.OrdinalIgnoreCase)
                     .Select(g => (object)new { name = g.Key, embedded = true, count = g.Count() })
                     .ToList();
