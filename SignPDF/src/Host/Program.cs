@@ -244,7 +244,7 @@ internal sealed class Api
             // without breaking the loop.
             var places = it.Places.TryGetValue(page, out var list) ? list.ToList() : new List<Placement>();
             // Copies of the stamp images, disposed below.
-            var stamps = places.Select(p => (p, bg: lib.Get(p.Slot, p.Date) is { } src ? new Bitmap(src) : null)).ToList();
+            var stamps = places.Select(p => (p, img: lib.Get(p.Slot, p.Date) is { } src ? new Bitmap(src) : null)).ToList();
             try
             {
                 // The page is rendered with 1000 passed as the size. Everything below scales from
@@ -260,7 +260,7 @@ internal sealed class Api
                     g.Clear(Color.White);
                     g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                     g.DrawImage(bmp, 0, 0, bmp.Width, bmp.Height);
-                    foreach (var (p, bg) in stamps)
+                    foreach (var (p, img) in stamps)
                     {
                         var w = p.Rect.Width * k; var h = p.Rect.Height * k;
                         // The centre of the stamp. Rotation happens about it, which is why the
@@ -271,9 +271,9 @@ internal sealed class Api
                         g.RotateTransform(p.Angle);
                         // Pending stamps, and stamps whose image is missing, show as a dashed
                         // outline instead of the image.
-                        if (bg is not null && !p.Pending)
+                        if (img is not null && !p.Pending)
                         {
-                            g.DrawImage(bg, -w / 2, -h / 2, w, h);
+                            g.DrawImage(img, -w / 2, -h / 2, w, h);
                         }
                         else
                         {
@@ -300,9 +300,9 @@ internal sealed class Api
             finally
             {
                 // Runs on success and on failure, so the copied stamp images are always released.
-                foreach (var (_, bg) in stamps)
+                foreach (var (_, img) in stamps)
                 {
-                    bg?.Dispose();
+                    img?.Dispose();
                 }
             }
         });
