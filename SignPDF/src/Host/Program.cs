@@ -325,10 +325,10 @@ internal sealed class Api
             var img = CallParams.StrOr(c, "image");
             // A null or empty "image" means the region given by page, left, top, width and height
             // is used. Those are percentages of the visible page.
-            var pagePng = img != null && img.Length > 0
+            var imageFile = img != null && img.Length > 0
                 ? SaveSearchImage(Convert.FromBase64String(img))
                 : await CropPageAsync(it, Page(c, it), CallParams.Float(c, "left"), CallParams.Float(c, "top"), CallParams.Float(c, "width"), CallParams.Float(c, "height"));
-            var hits = await _ws.FindImageAsync(it, pagePng, Workspace.SearchPages(it, CallParams.StrOr(c, "pages")));
+            var hits = await _ws.FindImageAsync(it, imageFile, Workspace.SearchPages(it, CallParams.StrOr(c, "pages")));
             return hits.Select(h =>
             {
                 var geom = it.Pages[h.Page];
