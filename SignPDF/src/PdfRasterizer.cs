@@ -65,11 +65,11 @@ internal static partial class PdfRasterizer
                 // flips, so the corners are re-ordered with Min/Max rather than trusted.
                 RectangleF View(double left, double bottom, double right, double top)
                 {
-                    Native.FPDF_PageToDevice(page, 0, 0, sw, sh, 0, left, top, out int bx, out int cx);
+                    Native.FPDF_PageToDevice(page, 0, 0, sw, sh, 0, left, top, out int bx, out int by);
                     Native.FPDF_PageToDevice(page, 0, 0, sw, sh, 0, right, bottom, out int ex, out int ey);
                     return RectangleF.FromLTRB(
-                        Math.Min(bx, ex) / 8.0f, Math.Min(cx, ey) / 8.0f,
-                        Math.Max(bx, ex) / 8.0f, Math.Max(cx, ey) / 8.0f);
+                        Math.Min(bx, ex) / 8.0f, Math.Min(by, ey) / 8.0f,
+                        Math.Max(bx, ex) / 8.0f, Math.Max(by, ey) / 8.0f);
                 }
 
                 // Sorts one page object into Images, Drawings, HLines, VLines or Fills. Recurses
@@ -261,8 +261,8 @@ internal static partial class PdfRasterizer
                         char ch = cu <= 0xFFFF && cu != 0 && (cu >= 32 || cu == '\n' || cu == '\r')
                             ? (char)cu : ' ';
                         RectangleF box = RectangleF.Empty;
-                        if (Native.FPDFText_GetCharBox(tp, i, out double bl, out double bb, out double br, out double bt) != 0)
-                            box = View(bl, br, bb, bt);
+                        if (Native.FPDFText_GetCharBox(tp, i, out double bl, out double br, out double bb, out double bt) != 0)
+                            box = View(bl, bb, br, bt);
                         float size = (float)NativeLayout.FPDFText_GetFontSize(tp, i);
                         if (NativeLayout.FPDFText_GetLooseCharBox(tp, i, out FsRectF loose) != 0)
                         {
