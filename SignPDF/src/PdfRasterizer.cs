@@ -98,14 +98,14 @@ internal static partial class PdfRasterizer
                         FsMatrix? fc = fo;
                         // When the form reports no bounds, containment is not tested and the
                         // children are always walked with the chained matrix.
-                        if (Native.FPDFPageObj_GetBounds(obj, out float hs, out float ht, out float hu, out float hv) != 0)
+                        if (Native.FPDFPageObj_GetBounds(obj, out float formL, out float formB, out float formR, out float formT) != 0)
                         {
                             if (outer.HasValue)
                             {
                                 var o = outer.Value;
-                                var pts = new[] { Tx(o, hs, ht), Tx(o, hu, ht), Tx(o, hs, hv), Tx(o, hu, hv) };
-                                hs = pts.Min(p => p.X); hu = pts.Max(p => p.X);
-                                ht = pts.Min(p => p.Y); hv = pts.Max(p => p.Y);
+                                var pts = new[] { Tx(o, formL, formB), Tx(o, formR, formB), Tx(o, formL, formT), Tx(o, formR, formT) };
+                                formL = pts.Min(p => p.X); formR = pts.Max(p => p.X);
+                                formB = pts.Min(p => p.Y); formT = pts.Max(p => p.Y);
                             }
                             bool contained = true;
                             // A child counts as contained with up to 3 points of slack on each
@@ -115,8 +115,8 @@ internal static partial class PdfRasterizer
                             {
                                 IntPtr kidc = NativeLayout.FPDFFormObj_GetObject(obj, (uint)i);
                                 if (kidc == IntPtr.Zero || Native.FPDFPageObj_GetType(kidc) == TypeText) continue;
-                                if (Native.FPDFPageObj_GetBounds(kidc, out float ks, out float kt, out float ku, out float kv) != 0)
-                                    contained = ks >= hs - 3 && ku <= hu + 3 && kt >= ht - 3 && kv <= hv + 3;
+                                if (Native.FPDFPageObj_GetBounds(kidc, out float kidL, out float kidB, out float kidR, out float kidT) != 0)
+                                    contained = kidL >= formL - 3 && kidR <= formR + 3 && kidB >= formB - 3 && kidT <= formT + 3;
                             }
                             if (contained) fc = null;
                         }
