@@ -578,13 +578,13 @@ internal static partial class PdfRasterizer
                     int type = Native.FPDFPageObj_GetType(o);
                     if (type == TypeText) continue;
                     if (Native.FPDFPageObj_GetBounds(o, out float l, out float b, out float r, out float t) == 0) continue;
-                    float fl = float.MaxValue, fb = float.MaxValue, fr = float.MinValue, fa = float.MinValue;
+                    float fl = float.MaxValue, ft = float.MaxValue, fr = float.MinValue, fb = float.MinValue;
                     foreach ((float x, float y) in new[] { (l, b), (r, b), (l, t), (r, t) })
                     {
                         Native.FPDF_PageToDevice(page, 0, 0, sw, sh, 0, x, y, out int dx, out int dy);
-                        fl = Math.Min(fl, dx); fb = Math.Min(fb, dy); fr = Math.Max(fr, dx); fa = Math.Max(fa, dy);
+                        fl = Math.Min(fl, dx); ft = Math.Min(ft, dy); fr = Math.Max(fr, dx); fb = Math.Max(fb, dy);
                     }
-                    list.Add((type, new RectangleF(fl / 10f, fb / 10f, (fr - fl) / 10f, (fa - fb) / 10f)));
+                    list.Add((type, new RectangleF(fl / 10f, ft / 10f, (fr - fl) / 10f, (fb - ft) / 10f)));
                 }
                 return list;
             }
