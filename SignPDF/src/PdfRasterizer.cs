@@ -345,12 +345,12 @@ internal static partial class PdfRasterizer
     /// booleans the engine actually matches on.</summary>
     internal static (string Family, bool Bold, bool Italic) CleanFont(string raw, int flags)
     {
-        string old = raw;
-        int plus = old.IndexOf('+');
+        string name = raw;
+        int plus = name.IndexOf('+');
         // A prefix is stripped only when '+' sits at index 1 to 7, which covers six-letter subset
         // tags. A '+' later in a name is left alone.
-        if (plus > 0 && plus <= 7) old = old.Substring(plus + 1);
-        string lower = old.ToLowerInvariant();
+        if (plus > 0 && plus <= 7) name = name.Substring(plus + 1);
+        string lower = name.ToLowerInvariant();
         // Bold and italic come from style words in the name or from the
         // ForceBold / Italic font flags.
         bool bold = lower.Contains("bold") || lower.Contains("black") ||
@@ -360,7 +360,7 @@ internal static partial class PdfRasterizer
                       (flags & 0x40) != 0;
 
         // Only the part before the first '-' or ',' is kept, so "Arial-BoldMT" gives "Arial".
-        string fam = old.Split('-', ',')[0];
+        string fam = name.Split('-', ',')[0];
         // Vendor/tag suffixes such as PSMT and MT are stripped.
         foreach (string sfx in new[] { "PSMT", "MT", "PS", "Std", "Pro", "LT" })
             if (fam.EndsWith(sfx, StringComparison.Ordinal) && fam.Length > sfx.Length + 2)
