@@ -62,23 +62,23 @@ internal static partial class PdfRasterizer
         private const string Dll = "pdfium";
 
         /// <summary>Font size in points.</summary>
-        [DllImport("pdfium", EntryPoint = "FPDFText_GetFontSize")]
+        [DllImport(Dll, EntryPoint = "FPDFText_GetFontSize")]
         public static extern double FPDFText_GetFontSize(nint textPage, int index);
-        [DllImport("pdfium", EntryPoint = "FPDFText_GetFontInfo")]
+        [DllImport(Dll, EntryPoint = "FPDFText_GetFontInfo")]
         public static extern uint FPDFText_GetFontInfo(nint textPage, int index, byte[] buffer, uint buflen, out int flags);
-        [DllImport("pdfium", EntryPoint = "FPDFText_GetFontWeight")]
+        [DllImport(Dll, EntryPoint = "FPDFText_GetFontWeight")]
         public static extern int FPDFText_GetFontWeight(nint textPage, int index);
-        [DllImport("pdfium", EntryPoint = "FPDFText_GetFillColor")]
+        [DllImport(Dll, EntryPoint = "FPDFText_GetFillColor")]
         public static extern int FPDFText_GetFillColor(nint textPage, int index, out uint r, out uint g, out uint b, out uint a);
         /// <summary>Loose glyph box in PDF points.</summary>
         [DllImport(Dll, EntryPoint = "FPDFText_GetLooseCharBox")]
         public static extern int FPDFText_GetLooseCharBox(nint textPage, int index, out FsRectF rect);
-        [DllImport("pdfium", EntryPoint = "FPDFPageObj_GetFillColor")]
+        [DllImport(Dll, EntryPoint = "FPDFPageObj_GetFillColor")]
         public static extern int FPDFPageObj_GetFillColor(nint obj, out uint r, out uint g, out uint b, out uint a);
 
         /// <summary>Stroke/fill mode: fillMode 0 (none) 1 (alternate) 2 (winding);
         /// stroke nonzero when the path is stroked at all.</summary>
-        [DllImport("pdfium", EntryPoint = "FPDFPath_GetDrawMode")]
+        [DllImport(Dll, EntryPoint = "FPDFPath_GetDrawMode")]
         public static extern int FPDFPath_GetDrawMode(nint path, out int fillMode, out int stroke);
 
         // --- Form XObjects / matrices ---
@@ -86,11 +86,11 @@ internal static partial class PdfRasterizer
         public static extern int FPDFFormObj_CountObjects(nint form);
         [DllImport(Dll, EntryPoint = "FPDFFormObj_GetObject")]
         public static extern nint FPDFFormObj_GetObject(nint form, uint index);
-        [DllImport("pdfium", EntryPoint = "FPDFPageObj_GetMatrix")]
+        [DllImport(Dll, EntryPoint = "FPDFPageObj_GetMatrix")]
         public static extern int FPDFPageObj_GetMatrix(nint obj, out FsMatrix matrix);
 
         /// <summary>Segments in a path object.</summary>
-        [DllImport("pdfium", EntryPoint = "FPDFPath_CountSegments")]
+        [DllImport(Dll, EntryPoint = "FPDFPath_CountSegments")]
         public static extern int FPDFPath_CountSegments(nint path);
 
         // --- Clip paths ---
