@@ -272,11 +272,11 @@ static class PdfStamper
     static void FixCompression(PdfDocument doc, HashSet<PdfObject> before, Action<double>? done = null)
     {
         var objects = doc.Internals.GetAllObjects();
-        var done2 = 0;
+        var processed = 0;
         foreach (var obj in objects)
         {
             // Progress is reported every 200 objects.
-            if (++done2 % 200 == 0) done?.Invoke((double)done2 / objects.Length);
+            if (++processed % 200 == 0) done?.Invoke((double)processed / objects.Length);
             if (obj is not PdfDictionary dict) continue;
             var stream = dict.Stream;
             if (stream == null) continue;
@@ -441,7 +441,7 @@ static class PdfStamper
             if (content.Stream != null) content.Stream.Value = bytes; else content.CreateStream(bytes);
         }
         var (box, _, rot) = Boxes(page);
-        var ci3 = System.Globalization.CultureInfo.InvariantCulture;
+        var inv = System.Globalization.CultureInfo.InvariantCulture;
         // The leading Q closes the q prepended before the page's own content.
         var append = new System.Text.StringBuilder("Q\n");
         foreach (var (r, image, angle) in stamps)
@@ -449,7 +449,7 @@ static class PdfStamper
             var name = page.Resources.AddImage(image);
             var m = PlacementMatrix(box, rot, r, angle);
             // The invariant culture keeps decimal points as '.', whatever the user's locale.
-            append.Append("q ").Append(string.Join(" ", m.Select(v => v.ToString("0.#####", ci3))))
+            append.Append("q ").Append(string.Join(" ", m.Select(v => v.ToString("0.#####", inv))))
                   .Append(" cm ").Append(name).Append(" Do Q\n");
         }
         // The page's own content is wrapped in q/Q, so a graphics state it leaves open (e.g. a clip)
