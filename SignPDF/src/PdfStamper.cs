@@ -465,7 +465,7 @@ static class PdfStamper
         var cropBox = page.Elements.ContainsKey("/CropBox") ? page.Elements.GetRectangle("/CropBox") : mediaBox;
         // A degenerate CropBox of 1 pt or less falls back to MediaBox.
         if (cropBox.Width <= 1 || cropBox.Height <= 1) cropBox = mediaBox;
-        // Negative /Rotate values are normalised, for example -90 becomes 270. Line 401 then
+        // Negative /Rotate values are normalised, for example -90 becomes 270. The division by 90 then
         // floors non-multiples of 90, for example 100 becomes 90.
         var rot = ((page.Elements.GetInteger("/Rotate") % 360) + 360) % 360;
         rot = (rot / 90) * 90;
