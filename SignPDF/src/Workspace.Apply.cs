@@ -32,7 +32,7 @@ internal sealed partial class Workspace
 
         var st = it.Slots[k];
         var size = StampsOf(it).SizePts(k);
-        var min = Math.Clamp(st.MinScalePercent, 25, MaxHistory) / 100f;
+        var min = Math.Clamp(st.MinScalePercent, 25, 100) / 100f;
 
         try
         {
@@ -170,7 +170,7 @@ internal sealed partial class Workspace
             var zones = it.Zones?.GetValueOrDefault(pi);
             var st = it.Slots[k];
             var pos = st.Position;
-            var min = Math.Clamp(st.MinScalePercent, 25, MaxHistory) / 100f;
+            var min = Math.Clamp(st.MinScalePercent, 25, 100) / 100f;
             var placed = await Task.Run(() => SpaceFinder.Find(bmp, pageSize, size, pos, min, avoid, zones));
             placed.Slot = k;
             made.Add(placed);
