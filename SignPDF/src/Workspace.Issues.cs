@@ -225,7 +225,7 @@ internal sealed partial class Workspace : IDisposable
             // distinct entries.
             hist.Remove(date);
             hist.Insert(0, date);
-            if (hist.Count > 3) hist.RemoveRange(3, hist.Count - 3);
+            if (hist.Count > MaxLastDates) hist.RemoveRange(MaxLastDates, hist.Count - MaxLastDates);
             QueueSave();
         }
         // On one page the change hits only the given copy; on all pages every copy changes.
