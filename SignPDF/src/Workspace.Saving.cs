@@ -30,7 +30,7 @@ internal sealed partial class Workspace : IDisposable
             p.Risk, p.Moved))).ToList();
         var issues = it.Issues.Select(i => new ProjectIssue(i.Page, i.Slot, i.Kind,
             i.Dates.Select(d => new ProjectDate(d.Date, d.Raw, d.Box.X, d.Box.Y, d.Box.Width, d.Box.Height, d.Index)).ToList(), i.Resolved)).ToList();
-        var data = new ProjectData(1, Path.GetFileName(it.Path),
+        var data = new ProjectData(ProjectFile.Version, Path.GetFileName(it.Path),
             // A file that comes from the cache is another project copy of the PDF: the
             // real origin is where the original document is.
             InCache(it.Path) ? it.OriginalPath ?? "" : it.Path, it.OutputPath,
