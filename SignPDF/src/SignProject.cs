@@ -38,7 +38,7 @@ internal static class ProjectFile
         IEnumerable<(ProjectSlot Meta, StampSlot Slot)> slots)
     {
         var tmp = target + ".tmp";
-        var tmpStamp = Path.Combine(Path.GetTempPath(), $"signpdf_{Guid.NewGuid():N}{".spstamp"}");
+        var tmpStamp = Path.Combine(Path.GetTempPath(), $"signpdf_{Guid.NewGuid():N}{StampFile.Extension}");
         try
         {
             using (var fs = File.Create(tmp))
@@ -117,7 +117,7 @@ internal static class ProjectFile
     {
         var se = zip.GetEntry(entry)
             ?? throw new InvalidDataException(L.T("The project is damaged."));
-        var tmp = Path.Combine(Path.GetTempPath(), $"signpdf_{Guid.NewGuid():N}{".spstamp"}");
+        var tmp = Path.Combine(Path.GetTempPath(), $"signpdf_{Guid.NewGuid():N}{StampFile.Extension}");
         try
         {
             // StampFile.Load reads from a path, so the entry is copied to a uniquely named temp
