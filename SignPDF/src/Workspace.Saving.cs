@@ -108,7 +108,7 @@ internal sealed partial class Workspace : IDisposable
         var slotsChanged = false;
         foreach (var ps in project.Slots)
         {
-            var (_, des, inner, file) = ProjectFile.LoadStamp(zip, ps.File);
+            var (_, des, inner, settings) = ProjectFile.LoadStamp(zip, ps.File);
             var match = FindSlot(it.Slots, ps.Name, des, inner);
             if (match >= 0)
             {
@@ -117,7 +117,7 @@ internal sealed partial class Workspace : IDisposable
                 // device's copy of the same stamp.
                 var cur = it.Slots[match];
                 var olds = new[] { cur.Design.SignaturePath, cur.Design.SignatureSourcePath, cur.Rule.LogoPath };
-                StampFile.Apply(cur, file);
+                StampFile.Apply(cur, settings);
                 cur.Design.SignaturePath = des.SignaturePath;
                 cur.Design.SignatureSourcePath = des.SignatureSourcePath;
                 foreach (var old in olds)
@@ -130,7 +130,7 @@ internal sealed partial class Workspace : IDisposable
             {
                 var sl = new StampSlot { Name = UniqueSlotName(ps.Name), Design = des, InnerText = inner,
                                          Date = ps.Date, DateTouched = true, Enabled = false };
-                StampFile.Apply(sl, file);
+                StampFile.Apply(sl, settings);
                 AddToAll(sl);
                 // AddToAll reaches the document's own list once it is on the desk (a pull); a
                 // project still opening gets its copy here.
@@ -144,7 +144,7 @@ internal sealed partial class Workspace : IDisposable
         it.Stamps.Rebuild();
         // Its marks belong to the document; they're dropped if the stamp is gone.
         var places = new Dictionary<int, List<Placement>>();
-        var manual = new Dictionary<int, List<ExistingMark>>();
+        var existing = new Dictionary<int, List<ExistingMark>>();
         foreach (var p in project.Places.Where(p => map.ContainsKey(p.Slot)))
         {
             if (!places.TryGetValue(p.Page, out var list)) places[p.Page] = list = new();
@@ -158,7 +158,7 @@ internal sealed partial class Workspace : IDisposable
         {
             var slot = m.Slot < 0 ? -1 : map.GetValueOrDefault(m.Slot, -1);
             if (m.Slot >= 0 && slot < 0) slot = -1;
-            if (!manual.TryGetValue(m.Page, out var mark)) manual[m.Page] = mark = new();
+            if (!existing.TryGetValue(m.Page, out var mark)) existing[m.Page] = mark = new();
             mark.Add(new ExistingMark(slot, m.W > 0 ? new RectangleF(m.X, m.Y, m.W, m.H) : RectangleF.Empty,
                                        new PointF(m.AtX, m.AtY)));
         }
@@ -170,7 +170,7 @@ internal sealed partial class Workspace : IDisposable
         // Comments: the project's are merged with the document's.
         if (project.Comments != null)
             it.Comments = MergeComments(it.Comments, project.Comments);
-        return (new DocSnapshot(places, project.Manual.Distinct().Order().ToArray(), issues, manual), added, slotsChanged);
+        return (new DocSnapshot(places, project.Manual.Distinct().Order().ToArray(), issues, existing), added, slotsChanged);
     }
 
     /// <summary>Reads the pages of a document opened from a project.</summary>
