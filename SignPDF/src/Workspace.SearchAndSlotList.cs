@@ -299,7 +299,7 @@ namespace SignPDF
 		// The words of one page, from whatever has already looked at it. The
 		// second half says whether they came from OCR.
 
-		public async Task<(string Text, bool Reads)> PageTextAsync(PdfItem it, int page)
+		public async Task<(string Text, bool FromOcr)> PageTextAsync(PdfItem it, int page)
 		{
 			PageFacts f = await FactsAsync(it, page);
 
@@ -329,7 +329,7 @@ namespace SignPDF
 				for (int i = 0; i < count; i++)
 				{
 					int pi = br.ReadInt32();
-					bool reads = br.ReadBoolean();
+					bool fromOcr = br.ReadBoolean();
 					string text = br.ReadString();
 
 					int nb = br.ReadInt32();
@@ -354,7 +354,7 @@ namespace SignPDF
 						Text = text,
 						Plain = plain,
 						Boxes = boxes,
-						FromOcr = reads,
+						FromOcr = fromOcr,
 						Dates = DateFinder.Find(text, plain, boxes),
 					};
 				}
