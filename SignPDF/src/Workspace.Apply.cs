@@ -76,7 +76,7 @@ internal sealed partial class Workspace
         catch (Exception ex)
         {
             error = Friendly(ex);
-            Say(L.T("Error: ", []) + error, NoticeKind.Error);
+            Say(L.T("Error: ") + error, NoticeKind.Error);
         }
         finally
         {
