@@ -340,7 +340,7 @@ sealed partial class Workspace : IDisposable
         };
     }
 
-    async Task<System.Nullable<RectangleF>> LogoOnPageAsync(PdfItem it, int pi, string logoPath)
+    async Task<RectangleF?> LogoOnPageAsync(PdfItem it, int pi, string logoPath)
     {
         // Misses are cached as null too, so a page without the logo is not searched again.
         if (it.LogoHits.TryGetValue((pi, logoPath), out var hit)) return hit;
