@@ -25,7 +25,7 @@ internal sealed partial class Workspace : IDisposable
 {
     const int MaxHistory = 100;
     const int MaxLastDates = 3;
-    int _customApply; // number of Apply calls that opened the date dialog
+    int _customApply; // number of SaveCustomPositionAsync runs started; a newer run stops an older one
     static int _indexCleaned;
     readonly AppSettings _s;
 
