@@ -29,7 +29,7 @@ internal sealed partial class Workspace : IDisposable
     static int _indexCleaned;
     readonly AppSettings _s;
 
-    public Task<(List<CloudFileInfo> Files, CloudUsage Usage, JsonNode Stats, JsonNode? Activity)> CloudListAsync() => CloudStorage.ListAsync();
+    public Task<(List<CloudFileInfo> Files, CloudUsage Usage, JsonNode? Team, JsonNode? Shared)> CloudListAsync() => CloudStorage.ListAsync();
 
     /// <summary>Uploads the document — if the analysis isn't done yet, adoption (and saving the
     /// configuration) waits until it's done, so the upload only has to contain the chosen stamps.</summary>

@@ -604,12 +604,12 @@ internal sealed class Api
             {
                 // The open-documents map is built before the await. The list shows what was open
                 // when the call started.
-                var (files, usage, org, sharedBys) = await _ws.CloudListAsync();
+                var (files, usage, team, shared) = await _ws.CloudListAsync();
                 return new CloudListDto(
                     files.Select(f => new CloudFileDto(f.Id, f.Name, f.Size, f.UpdatedAt,
                         open.GetValueOrDefault(f.Id), f.ProjectId)).ToList(),
-                    usage.Used, usage.Limit, null, org,
-                    sharedBys, open,
+                    usage.Used, usage.Limit, null, team,
+                    shared, open,
                     CloudStorage.CachedIds());
             }
             catch (Exception ex) when (ex is CloudException or AccountException)
