@@ -174,7 +174,7 @@ sealed partial class Workspace : IDisposable
         var projects = new List<PdfItem>();
         foreach (var raw in paths)
         {
-            if (File.Exists(raw) && raw.EndsWith(".signpdf", StringComparison.OrdinalIgnoreCase))
+            if (File.Exists(raw) && raw.EndsWith(ProjectFile.Extension, StringComparison.OrdinalIgnoreCase))
             {
                 var proj = OpenProject(raw, null);
                 if (proj is not null) projects.Add(proj);

@@ -22,7 +22,7 @@ internal sealed partial class Workspace : IDisposable
         var kept = it.Places.Values.SelectMany(l => l).Select(p => p.Slot)
             .Concat(it.AutoSlots).Concat(it.Existing.Values.SelectMany(l => l).Select(m => m.Slot))
             .Where(k => k >= 0 && k < it.Slots.Count).Distinct().OrderBy(k => k).ToList();
-        var slots = kept.Select(k => (new ProjectSlot(k, SlotName(it, k), it.Slots[k].Date, $"stampile/{k}.spstamp"),
+        var slots = kept.Select(k => (new ProjectSlot(k, SlotName(it, k), it.Slots[k].Date, $"stampile/{k}{StampFile.Extension}"),
                                       it.Slots[k])).ToList();
         var places = it.Places.SelectMany(kv => kv.Value.Select(p => new ProjectPlace(kv.Key,
             p.Slot, p.Copy, p.Rect.X, p.Rect.Y, p.Rect.Width, p.Rect.Height, p.Scale, p.Angle,

@@ -143,7 +143,7 @@ internal sealed partial class Workspace : IDisposable
         // A new save while one is in flight continues afterwards with the now-current state
         if (it.CloudSaving) { it.CloudAgain = true; return; }
         it.CloudSaving = true; it.CloudState = "saving"; Touch(it);
-        var tmp = Path.Combine(Path.GetTempPath(), "signpdf_cloud_" + Guid.NewGuid().ToString("N") + ".signpdf");
+        var tmp = Path.Combine(Path.GetTempPath(), "signpdf_cloud_" + Guid.NewGuid().ToString("N") + ProjectFile.Extension);
         try
         {
             var (data, slots) = ProjectSnapshot(it);

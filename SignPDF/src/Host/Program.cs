@@ -358,7 +358,7 @@ internal sealed class Api
             using var ofd = new OpenFileDialog
             {
                 Title = signPdf ? L.T("Attach Sign PDF file") : L.T("Add images and files"),
-                Filter = signPdf ? L.T("Sign PDF Projects|*{0}", ".signpdf") : L.T("Images, PDF and text|*.png;*.jpg;*.jpeg;*.gif;*.webp;*.bmp;*.pdf;*.txt;*.md;*.csv|All files|*.*"),
+                Filter = signPdf ? L.T("Sign PDF Projects|*{0}", ProjectFile.Extension) : L.T("Images, PDF and text|*.png;*.jpg;*.jpeg;*.gif;*.webp;*.bmp;*.pdf;*.txt;*.md;*.csv|All files|*.*"),
                 Multiselect = true,
             };
             if (ofd.ShowDialog(_owner) != DialogResult.OK)
@@ -1025,7 +1025,7 @@ internal sealed class Api
         {
             using var ofd = new OpenFileDialog
             {
-                Filter = L.T("PDF Documents and Projects|*.pdf;*{0}|PDF Documents|*.pdf|Sign PDF Projects|*{1}", ".signpdf", ".signpdf"),
+                Filter = L.T("PDF Documents and Projects|*.pdf;*{0}|PDF Documents|*.pdf|Sign PDF Projects|*{1}", ProjectFile.Extension, ProjectFile.Extension),
                 Multiselect = true,
                 Title = L.T("Open"),
             };
@@ -1288,8 +1288,8 @@ internal sealed class Api
                 using var sfd = new SaveFileDialog
                 {
                     Title = L.T("Save Project"),
-                    Filter = L.T("Sign PDF Project|*{0}", ".signpdf"),
-                    FileName = Workspace.BaseName(it) + ".signpdf",
+                    Filter = L.T("Sign PDF Project|*{0}", ProjectFile.Extension),
+                    FileName = Workspace.BaseName(it) + ProjectFile.Extension,
                     InitialDirectory = it.ProjectPath != null ? Path.GetDirectoryName(it.ProjectPath) : Workspace.HomeDir(it),
                     OverwritePrompt = true,
                 };
@@ -1557,7 +1557,7 @@ internal sealed class Api
                 "jpg" => (L.T("JPEG image|*.jpg"), ".jpg"),
                 "bmp" => (L.T("BMP image|*.bmp"), ".bmp"),
                 "tiff" => (L.T("TIFF image|*.tif"), ".tif"),
-                _ => ("Sign PDF (*.spstamp)|*.spstamp", ".spstamp"),
+                _ => ("Sign PDF (*.spstamp)|*.spstamp", StampFile.Extension),
             };
             using var sfd = new SaveFileDialog
             {
@@ -1572,7 +1572,7 @@ internal sealed class Api
             }
 
             var slot = Slots[index];
-            if (ext == ".spstamp")
+            if (ext == StampFile.Extension)
             {
                 // The stamp file holds the draft's design and texts and the slot's settings;
                 // nothing is rendered.
