@@ -12,7 +12,7 @@ public static class StampDesigner
 {
     // Slot stamps are drawn at 12 px/mm: the editor, the export (304.8 dpi) and the width read back
     // from the image (Workspace.DesignChanged) all count on it.
-    const float PxPerMm = 12f;
+    public const float PxPerMm = 12f;
 
     /// <summary>Where the last Render drew the signature picture, in bitmap pixels; empty when none.</summary>
     public static RectangleF LastSignatureBounds { get; private set; }

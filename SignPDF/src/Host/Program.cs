@@ -1441,7 +1441,7 @@ internal sealed class Api
                 image = DataUrl(bmp),
                 width = bmp.Width,
                 height = bmp.Height,
-                pxPerMm = 12f,
+                pxPerMm = StampDesigner.PxPerMm,
                 signature = draft.Design.Style == StampStyle.CustomSignature && !signature.IsEmpty ? RectDto.Of(signature) : null,
             };
         });
