@@ -68,10 +68,10 @@ internal static class PageGroups
         var title = Title(lines, g);
         // Every page without a title shares one key per orientation, so untitled pages of the same
         // orientation group together in Reports.
-        var typeKeyedFromTitle = title.Length == 0
+        var typeKey = title.Length == 0
             ? "#fără text|" + visualOrientation
             : TypeWords(title) + "|" + visualOrientation;
-        return new PageKind(title, typeKeyedFromTitle, of, pages);
+        return new PageKind(title, typeKey, of, pages);
     }
 
     /// <summary>
@@ -125,7 +125,7 @@ internal static class PageGroups
     public static List<PageGroup> Types(IReadOnlyList<PageKind> kinds, float[][]? fingers = null)
     {
         // The families: letters, orientation, the ink's fingerprint.
-        var families = new List<(string Letters, string TypeKey, float[]? Finger, PageGroup Group)>();
+        var families = new List<(string Letters, string Orientation, float[]? Finger, PageGroup Group)>();
         for (int i = 0; i < kinds.Count; i++)
         {
             var kind = kinds[i];
@@ -141,7 +141,7 @@ internal static class PageGroups
             // Each page is compared with the first page of each family, not with every member. It
             // joins the earliest-created family that matches, so the result depends on page order.
             foreach (var family in families)
-                if (family.TypeKey == orientation && SameType(family.Letters, family.Finger, letters, finger))
+                if (family.Orientation == orientation && SameType(family.Letters, family.Finger, letters, finger))
                     { group = family.Group; break; }
             if (group == null)
             {
@@ -218,14 +218,14 @@ internal static class PageGroups
 
     /// <summary>The first words of a title (up to six of at least four letters), or its signature
     /// when it has none.</summary>
-    private static string TypeWords(string typeKeyedFromTitle)
+    private static string TypeWords(string title)
     {
         // Only runs of four or more letters count, so numbers and short words such as "of" never
         // enter the key.
-        var words = Regex.Matches(PageReader.ToPlain(typeKeyedFromTitle), @"\p{L}{4,}")
+        var words = Regex.Matches(PageReader.ToPlain(title), @"\p{L}{4,}")
             .Select(m => m.Value).Take(6);
         string joined = string.Join(" ", words);
-        return joined.Length > 0 ? joined : PageLayout.Signature(typeKeyedFromTitle);
+        return joined.Length > 0 ? joined : PageLayout.Signature(title);
     }
 
     /// <summary>
