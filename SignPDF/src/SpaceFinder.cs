@@ -92,10 +92,10 @@ internal static class SpaceFinder
         // The whole page is covered with ink: take the preferred place at the floor and level
         // it with the content
         float w = stamp.Width * minScale, h = stamp.Height * minScale;
-        float x2 = PrefX(pos, contentArea, w, ink.ContentBounds(contentArea));
+        float x = PrefX(pos, contentArea, w, ink.ContentBounds(contentArea));
         float y = top ? contentArea.Top : Math.Max(0, contentArea.Bottom - h);
         // Pending marks a spot chosen without any free space found. It may overlap ink.
-        return new Placement(new RectangleF(Math.Max(0, x2), y, w, h), minScale, false) { Pending = true };
+        return new Placement(new RectangleF(Math.Max(0, x), y, w, h), minScale, false) { Pending = true };
     }
 
     /// <summary>Nearest free spot for the whole stamp - a copy of a signature that can be dragged around</summary>
@@ -250,7 +250,7 @@ internal static class SpaceFinder
             // Ink is anything more than BgTolerance below the background. Example: mode 250 gives
             // a limit of 242. The floor of 100 keeps a dark page from treating almost nothing as
             // ink: a mode of 90 still gives 100.
-            int tolerance = Math.Max(100, mode - BgTolerance);
+            int inkLimit = Math.Max(100, mode - BgTolerance);
 
             for (int y = 0; y < _h; y++)
             {
@@ -259,7 +259,7 @@ internal static class SpaceFinder
                 for (int x = 0; x < _w; x++, i += 4)
                 {
                     int lum = Lum(px, i);
-                    if (lum < tolerance) rowInk++;
+                    if (lum < inkLimit) rowInk++;
                     rowLum += lum;
                     _ii[self + x + 1] = _ii[above + x + 1] + rowInk;
                     _lum[self + x + 1] = _lum[above + x + 1] + rowLum;
@@ -379,14 +379,14 @@ internal static class SpaceFinder
             if (top > _h * 0.45 || bottom < _h * 0.55 || left > _w * 0.45 || right < _w * 0.55) return null;
             // These loops step over the thickness of each frame line, so the returned area lies
             // inside the lines.
-            int v = top; while (rows.Contains(v + 1)) v++;
-            int low = bottom; while (rows.Contains(low - 1)) low--;
-            int horL = left; while (cols.Contains(horL + 1)) horL++;
-            int horR = right; while (cols.Contains(horR - 1)) horR--;
+            int topInner = top; while (rows.Contains(topInner + 1)) topInner++;
+            int bottomInner = bottom; while (rows.Contains(bottomInner - 1)) bottomInner--;
+            int leftInner = left; while (cols.Contains(leftInner + 1)) leftInner++;
+            int rightInner = right; while (cols.Contains(rightInner - 1)) rightInner--;
             // Only side lines that run along the full height of the frame count
-            if (Sum(left, v, horL + 1, low) < (low - v) * 0.85 || Sum(horR, v, right + 1, low) < (low - v) * 0.85)
+            if (Sum(left, topInner, leftInner + 1, bottomInner) < (bottomInner - topInner) * 0.85 || Sum(rightInner, topInner, right + 1, bottomInner) < (bottomInner - topInner) * 0.85)
                 return null;
-            RectangleF f = RectangleF.FromLTRB((horL + 1) / _sx, (v + 1) / _sy, horR / _sx, low / _sy);
+            RectangleF f = RectangleF.FromLTRB((leftInner + 1) / _sx, (topInner + 1) / _sy, rightInner / _sx, bottomInner / _sy);
             // The frame should be at least 35% of the page by area - otherwise it is not the page's frame.
             return f.Width * f.Height < 0.35f * (_w / _sx) * (_h / _sy) ? null : f;
         }
