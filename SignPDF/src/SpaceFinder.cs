@@ -306,13 +306,12 @@ internal static class SpaceFinder
 
         public bool IsBoxed(RectangleF r)
         {
-            RectangleF li = r;
             const float reach = BoxReach;
             int sides = 0;
-            if (HLine(li.X, li.Right, li.Y - Gap - reach, li.Y - Gap)) sides++;
-            if (HLine(li.X, li.Right, li.Bottom + Gap, li.Bottom + Gap + reach)) sides++;
-            if (VLine(li.Y, li.Bottom, li.X - Gap - reach, li.X - Gap)) sides++;
-            if (VLine(li.Y, li.Bottom, li.Right + Gap, li.Right + Gap + reach)) sides++;
+            if (HLine(r.X, r.Right, r.Y - Gap - reach, r.Y - Gap)) sides++;
+            if (HLine(r.X, r.Right, r.Bottom + Gap, r.Bottom + Gap + reach)) sides++;
+            if (VLine(r.Y, r.Bottom, r.X - Gap - reach, r.X - Gap)) sides++;
+            if (VLine(r.Y, r.Bottom, r.Right + Gap, r.Right + Gap + reach)) sides++;
             // Three of four sides are enough. A box with one side cut off by the stamp's own
             // position still rejects the spot.
             return sides >= 3;
