@@ -185,9 +185,9 @@ internal static class PageReader
         }
 
         // Render dense enough for the OCR to read small print, within what the engine takes.
-        int dpi = (int)Math.Clamp(geom.VisualWidth * 300 / 72, 600,
+        int widthPx = (int)Math.Clamp(geom.VisualWidth * 300 / 72, 600,
             Math.Min(4000, (int)Windows.Media.Ocr.OcrEngine.MaxImageDimension));
-        using var bmp = await PdfRasterizer.RenderAsync(path, pageIndex, dpi);
+        using var bmp = await PdfRasterizer.RenderAsync(path, pageIndex, widthPx);
         float k = geom.VisualWidth / bmp.Width;                    // render pixels → PDF points
 
         using var soft = await ToSoftwareBitmapAsync(bmp);
