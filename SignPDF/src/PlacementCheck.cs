@@ -14,10 +14,10 @@ internal static class PlacementCheck {
 
     /// <summary>Whether the rotated spot runs past the page's edge.</summary>
     public static PlaceRisk Outside(SizeF page, RectangleF r, float angle) {
-        // w and h are the absolute cosine and sine, used to get the rotated rectangle's bounding
+        // cos and sin are the absolute cosine and sine, used to get the rotated rectangle's bounding
         // box, e.g. 100x40 at 90 degrees spans 40x100.
-        double t = angle * Math.PI / 180, w = Math.Abs(Math.Cos(t)), h = Math.Abs(Math.Sin(t));
-        double bw = r.Width * w + r.Height * h, bh = r.Width * h + r.Height * w;
+        double t = angle * Math.PI / 180, cos = Math.Abs(Math.Cos(t)), sin = Math.Abs(Math.Sin(t));
+        double bw = r.Width * cos + r.Height * sin, bh = r.Width * sin + r.Height * cos;
         double cx = r.X + r.Width / 2, cy = r.Y + r.Height / 2;
         // One point of slack on each side absorbs rounding.
         bool fits = cx - bw / 2 >= -1 && cy - bh / 2 >= -1 && cx + bw / 2 <= page.Width + 1 && cy + bh / 2 <= page.Height + 1;
