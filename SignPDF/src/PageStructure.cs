@@ -21,14 +21,14 @@ internal static class PageSight {
 
     /// <summary>The rules, frames and images drawn by the page's content.</summary>
     public static PageStructure Structure(string path, int pageIndex) {
-        var paths = PdfRasterizer.PageObjects(path, pageIndex);
+        var objects = PdfRasterizer.PageObjects(path, pageIndex);
         // A page whose objects cannot be read yields empty structure rather than failing.
-        if (paths == null) return PageStructure.Empty;
+        if (objects == null) return PageStructure.Empty;
         List<RectangleF> h = [], v = [], box = [], img = [];
-        foreach (var (p, r) in paths) {
+        foreach (var (type, r) in objects) {
             // Kind 3 is treated as an image and kind 2 as a drawn path; other kinds are ignored.
-            if (p == 3) img.Add(r);
-            else if (p == 2) { if (r.Height <= 2.5f && r.Width >= 12) h.Add(r); else if (r.Width <= 2.5f && r.Height >= 10) v.Add(r); else if (r.Width >= 12 && r.Height >= 8) box.Add(r); }
+            if (type == 3) img.Add(r);
+            else if (type == 2) { if (r.Height <= 2.5f && r.Width >= 12) h.Add(r); else if (r.Width <= 2.5f && r.Height >= 10) v.Add(r); else if (r.Width >= 12 && r.Height >= 8) box.Add(r); }
         }
         return new(h, v, box, img);
     }
