@@ -175,10 +175,10 @@ internal static class LayoutEngine
             float prev = float.NaN;
             foreach (var c in row)
             {
-                bool ink_ = c.Box.Width > 0 && !char.IsWhiteSpace(c.C);
-                if (ink_ && !float.IsNaN(prev) && c.Box.Left - prev > colGap && seg.Any(x => !char.IsWhiteSpace(x.C))) Emit();
+                bool isInk = c.Box.Width > 0 && !char.IsWhiteSpace(c.C);
+                if (isInk && !float.IsNaN(prev) && c.Box.Left - prev > colGap && seg.Any(x => !char.IsWhiteSpace(x.C))) Emit();
                 seg.Add(c);
-                if (ink_) prev = c.Box.Right;
+                if (isInk) prev = c.Box.Right;
             }
             Emit();
             if (segs.Count == 0) continue;
