@@ -49,7 +49,7 @@ internal static class InspectionStamps
         const int dl = 2; // 每 2 pt 一格
         var stamps = new List<(RectangleF Box, bool FromImage)>();
         foreach (var (t, r) in objs ?? Enumerable.Empty<(int, RectangleF)>())
-            if (t == 3 && StampSize(r)) stamps.Add((r, true));
+            if (t == PdfRasterizer.TypeImage && StampSize(r)) stamps.Add((r, true));
 
         int w = bmp.Width, h = bmp.Height;
         // Pixels are read as BGRA bytes, so offset o is blue, o+1 green, o+2 red.

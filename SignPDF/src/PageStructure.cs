@@ -27,8 +27,8 @@ internal static class PageSight {
         List<RectangleF> h = [], v = [], box = [], img = [];
         foreach (var (type, r) in objects) {
             // Kind 3 is treated as an image and kind 2 as a drawn path; other kinds are ignored.
-            if (type == 3) img.Add(r);
-            else if (type == 2) { if (r.Height <= 2.5f && r.Width >= 12) h.Add(r); else if (r.Width <= 2.5f && r.Height >= 10) v.Add(r); else if (r.Width >= 12 && r.Height >= 8) box.Add(r); }
+            if (type == PdfRasterizer.TypeImage) img.Add(r);
+            else if (type == PdfRasterizer.TypePath) { if (r.Height <= 2.5f && r.Width >= 12) h.Add(r); else if (r.Width <= 2.5f && r.Height >= 10) v.Add(r); else if (r.Width >= 12 && r.Height >= 8) box.Add(r); }
         }
         return new(h, v, box, img);
     }

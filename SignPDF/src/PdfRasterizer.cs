@@ -19,7 +19,7 @@ namespace SignPDF;
 /// </summary>
 internal static partial class PdfRasterizer
 {
-    private const int TypeText = 1, TypePath = 2, TypeImage = 3, TypeForm = 5;
+    internal const int TypeText = 1, TypePath = 2, TypeImage = 3, TypeForm = 5;
 
     private static readonly object PdfiumLock = new();
     private static bool _pdfiumInit, _pdfiumMissing;
