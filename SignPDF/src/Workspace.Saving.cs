@@ -157,7 +157,6 @@ internal sealed partial class Workspace : IDisposable
         foreach (var m in project.Marks ?? new())
         {
             var slot = m.Slot < 0 ? -1 : map.GetValueOrDefault(m.Slot, -1);
-            if (m.Slot >= 0 && slot < 0) slot = -1;
             if (!existing.TryGetValue(m.Page, out var mark)) existing[m.Page] = mark = new();
             mark.Add(new ExistingMark(slot, m.W > 0 ? new RectangleF(m.X, m.Y, m.W, m.H) : RectangleF.Empty,
                                        new PointF(m.AtX, m.AtY)));
