@@ -21,6 +21,9 @@ public class WorkspaceTests : IDisposable
         _ws.Notice += (t, _) => { lock (_notices) _notices.Add(t); };
     }
 
+    // Notices come from the workspace's own threads, so they are read under the same lock.
+    string[] Notices() { lock (_notices) return _notices.ToArray(); }
+
     public void Dispose()
     {
         _ws.Dispose();
@@ -214,7 +217,7 @@ public class WorkspaceTests : IDisposable
         var it = await Open(Pdf("all.pdf", Page(Report), Page(Report), Page(Report)));
         await _ws.ApplyEverywhereAsync(it);
         Assert.Equal(new[] { 0, 1, 2 }, Pages(it));
-        Assert.Contains("Stamps applied on 2 pages.", _notices);
+        Assert.Contains("Stamps applied on 2 pages.", Notices());
         _ws.Undo(it);
         Assert.Equal((2, (string?)null), await _ws.ApplyAllPagesAsync(it, 0));
         Assert.Equal(new[] { 0, 1, 2 }, Pages(it));
@@ -222,9 +225,9 @@ public class WorkspaceTests : IDisposable
         _ws.Undo(it);
         File.Delete(it.Path);
         PdfRasterizer.Forget(it.Path);
-        _notices.Clear();
+        lock (_notices) _notices.Clear();
         Assert.NotNull((await _ws.ApplyAllPagesAsync(it, 0)).Error);
-        Assert.DoesNotContain(_notices, n => n.Contains("applied on"));
+        Assert.DoesNotContain(Notices(), n => n.Contains("applied on"));
     }
 
     [Fact]
@@ -294,7 +297,7 @@ public class WorkspaceTests : IDisposable
         _ws.MoveStamp(it, 0, 0, it.Places[0][0].Rect, 20, spread: false);
         Assert.Equal(0, await _ws.SignAsync(new[] { it }));
         Assert.False(await _ws.SaveAsAsync(it, Path.Combine(_dir, "as.pdf")));
-        Assert.Equal(2, _notices.Count(n => n == "The license couldn't be verified. Connect to the internet and try again."));
+        Assert.Equal(2, Notices().Count(n => n == "The license couldn't be verified. Connect to the internet and try again."));
         var target = Path.Combine(_dir, "signed.pdf");
         using (var copies = new StampCopies(_ws.StampsOf(it).Get))
         {
@@ -335,7 +338,7 @@ public class WorkspaceTests : IDisposable
         var r = it.Places[2][0].Rect;
         _ws.MoveStamp(it, 2, 0, r with { X = 50 }, 0, spread: false);
         _ws.MoveStamp(it, 0, 0, r with { X = 200, Y = 500 }, 0);
-        for (int i = 0; i < 400 && !_notices.Any(n => n.StartsWith("Position applied")); i++) await Task.Delay(50);
+        for (int i = 0; i < 400 && !Notices().Any(n => n.StartsWith("Position applied")); i++) await Task.Delay(50);
         Assert.Equal(200, it.Places[2][0].Rect.X, 0);
         Assert.Equal(500, it.Places[2][0].Rect.Y, 0);
     }
